@@ -1,0 +1,8 @@
+namespace GarleVik.HardwareMonitoring.Models;
+
+public class ConfigurationUpdater
+{
+    public ConfigurationUpdater()
+    {
+    }
+}

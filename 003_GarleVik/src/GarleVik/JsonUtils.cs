@@ -1,0 +1,63 @@
+using GarleVik.Utils;
+using Newtonsoft.Json;
+using System;
+using System.IO;
+
+namespace GarleVik
+{
+    public class JsonUtils
+    {
+        /// <summary>
+        /// Lazily resolved on first use and cached for the rest of the process.
+        /// </summary>
+        static string pelvatorCachePath;
+
+        public static void SimpleWrite(object obj)
+        {
+            if (pelvatorCachePath == null)
+                setPath();
+
+            var task = JsonConvert.SerializeObject(obj);
+            File.WriteAllText(pelvatorCachePath, task);
+        }
+
+        public static T GetJsonObject<T>() where T : new()
+        {
+            if (pelvatorCachePath == null)
+                setPath();
+
+            if (!File.Exists(pelvatorCachePath))
+            {
+                return new T();
+            }
+            return JsonConvert.DeserializeObject<T>(File.ReadAllText(pelvatorCachePath));
+        }
+
+        static void setPath()
+        {
+            var path = PathUtil.GetVolumenDriveForUsersCatalog();
+            pelvatorCachePath = Path.Combine(path, @"Public\PelvatorCache\" + "Network" + @"\");
+            if (!Directory.Exists(pelvatorCachePath))
+                Directory.CreateDirectory(pelvatorCachePath);
+            path = PathUtil.GetVolumenDriveForUsersCatalog();
+            pelvatorCachePath = Path.Combine(path, @"Public\PelvatorCache\" + "Network" + @"\" + "Network.json");
+        }
+
+        /// <summary>
+        /// Rebuilds the path itself so it works before setPath has run; all failures are ignored.
+        /// </summary>
+        public static void DeleteIfExist()
+        {
+            try
+            {
+                string hmFile = Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), @"Public\PelvatorCache\" + "Network" + @"\" + "Network.json");
+                if (File.Exists(hmFile))
+                    File.Delete(hmFile);
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+    }
+}

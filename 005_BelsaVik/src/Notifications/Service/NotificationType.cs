@@ -1,0 +1,11 @@
+namespace BelsaVik.Notifications.Service;
+
+/// <summary>
+/// Kind of notification shown to the user.
+/// </summary>
+public enum NotificationType
+{
+    Information,
+    Warning,
+    Concierge
+}

@@ -1,0 +1,45 @@
+using GarleVik.Log;
+using Microsoft.Win32.TaskScheduler;
+using System;
+using System.Linq;
+
+namespace EvdaVex
+{
+    public class PromtailStop : PelvatorAction
+    {
+        public PromtailStop(ILogger logger) : base(logger)
+        {
+        }
+
+        public override bool Execute(string workdir = null)
+        {
+            try
+            {
+                using (
+                    var ts = new TaskService()
+                )
+                {
+                    var allTasks = ts.AllTasks;
+                    var tasks = allTasks.Where(task => task.Name.Contains("PelvatorPromtail"));
+
+                    foreach (var task in tasks.ToList())
+                    {
+                        // The running instance is ended first and the task is then disabled, so
+                        // the trigger cannot start it again.
+                        UpdateScheduledTask($"/end /tn \"{task.Name}\"");
+                        UpdateScheduledTask($"/change /tn \"{task.Name}\" /Disable");
+                    }
+                }
+
+                // The result depends only on killing the promtail processes; failures from the
+                // schtasks calls do not change it.
+                return KillTask("promtail");
+            }
+            catch (Exception e)
+            {
+                _logger.Error($"Stop promtail error: {e.Message}");
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using GarleVik.Log;
+
+namespace EvdaVex {
+    public class UpdaterStop : PelvatorAction
+    {
+        public UpdaterStop(ILogger logger) : base(logger)
+        {
+        }
+
+        public override bool Execute(string workdir = null) {
+            // Short-circuits: if one kill returns false, the processes after it are not attempted.
+            return KillTask("ElneNor") &&
+                KillTask("PelvatorBootstrapper") &&
+                KillTask("SolreRo") &&
+                KillTask("TalvaNor");
+        }
+    }
+}

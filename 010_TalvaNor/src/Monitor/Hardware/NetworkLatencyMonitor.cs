@@ -1,0 +1,259 @@
+using System;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Text;
+using System.Threading;
+using GarleVik.Log;
+using TalvaNor.Remote;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using GarleVik.Remote.Models;
+using System.Linq;
+using TalvaNor.Metrics;
+
+namespace TalvaNor.Monitor.Hardware;
+
+public class NetworkLatencyMonitor : Monitor
+{
+    public static long value;
+    private static List<String> urls { get; set; }
+
+    public static List<NetworkLatencyModel> result = new List<NetworkLatencyModel>();
+
+    public static Dictionary<string, NetworkLatencyModel> resultMap = new Dictionary<string, NetworkLatencyModel>();
+
+    /// <summary>
+    /// Probes each configured address in turn, waiting 2.5 s before each one. One address can match
+    /// more than one protocol if its text contains several of the keywords.
+    /// </summary>
+    public override void Update()
+    {
+        urls = AgentMonitor.NetworkAddresses.ToList();
+        PrepareMap(urls);
+
+        foreach (string url in urls)
+        {
+            Thread.Sleep(2500);
+            if (url.ToLower().Contains("icmp"))
+            {
+                MeasureICMP(url);
+            }
+            if (url.ToLower().Contains("tcp"))
+            {
+                MeasureTCP(url);
+            }
+            if (url.ToLower().Contains("http"))
+            {
+                var task = Task.Run(() =>
+                {
+                    return MeasureHTTP(url);
+                });
+                // Waits at most 10 s; a slower request keeps running and may record its result
+                // later.
+                task.Wait(TimeSpan.FromSeconds(10));
+            }
+        }
+    }
+
+    public override void Refresh()
+    {
+    }
+
+    /// <summary>
+    /// If any current address is missing from the map, the whole map is replaced, so results for
+    /// removed addresses are dropped. Otherwise old entries stay.
+    /// </summary>
+    private static void PrepareMap(List<string> urls)
+    {
+        foreach(var item in urls)
+        {
+            if(!resultMap.ContainsKey(item)){
+                resultMap = new Dictionary<string, NetworkLatencyModel>();
+                return;
+            }
+        }
+    }
+
+     private async Task MeasureHTTP(string url)
+    {
+        try
+        {
+            string cleanString;
+            if (url.ToLower().Contains("https"))
+            {
+                cleanString = url.Replace("https:\\", "");
+            }
+            else
+            {
+                cleanString = url.Replace("http:\\", "");
+            }
+
+            var stopwatch = new System.Diagnostics.Stopwatch();
+            using (var handler = new HttpClientHandler())
+            {
+                using (var client = new HttpClient(handler))
+                {
+                    stopwatch.Start();
+                    // Only the response headers are awaited, so the time covers the connection and
+                    // the start of the reply, not the body.
+                    await client.GetAsync(cleanString.Trim(), HttpCompletionOption.ResponseHeadersRead);
+
+                    stopwatch.Stop();
+                    var retur = new NetworkLatencyModel();
+                    retur.name = url;
+                    retur.resultRoundTrip = stopwatch.ElapsedMilliseconds;
+                    retur.resultNetworkLatency = stopwatch.ElapsedMilliseconds;
+                    retur.protocol = "http/https";
+
+                    if(!resultMap.ContainsKey(url)) {
+                        resultMap.Add(url, retur);
+                    }
+                    else {
+                        resultMap[url] = retur;
+                    }
+
+                    // result only grows; getResult reads resultMap instead.
+                    result.Add(retur);
+                    client.Dispose();
+                }
+            }
+        }
+        catch (Exception e)
+        {
+        }
+    }
+
+
+
+    private void MeasureTCP(string url)
+    {
+        try
+        {
+            
+            string cleanString = url.Replace("tcp://", "");
+            string[] parts = cleanString.Split(':');
+            
+            var stopwatch = new System.Diagnostics.Stopwatch();
+            using (var client = new TcpClient())
+            {
+                stopwatch.Start();
+                var connectResult = client.BeginConnect(parts[0].Trim(), int.Parse(parts[1]), null, null);
+                // Gives up waiting after 5 s; Connected stays false and no result is stored.
+                bool success = connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
+                if (client.Connected)
+                {
+                    var retur = new NetworkLatencyModel();
+                    retur.name = url;
+                    retur.resultRoundTrip = stopwatch.ElapsedMilliseconds;
+                    // This records the socket send-timeout setting, not a measured time.
+                    retur.resultNetworkLatency = client.SendTimeout;
+                    client.EndConnect(connectResult);
+                    stopwatch.Stop();
+                    retur.protocol = "tcp";
+
+                    if(!resultMap.ContainsKey(url)) {
+                        resultMap.Add(url, retur);
+                    }
+                    else {
+                        resultMap[url] = retur;
+                    }
+
+                    result.Add(retur);
+                }
+                else
+                {
+                    client.EndConnect(connectResult);
+                }
+            }
+        }
+        catch (Exception e)
+        {
+        }
+    }
+
+    private void MeasureICMP(string url)
+    {
+        // Swapping the scheme lets Uri parse the host.
+        Uri uri = new Uri(url.Replace("icmp://", "Http://"));
+        
+        String address = uri.Host;
+        
+
+        var retur = new NetworkLatencyModel();
+        retur.name = url;
+        AutoResetEvent waiter = new AutoResetEvent(false);
+        Ping pingSender = new Ping();
+
+        // When the PingCompleted event is raised, the PingCompletedCallback method is called.
+        pingSender.PingCompleted += PingCompletedCallback;
+
+        // Create a buffer of 32 bytes of data to be transmitted.
+        string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
+        byte[] buffer = Encoding.ASCII.GetBytes(data);
+
+        int timeout = 2000;
+
+        // Set options for transmission:
+        // The data can go through 64 gateways or routers
+        // before it is destroyed, and the data packet
+        // cannot be fragmented.
+        PingOptions options = new PingOptions(64, true);
+
+        // Send the ping asynchronously.
+        // Use the waiter as the user token.
+        // When the callback completes, it can wake up this thread.
+        pingSender.SendAsync(address, timeout, buffer, options, waiter);
+
+        // Blocks until the callback signals; the round-trip time arrives through the shared static
+        // value.
+        waiter.WaitOne();
+        retur.resultRoundTrip =  value;
+        retur.resultNetworkLatency = value;
+        retur.protocol = "icmp";
+
+        // Zero marks a failed ping, and failed pings keep the previous map entry.
+        if(value != 0) {
+            if(!resultMap.ContainsKey(url)) {
+                resultMap.Add(url, retur);
+            }
+            else {
+                resultMap[url] = retur;
+            }
+            result.Add(retur);
+        }
+    }
+
+    public static List<NetworkLatencyModel> getResult()
+    {
+        return resultMap.Values.ToList();
+    }
+
+    public override void Print()
+    {
+    }
+
+    public override void UpdateNetworkOptimizations(bool enableFunctionSendingOptimizations)
+    {
+        // Necessary for Network Optimization, not applicable in the network latency monitor
+    }
+
+    private static void PingCompletedCallback(object sender, PingCompletedEventArgs e)
+    {
+        if (e.Cancelled)
+        {
+            ((AutoResetEvent)e.UserState).Set();
+        }
+
+        if (e.Error != null)
+        {
+            value = 0;
+            ((AutoResetEvent)e.UserState).Set();
+        }
+        else
+        {
+            value = e.Reply.RoundtripTime;
+        }
+        ((AutoResetEvent)e.UserState).Set();
+    }
+}

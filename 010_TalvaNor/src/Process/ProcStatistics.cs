@@ -1,0 +1,351 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using GarleVik.Extension;
+using GarleVik.Log;
+using TalvaNor.Monitor;
+using TalvaNor.Utils;
+
+namespace TalvaNor.Process;
+
+/// <summary>
+/// Samples processes through the native ProcessMonitor library and folds them into one figure set
+/// per application name, JAR path or embedding parent.
+/// </summary>
+public static class ProcStatistics
+{
+    /// <summary>
+    /// Replaced as a whole on each sample rather than edited in place, so a reader holding the old
+    /// reference sees a consistent map.
+    /// </summary>
+    public static Dictionary<int, ProcessData> DictionaryWithUniqueProcess = new Dictionary<int, ProcessData>();
+    private static bool _javaProcessFound;
+    private static List<PELVATOR_PROCESS> lastResult = new List<PELVATOR_PROCESS>();
+    /// <summary>
+    /// Number of rows read from the native buffer on each sample; entries beyond it are never seen.
+    /// </summary>
+    private static int TotalRows = 1000;
+    private static ILogger _logger;
+
+    [DllImport("ProcessMonitor.dll", CallingConvention = CallingConvention.StdCall)]
+    public static extern void InitProcess();
+
+    [DllImport("ProcessMonitor.dll", CallingConvention = CallingConvention.StdCall)]
+    public static extern unsafe PELVATOR_PROCESS* GetProcesses();
+
+    /// <summary>
+    /// Filled only on the first sample and never refreshed afterwards.
+    /// </summary>
+    public static PELVATOR_PROCESS[] listForFork { get; set; }
+
+    public static void StartProcessesCollection(ILogger logger)
+    {
+        try
+        {
+            _logger = logger;
+
+            // InitProcess runs on its own thread; the sleep gives the native side time to fill its
+            // buffer before the first GetProcesses call.
+            var threadForegroundApplicationCollector = new Thread(() => { InitProcess(); });
+            threadForegroundApplicationCollector.Start();
+            Thread.Sleep(7000);
+        }
+        catch (Exception)
+        {
+            return;
+        }
+    }
+
+    /// <summary>
+    /// Takes one sample and returns per-application totals for the given user and system accounts.
+    /// </summary>
+    public static unsafe HashSet<ProcessData> GetProcessesToSend(string currentUser, ILogger logger)
+    {
+        Thread.Sleep(1);
+
+        var processes = GetProcesses();
+        // One retry after a second if the native buffer is not ready; a second null is passed on
+        // to CollectProcessesToList.
+        if (processes == null)
+        {
+            Thread.Sleep(1000);
+            processes = GetProcesses();
+        }
+        var listOfProcessFromDLL = CollectProcessesToList(processes);
+        UpdateUniqueDictionaryOfProcess(listOfProcessFromDLL);
+        if (listForFork is null)
+        {
+            listForFork = new PELVATOR_PROCESS[listOfProcessFromDLL.Count];
+            listOfProcessFromDLL.CopyTo(listForFork, 0);
+        }
+
+        var setOfProcess = SetOfProcesses(listOfProcessFromDLL, currentUser, logger);
+
+        return setOfProcess;
+    }
+
+    /// <summary>
+    /// Maps each PID to a display name: the JAR location for java processes, otherwise the process
+    /// name. The first row wins on a duplicate PID.
+    /// </summary>
+    private static void UpdateUniqueDictionaryOfProcess(List<PELVATOR_PROCESS> listOfProcessFromDLL)
+    {
+        var dictionaryWithUniqueProcess = new Dictionary<int, ProcessData>();
+
+        foreach (var process in listOfProcessFromDLL)
+        {
+            var proc = process;
+            if (dictionaryWithUniqueProcess.ContainsKey(proc.PID))
+            {
+                continue;
+            }
+
+            if (proc.NameProcess.ToLower().Contains("java"))
+            {
+                string pathToJARFile;
+                try
+                {
+                    pathToJARFile = ProcessUtil.GetJarLocation(proc.commandLineProcess, proc.PID);
+                }
+                catch
+                {
+                    // When the JAR path cannot be resolved, the name and PID keep the entry
+                    // unique, e.g. "java.exe 4120".
+                    pathToJARFile = proc.NameProcess + " " + proc.PID;
+                }
+
+                dictionaryWithUniqueProcess.Add(proc.PID, new ProcessData(pathToJARFile));
+            }
+            else
+            {
+                dictionaryWithUniqueProcess.Add(proc.PID, new ProcessData(proc.NameProcess));
+            }
+        }
+
+        DictionaryWithUniqueProcess = dictionaryWithUniqueProcess;
+    }
+
+    /// <summary>
+    /// Keeps processes owned by the user or by a system account, groups them by key and sums their
+    /// figures per group.
+    /// </summary>
+    private static HashSet<ProcessData> SetOfProcesses(List<PELVATOR_PROCESS> listOfProcesses, string currentUser, ILogger logger)
+    {
+        var processesWithCurrentUser = new List<PELVATOR_PROCESS>();
+
+        foreach (var process in listOfProcesses)
+        {
+            var processUsername = process.userNameProcess.ToLower();
+            // Matching is case-insensitive substring matching, so any account name containing
+            // "system" or the current user's name is kept.
+            if (processUsername.Contains("system") || processUsername.Contains("\\system") ||
+                processUsername.Contains(currentUser.ToLower()))
+            {
+                processesWithCurrentUser.Add(process);
+            }
+        }
+
+        // The PID map is built from all processes, not only the kept ones, so a webview's parent
+        // is found even under another account.
+        var mapOfProcesses = MapOfProcesses(listOfProcesses);
+        var dictionaryOfSummerizesProcesses = new Dictionary<string, List<PELVATOR_PROCESS>>();
+        var pidOfJavaProcessForMonitoringOfCurrentUser = JavaPidUtil.ReadPid(currentUser);
+        foreach (var process in processesWithCurrentUser)
+        {
+            try
+            {
+                // Only the first process of a name goes through the special cases below; later
+                // ones with the same name are appended to that name's list at the else branch.
+                if (dictionaryOfSummerizesProcesses.ContainsKey(process.NameProcess) == false)
+                {
+                    List<PELVATOR_PROCESS> currentToAdded = new List<PELVATOR_PROCESS>()
+                    {
+                        process
+                    };
+                    // The agent's own Java process is reported under a fixed key and the flag
+                    // records that it was seen.
+                    if (process.NameProcess.Contains("java") && process.PID == pidOfJavaProcessForMonitoringOfCurrentUser)
+                    {
+                        if (dictionaryOfSummerizesProcesses.ContainsKey("PelvatorJava") == false)
+                        {
+                            dictionaryOfSummerizesProcesses.Add("PelvatorJava", currentToAdded);
+                            _javaProcessFound = true;
+                        }
+                        continue;
+                    }
+
+                    if (process.NameProcess.Contains("promtail"))
+                    {
+                        if (dictionaryOfSummerizesProcesses.ContainsKey("PelvatorPromtail") == false)
+                        {
+                            dictionaryOfSummerizesProcesses.Add("PelvatorPromtail", currentToAdded);
+                        }
+                        continue;
+                    }
+
+                    // Embedded browser processes are charged to the application hosting them; one
+                    // whose parent cannot be resolved is dropped.
+                    if (process.NameProcess.Contains("msedgewebview2"))
+                    {
+                        if (process.parentPID > 0)
+                        {
+                            var parentProcessName = FindParentProcessName(process.parentPID, mapOfProcesses);
+                            if (parentProcessName != null)
+                            {
+                                if (dictionaryOfSummerizesProcesses.ContainsKey(parentProcessName) == false)
+                                {
+                                    dictionaryOfSummerizesProcesses.Add(parentProcessName, currentToAdded);
+                                }
+                                else
+                                {
+                                    dictionaryOfSummerizesProcesses[parentProcessName].Add(process);
+                                }
+                            }
+                        }
+
+                        continue;
+                    }
+
+                    // Other Java programs are keyed by their JAR path, so two different JARs are
+                    // reported apart.
+                    if (process.NameProcess.Contains("java"))
+                    {
+                        string pathToJARFile = ProcessUtil.GetJarLocation(process.commandLineProcess, process.PID);
+                        {
+                            if (dictionaryOfSummerizesProcesses.ContainsKey(pathToJARFile) == false)
+                            {
+                                dictionaryOfSummerizesProcesses.Add(pathToJARFile, currentToAdded);
+                            }
+                        }
+                        continue;
+                    }
+
+                    dictionaryOfSummerizesProcesses.Add(process.NameProcess, currentToAdded);
+                }
+                else
+                {
+                    {
+                        dictionaryOfSummerizesProcesses[process.NameProcess].Add(process);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                // A failure affects only this process; the loop carries on with the rest.
+                logger.Info((string) $"for process name :{process.NameProcess} print exception in list {e} ");
+                continue;
+            }
+        }
+
+        // The flag is static and never cleared, so once the Java process is found the stored PID
+        // is never reset again.
+        if (!_javaProcessFound)
+        {
+            JavaPidUtil.ResetPid(currentUser);
+        }
+
+        var setOfProcesses = new HashSet<ProcessData>();
+        foreach (var currentProcess in dictionaryOfSummerizesProcesses)
+        {
+            float cpuUsage = 0;
+            float ioUsage = 0;
+            float memoryUsageWork = 0;
+            float memoryUsagePrivate = 0;
+            var list = dictionaryOfSummerizesProcesses[currentProcess.Key];
+            // The group takes the user of its last member.
+            var user = "";
+            foreach (var tempProcess in list)
+            {
+                cpuUsage += tempProcess.CPUUsage;
+                ioUsage += tempProcess.IOUsage;
+                memoryUsageWork += tempProcess.MemoryUsage;
+                memoryUsagePrivate += tempProcess.MemoryUsagePrivate;
+                user = tempProcess.userNameProcess;
+            }
+            decimal memoryUsageWorkRound = Convert.ToDecimal(Math.Round(memoryUsageWork, 2));
+
+            decimal cpuUsageRounded = Convert.ToDecimal(Math.Round(cpuUsage, 2));
+
+            // I/O keeps four decimals while CPU and memory keep two.
+            decimal IOUsageRounded = Convert.ToDecimal(Math.Round(ioUsage, 4));
+
+            decimal memoryUsagePrivateRounded = Convert.ToDecimal(Math.Round(memoryUsagePrivate, 2));
+
+            var process = new ProcessData(currentProcess.Key, cpuUsageRounded, IOUsageRounded, 
+                memoryUsageWorkRound, memoryUsagePrivateRounded, user);
+            setOfProcesses.Add(process);
+        }
+
+        return setOfProcesses;
+    }
+
+    private static Dictionary<int, PELVATOR_PROCESS> MapOfProcesses(List<PELVATOR_PROCESS> processes)
+    {
+        var dict = new Dictionary<int, PELVATOR_PROCESS>();
+        foreach (var process in processes)
+        {
+            {
+                if (!dict.ContainsKey(process.PID))
+                {
+                    dict.Add(process.PID, process);
+                }
+            }
+        }
+
+        return dict;
+    }
+
+    /// <summary>
+    /// Returns the name of the webview's own parent when known, else the webview's name; null if
+    /// the PID is absent or is not a webview.
+    /// </summary>
+    private static string FindParentProcessName(int pid, Dictionary<int, PELVATOR_PROCESS> map)
+    {
+        if (map.ContainsKey(pid))
+        {
+            var current = map[pid];
+            if (current.NameProcess.Contains("msedgewebview2"))
+            {
+                if (map.ContainsKey(current.parentPID))
+                {
+                    return map[current.parentPID].NameProcess;
+                }
+                return current.NameProcess;
+            }
+        }
+
+        return null;
+    }
+
+    private static unsafe List<PELVATOR_PROCESS> CollectProcessesToList(PELVATOR_PROCESS* processes)
+    {
+        try
+        {
+            var result = new List<PELVATOR_PROCESS>();
+            for (var i = 0; i < TotalRows; ++i)
+            {
+                // PID 0 and the values -3 and 1000000 are treated as rows with no process and
+                // skipped.
+                if (processes[i].PID != 0 && processes[i].PID != -3 && processes[i].PID != 1000000)
+                {
+                    result.Add(processes[i]);
+                }
+
+                // Keeps the partial list so a later failure reading the buffer can return the last
+                // rows collected.
+                lastResult = result;
+            }
+            return result;
+        }
+        catch (Exception e)
+        {
+            // On a read failure the previous sample is reused; an empty list comes back only when
+            // nothing was ever collected.
+            if (lastResult.Count > 0)
+            {
+                return lastResult;
+            }
+
+            return new List<PELVATOR_PROCESS>();
+        }
+    }
+}

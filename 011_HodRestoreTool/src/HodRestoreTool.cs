@@ -1,0 +1,24 @@
+using GarleVik.Apps.HodSupport;
+using GarleVik.Log;
+using GarleVik.Utils;
+using Newtonsoft.Json;
+using GarleVik.Configuration.RuntimeConfiguration;
+using GarleVik.Configuration;
+
+namespace HodRestoreTool
+{
+    static class HodRestoreTool
+    {
+        static void Main(string[] args)
+        {
+            // Configure the log file before anything logs, because Restore does all its work
+            // inside its constructor. The file sits in Public\PelvatorCache\logs on the users drive.
+            GarleVik.Log.PelvatorMainLogger.ConfigureLogger(System.IO.Path.Combine(GarleVik.Utils.PathUtil.GetVolumenDriveForUsersCatalog(), @"Public\PelvatorCache\logs\hodRestore.log"));
+            var logger = new PelvatorMainLogger();
+            var restore = new Restore(logger);
+            var result = restore.Initialized;
+
+            logger.Info($"Pelvator Hod Restore tool is set to {result}");
+        }
+    }
+}
