@@ -64,7 +64,7 @@ namespace HodRestoreTool
 				var configurator = new HodConfigurationUpdater(_logger, result.Key);
 
 				var errors = configurator.Restore(result.Value);
-				if (errors?.Count == 0)
+				if (errors?.Count > 0)
 				{
 					_logger?.Error($@"Problem with restoring configuration: [HOD = {result.Key}]");
 				}

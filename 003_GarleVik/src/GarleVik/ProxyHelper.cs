@@ -1,4 +1,3 @@
-using Rebex.Net;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -43,26 +42,6 @@ namespace GarleVik
             // Throws when nothing parses, for example on "No proxy detected"; CheckProxy swallows
             // that.
             return ParseProxies(GetSystemProxyTextValue())[0];
-        }
-
-        /// <summary>
-        /// When the flag reports a proxy, the request creator gets an HTTP CONNECT proxy; otherwise
-        /// it is cleared. Any failure leaves the creator unchanged.
-        /// </summary>
-        public static void CheckProxy(HttpRequestCreator creator)
-        {
-            try
-            {
-                if (connectingThroughProxy())
-                {
-                    PelvatorWebProxy proxy = GetProxy();
-                    creator.Proxy = new Proxy(ProxyType.HttpConnect, proxy.Ip, proxy.Port);
-                }
-                else
-                    creator.Proxy = null;
-            }
-            catch (Exception)
-            { }
         }
 
         private static List<PelvatorWebProxy> ParseProxies(string input)

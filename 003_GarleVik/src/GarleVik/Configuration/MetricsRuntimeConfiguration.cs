@@ -24,9 +24,9 @@ namespace GarleVik.Configuration
     {
         private readonly Config _config;
         private readonly string _victoriaMetricEndpoint;
-        private readonly Network _network;
+        private readonly GarleVik.Configuration.RuntimeConfiguration.Network _network;
 
-        public MetricsRuntimeConfiguration(Config config, Network network)
+        public MetricsRuntimeConfiguration(Config config, GarleVik.Configuration.RuntimeConfiguration.Network network)
         {
             _config = config;
             _network = network;

@@ -6,7 +6,6 @@ using GarleVik.Configuration;
 using GarleVik.Log;
 using GarleVik.Network;
 using GarleVik.Remote;
-using GarleVik.Sender;
 using GarleVik.Utils;
 using TalvaNor.Collector;
 using TalvaNor.Configuration;

@@ -12,9 +12,9 @@ namespace TalvaNor.Configuration
     {
         private readonly Config _config;
         private readonly string _prometheusEndpoint;
-        private readonly Network _network;
+        private readonly GarleVik.Configuration.RuntimeConfiguration.Network _network;
 
-        public MetricsRuntimeConfiguration(Config config, Network network)
+        public MetricsRuntimeConfiguration(Config config, GarleVik.Configuration.RuntimeConfiguration.Network network)
         {
             _config = config;
             _network = network;

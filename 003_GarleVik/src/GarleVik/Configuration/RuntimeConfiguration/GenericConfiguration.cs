@@ -173,7 +173,7 @@ public class GenericConfiguration
     /// </summary>
     private static bool InstallDefaultHost(string paramToFind)
     {
-        if (paramToFind.Contains("host", System.StringComparison.CurrentCultureIgnoreCase))
+        if (paramToFind.IndexOf("host", System.StringComparison.CurrentCultureIgnoreCase) >= 0)
             return false;
         
         return true;

@@ -1,0 +1,8 @@
+namespace GarleVik.Event.SystemEvent
+{
+    public enum SystemEventType
+    {
+        SessionLogon,
+        SessionLogoff
+    }
+}

@@ -1,0 +1,9 @@
+namespace GarleVik.Utils
+{
+    public enum BrowserEnum
+    {
+        Chrome,
+        Edge,
+        Firefox
+    }
+}

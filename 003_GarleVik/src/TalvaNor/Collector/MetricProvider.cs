@@ -1,0 +1,7 @@
+namespace TalvaNor.Collector
+{
+    public enum MetricProvider
+    {
+        VICTORIA
+    }
+}
