@@ -26,7 +26,7 @@ namespace GarleVik.Users
             try
             {
                 // Several explorer processes for one user yield duplicates; callers remove them.
-                foreach (var process in Process.GetProcessesByName("explorer"))
+                foreach (var process in System.Diagnostics.Process.GetProcessesByName("explorer"))
                 {
                     var user = GetProcessOwner(process.Id);
                     if (user != null) users.Add(user);
