@@ -31,7 +31,7 @@ namespace GarleVik.Log
             Serilog.Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.ControlledBy(_logLevel)
                 .WriteTo.File(new CustomFormatter(), _outFile, LogEventLevel.Verbose, MaxFileSizeBytes,
-                    shared: true, rollingInterval: RollingInterval.Day, retainedFileCountLimit: MaxRetainedLogFilesCount)
+                    shared: true, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: MaxRetainedLogFilesCount)
                 .Enrich.WithThreadId()
                 .Enrich.FromLogContext()
                 .CreateLogger();
