@@ -153,11 +153,8 @@ public class MyHost : Host
 
     protected override void ProcessReceivedMessage(string data)
     {
-        // Sent off the host's reading thread, so a slow or reconnecting pipe never blocks reading
-        // from the browser.
-        Task.Run(() =>
-        {
-            nativeMessageServer?.Send(data);
-        });
+        // Send only queues the message (a timer writes the queue to the pipe), so a slow or
+        // reconnecting pipe never blocks reading from the browser, and messages keep their order.
+        nativeMessageServer?.Send(data);
     }
 }
