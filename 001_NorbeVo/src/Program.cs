@@ -107,7 +107,7 @@ namespace NorbeVo
       var usersMonitor = new UsersMonitor(_logger); 
       var staticNetworkConfig = PathUtil.ParseAdminStaticNetwork();
       Update.Updater updater = new Update.Updater (runtimeConfig, staticNetworkConfig.AdminUrl, staticNetworkConfig.ServerUrl, 
-        staticNetworkConfig.ServerUrl, _logger, usersMonitor.Users, staticNetworkConfig.Storage, usersMonitor);
+        staticNetworkConfig.BaseUrl, _logger, usersMonitor.Users, staticNetworkConfig.Storage, usersMonitor);
       
       // Runs until task registration asks to stop or the process is killed.
       while (true)

@@ -1,6 +1,7 @@
 using System.CommandLine;
 using GarleVik.Configuration.Installer;
 using NorbeVo.Mode;
+using Newtonsoft.Json;
 
 namespace NorbeVo
 {
@@ -22,7 +23,7 @@ namespace NorbeVo
       new("--serviceName", () => "BelsaVik", "Pelvator supervisor service name");
 
     public Option<InstallerConfiguration?> ConfigurationJsonOption { get; } =
-      new("--config", "Installer configuration");
+      new("--config", result => JsonConvert.DeserializeObject<InstallerConfiguration>(result.Tokens[0].Value), false, "Installer configuration");
 
     /// <summary>
     /// Unsigned, so a negative port is rejected by the parser.

@@ -44,6 +44,8 @@ namespace Program.Tests
         private readonly HttpListener _listener = new HttpListener();
         public string Url { get; }
         public List<(string Method, string Path, string Body, NameValueCollectionCopy Headers)> Requests { get; } = new();
+        /// <summary>Bodies served as they are (files), by path, in place of the handler's text.</summary>
+        public Dictionary<string, byte[]> Files { get; } = new();
 
         public LocalServer(Func<HttpListenerRequest, string, (int Status, string Body)> handler)
         {
@@ -67,7 +69,7 @@ namespace Program.Tests
                     lock (Requests)
                         Requests.Add((context.Request.HttpMethod, context.Request.Url.AbsolutePath, body, new NameValueCollectionCopy(context.Request.Headers)));
                     var (status, reply) = handler(context.Request, body);
-                    var bytes = System.Text.Encoding.UTF8.GetBytes(reply ?? "");
+                    var bytes = Files.TryGetValue(context.Request.Url.AbsolutePath, out var file) ? file : System.Text.Encoding.UTF8.GetBytes(reply ?? "");
                     context.Response.StatusCode = status;
                     context.Response.ContentType = "application/json";
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -1,7 +1,6 @@
 using GarleVik.Configuration;
 using GarleVik.Configuration.Installer;
 using GarleVik.Log;
-using GarleVik.RabbitMQ.PubSub;
 using NorbeVo.Mode;
 
 namespace NorbeVo.Configuration;

@@ -278,7 +278,7 @@ public class PluginInstaller
         var userKeys = registry.GetSubKeyNames();
         foreach (var i in userKeys)
         {
-            if (userSID.Equals(i))
+            if (userSID.Equals(i, StringComparison.OrdinalIgnoreCase))
             {
                 var extensionKey = registry.OpenSubKey(i + "\\" + registryKeyPath, true);
                 if (extensionKey == null)
@@ -336,7 +336,7 @@ public class PluginInstaller
 
         foreach (var i in userKeys)
         {
-            if (userSID.Equals(i))
+            if (userSID.Equals(i, StringComparison.OrdinalIgnoreCase))
             {
                 var extensionKey = registry.OpenSubKey(i + "\\" + registryKeyPath, true);
                 if (extensionKey != null)

@@ -16,6 +16,7 @@ using NorbeVo.Installer;
 using NorbeVo.Mode;
 using NorbeVo.Registry;
 using NorbeVo.Users;
+using User = NorbeVo.Users.User;
 using Newtonsoft.Json;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
@@ -722,7 +723,7 @@ namespace NorbeVo.Update
                 }
             }
 
-            _evdaVex.Execute("--update-userspace"); 
+            _evdaVex.Execute($"--update-userspace --work-dir \"{Path.GetFullPath(ParentDir).TrimEnd('\\', '/')}\"");
 
             string error = default;
 
@@ -734,7 +735,7 @@ namespace NorbeVo.Update
                 }
 
                 // Delete installers from the user space folder
-                Files.RemoveInstallerFiles($"{user.AppDataPath}{_pelvatorAppDataDir}", ref error, InstallerExtension);
+                Files.RemoveInstallerFiles($"{user.AppDataPath}{_pelvatorAppDataDir}", out error, InstallerExtension);
                 LogErrorForInstallerRemoval(error);
             }
 
@@ -954,7 +955,7 @@ namespace NorbeVo.Update
                 }
 
                 _logger.Error("Installer Checksum not valid after 5 minutes. Download failed!");
-                Files.RemoveWithName(dir, installerFileName, ref error);
+                Files.RemoveWithName(dir, installerFileName, out error);
                 LogErrorForInstallerRemoval(error);
 
                 Environment.Exit(1);
@@ -1402,7 +1403,7 @@ namespace NorbeVo.Update
                 var fs = File.OpenRead(archiveFilenameIn);
                 zf = new ZipFile(fs);
                 var outFolderFull = Path.GetFullPath(outFolder);
-                if (!Path.EndsInDirectorySeparator(outFolderFull))
+                if (!outFolderFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     outFolderFull += Path.DirectorySeparatorChar;
                 }
