@@ -22,9 +22,9 @@ namespace EvdaVex
         /// This id names the Chrome registry key both when the plugin is added and when it is
         /// removed, so both must use the same value.
         /// </summary>
-        private static string ExtensionId = "<CHROME_EXTENSION_ID>";
-        private static string EdgeExtensionId = "<EDGE_EXTENSION_ID>";
-        private static string FirefoxExtensionId = "<FIREFOX_EXTENSION_ID>";
+        private static string ExtensionId = "mfjhecbpfpgaamljbngeepkpalfddabc";
+        private static string EdgeExtensionId = "manadnkdekhhfjhdkgmhnpeknbanccgn";
+        private static string FirefoxExtensionId = "pelvator@pelvator.ai";
         
         #region Fields
 
@@ -501,9 +501,9 @@ namespace EvdaVex
 
             if (shellArgs.UpdateUserSpace)
             {
-                // This command requires --work-dir. Without it, Replace is called on null and
-                // throws.
-                var workDir = shellArgs.WorkDir.Replace("\"", string.Empty);
+                // NorbeVo's updater calls this without --work-dir, so a missing value stays null
+                // (UpdateUrl does not use it).
+                var workDir = shellArgs.WorkDir?.Replace("\"", string.Empty);
 
                 logger.Info($"Execute update command:[workdir={workDir}]");
 

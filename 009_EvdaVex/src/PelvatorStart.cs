@@ -13,7 +13,7 @@ public class PelvatorStart: PelvatorAction
     /// <summary>
     /// Appended straight onto the users-catalog drive path, so the leading backslash is required.
     /// </summary>
-    private  const string AgentEnabledFilePath = "\\PelvatorCache\\AgentEnabled.json";
+    private  const string AgentEnabledFilePath = "\\Public\\PelvatorCache\\AgentEnabled.json";
 
     public PelvatorStart(ILogger logger, bool setAgentEnabled = false): base(logger)
     {

@@ -20,7 +20,7 @@ public class PelvatorStartNoPerfGuard : PelvatorAction
         _logger.Info($"Execute update command:[workdir={workdir}]");
         
         UserSpaceManager userSpaceManager = new UserSpaceManager( _logger );
-        if (userSpaceManager.UpdateUrl(workdir))
+        if (!userSpaceManager.UpdateUrl(workdir))
         {
             _logger.Error("Cannot update UserSpace configs");
             return false;                    

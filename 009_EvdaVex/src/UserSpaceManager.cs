@@ -1,4 +1,5 @@
 using GarleVik.Configuration;
+using RuntimeConfiguration = GarleVik.Configuration.RuntimeConfiguration;
 using GarleVik.FileSystem;
 using GarleVik.Log;
 using GarleVik.Utils;

@@ -27,7 +27,7 @@ namespace GarleVik.Utils
         }
 
         /// <summary>
-        /// The account's SID as a string, or null when the account can't be translated.
+        /// The account's SID as a string, or empty when the account can't be translated.
         /// </summary>
         public static string GetUserSIDDomain(string loginWithDomain)
         {
@@ -38,7 +38,7 @@ namespace GarleVik.Utils
             catch (Exception e)
             {
                 _logger?.Error($"Unable to get SID of {loginWithDomain}: {e.Message}");
-                return null;
+                return string.Empty;
             }
         }
 
