@@ -19,6 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Task = System.Threading.Tasks.Task;
+using RuntimeConfiguration = GarleVik.Configuration.RuntimeConfiguration;
 
 namespace ElneNor
 {
@@ -187,9 +188,9 @@ namespace ElneNor
         {
             while (_active)
             {
-                // The returned task is discarded, so failures inside it are not observed here. The
-                // same user list from startup is sent every five minutes.
-                _ = _extensionVersionProvider.SendStatus(_currentUsers);
+                // SendStatus logs its own failures. The same user list from startup is sent every
+                // five minutes.
+                _extensionVersionProvider.SendStatus(_currentUsers);
                 Task.Delay(5 * 60 * 1000).Wait();
             }
         }

@@ -5,21 +5,16 @@ namespace ElneNor.Extensions
 	using System.IO;
 	using ElneNor.Communication;
 	using GarleVik.Log;
+	using GarleVik.Utils;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
 
 	public class ExtensionVersionProvider
 	{
 		/// <summary>
-		/// The user folders root is two levels above the shared desktop folder, so it is the parent
-		/// of the shared profile's parent.
+		/// The folder that holds the user profiles (C:\Users), the same one every other part uses.
 		/// </summary>
-		private static string userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
-		/// <summary>
-		/// Both GetParent calls can yield null, which leaves this null and makes every browser path
-		/// below start with a bare separator.
-		/// </summary>
-		private static string usersFolderPath = Directory.GetParent(Directory.GetParent(userProfilePath)?.FullName)?.FullName;
+		private static string usersFolderPath => PathUtil.GetVolumenDriveForUsersCatalog();
 		private readonly StatusReporter _statusReporter;
 		private string lastSentStatus = string.Empty;
 

@@ -61,7 +61,7 @@ namespace ElneNor.Monitor
         {
             foreach (var login in users.Where(u => !_users.Contains(u)))
             {
-                StoreSystemEvent(login, SystemEvent.SystemEventType.SessionLogon);
+                StoreSystemEvent(login, SystemEventType.SessionLogon);
             }
         }
 
@@ -69,11 +69,11 @@ namespace ElneNor.Monitor
         {
             foreach (var logoff in _users.Where(u => !users.Contains(u)))
             {
-                StoreSystemEvent(logoff, SystemEvent.SystemEventType.SessionLogoff);
+                StoreSystemEvent(logoff, SystemEventType.SessionLogoff);
             }
         }
 
-        private void StoreSystemEvent(string user, SystemEvent.SystemEventType eventType)
+        private void StoreSystemEvent(string user, SystemEventType eventType)
         {
             var sysEvent = new SystemEvent
             {
