@@ -1,6 +1,5 @@
 using System;
 using GarleVik.Configuration.Metrics;
-using GarleVik.Configuration.Networks;
 using GarleVik.Log;
 using TalvaNor.Collector;
 using TalvaNor.Monitor;

@@ -46,10 +46,12 @@ public class ProcessMetricsCpuTop : VictoriaBaseMetrics
             cpuUsageAllProcess = 100;
         }
 
-        // Reads fixed indexes 0 to 14, so TopCpu must hold at least 15 entries or indexing throws.
+        // Reads fixed indexes 0 to 14; null slots, with fewer processes, are skipped.
         for (var i = 0; i < 15; i++)
         {
             var topProcess = _monitor.TopCpu[i];
+            if (topProcess == null)
+                continue;
             
             double cpuUsagePercent= (double)topProcess.CPUUsage / (double)topProcess._processAvgUtil.CounterCpu;
             if (cpuUsagePercent > 100) cpuUsagePercent = 100;

@@ -8,8 +8,7 @@ using TalvaNor.Process;
 namespace TalvaNor.Metrics;
 
 /// <summary>
-/// Publishes fork counts for the five processes at the head of TopForks, which must hold at least
-/// five entries.
+/// Publishes fork counts for the five processes at the head of TopForks; empty slots are skipped.
 /// </summary>
 public class ProcessMetricsForks : VictoriaBaseMetrics
 {
@@ -30,6 +29,8 @@ public class ProcessMetricsForks : VictoriaBaseMetrics
         for (var i = 0; i < 5; i++)
         {
             var topProcess = _monitor.TopForks[i];
+            if (topProcess == null)
+                continue;
             
             PusherSingleton.Save(new PelvatorMetricDB()
             {

@@ -40,10 +40,12 @@ public class ProcessMetricsIOOperationsTop : VictoriaBaseMetrics
             ioUsageAll += cIo;
         }
 
-        // Reads indexes 0 to 4 without null checks, so TopIO must hold five non-null entries.
+        // Reads indexes 0 to 4; null slots are skipped.
         for (var i = 0; i < 5; i++)
         {
             var topProcess = _monitor.TopIO[i];
+            if (topProcess == null)
+                continue;
 
             var cIo = topProcess.IOUsage / topProcess._processAvgUtil.CounterIo;
             // Entries at or below the threshold are skipped and not subtracted, so their I/O

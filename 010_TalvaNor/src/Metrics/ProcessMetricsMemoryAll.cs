@@ -41,13 +41,11 @@ public class ProcessMetricsMemoryAll : VictoriaBaseMetrics
 
         foreach (var p in _monitor.AllProcess)
         {
-            // Despite their names, privateBytes holds MemoryUsage and memory holds
-            // MemoryUsagePrivate; each total below follows the value, not the name.
-            var privateBytes = p.MemoryUsage / p._processAvgUtil.CounterMemory;
-            var memory = p.MemoryUsagePrivate / p._processAvgUtil.CounterMemoryPrivate;
+            var memory = p.MemoryUsage / p._processAvgUtil.CounterMemory;
+            var privateBytes = p.MemoryUsagePrivate / p._processAvgUtil.CounterMemoryPrivate;
 
-            memoryUsageAll += privateBytes;
-            privateBytesUsageAll += memory;
+            memoryUsageAll += memory;
+            privateBytesUsageAll += privateBytes;
             
         }
         

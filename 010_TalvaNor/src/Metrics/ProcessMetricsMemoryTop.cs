@@ -40,11 +40,12 @@ public class ProcessMetricsMemoryTop : VictoriaBaseMetrics
             memoryUsageAll += memory;
         }
 
-        // Reads indexes 0 to 4 of TopMemory without null checks, so it needs five non-null
-        // entries.
+        // Reads indexes 0 to 4 of TopMemory; null slots are skipped.
         for (var i = 0; i < 5; i++)
         {
             var topProcess = _monitor.TopMemory[i];
+            if (topProcess == null)
+                continue;
             
             var memoryUsage = topProcess.MemoryUsage / topProcess._processAvgUtil.CounterMemory;
             

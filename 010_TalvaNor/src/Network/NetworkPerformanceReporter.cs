@@ -201,11 +201,11 @@ public sealed class NetworkPerformanceReporter : IDisposable
         catch (Exception ex)
         {
             ResetCounters();
-            m_EtwSession.Dispose();
+            m_EtwSession?.Dispose();
 
-            // After a failure the session is rebuilt by calling itself, so repeated failures
-            // deepen the call stack.
-            StartEtwSession();
+            // After a failure the session is rebuilt a minute later on a pool thread, so repeated
+            // failures neither deepen the call stack nor spin.
+            Task.Delay(60_000).ContinueWith(_ => StartEtwSession());
         }
     }
 

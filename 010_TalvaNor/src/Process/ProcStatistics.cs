@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using GarleVik.Extension;
 using GarleVik.Log;
 using TalvaNor.Monitor;
 using TalvaNor.Utils;

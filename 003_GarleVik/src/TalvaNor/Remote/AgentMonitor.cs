@@ -103,10 +103,9 @@ namespace TalvaNor.Remote
 
                 ConfigurationProvider.UpdateConfigurationHM(user, responseHm);
                 
-                // The offline config keeps sampling in seconds, so this assigns a value in seconds
-                // to a property named in ms.
-                IntervalUtil.IntervalSamplingMs = responseHm.HmMetricsAgentDataSamplingIntervalSeconds;
-                IntervalUtil.IntervalShippingMs = responseHm.IntervalShipping;
+                // The offline config keeps sampling in seconds; the running loop takes it in ms. The
+                // shipping interval is left to the restart check in IsMonitorEnabled.
+                IntervalUtil.IntervalSamplingMs = responseHm.HmMetricsAgentDataSamplingIntervalSeconds * 1000;
             }
         }
 
@@ -135,8 +134,8 @@ namespace TalvaNor.Remote
                 //timer interval is in miliseconds so I need to multiply NetworkLatencyTestToolsIntervalMin by 60 and 1000 
                 NetworkInterval = result.NetworkLatencyTestToolsIntervalMin * 60 * 1000;
 
-                // CheckConfig updates IntervalUtil.IntervalShippingMs, and the restart check below
-                // compares against that same value.
+                // CheckConfig leaves IntervalUtil.IntervalShippingMs, the running interval, for the
+                // restart check below.
                 CheckConfig(user, result);
 
                 grpcValue = CheckGrpcParameter(result);

@@ -8,7 +8,6 @@ using TalvaNor.Remote;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using GarleVik.Remote.Models;
 using System.Linq;
 using TalvaNor.Metrics;
 

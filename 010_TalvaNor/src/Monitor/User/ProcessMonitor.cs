@@ -6,13 +6,10 @@ using TalvaNor.Pusher;
 using TalvaNor.Process;
 using TalvaNor.Remote;
 using System.Diagnostics;
-using GarleVik.Models.Processes;
-using GarleVik.Models.Notifications;
 using GarleVik.Configuration.Metrics;
 using System.Dynamic;
 using GarleVik;
 using GarleVik.Utils;
-using GarleVik.Display;
 
 namespace TalvaNor.Monitor.User;
 

@@ -1,0 +1,8 @@
+namespace TalvaNor.Collector;
+
+public enum CollectorType
+{
+    HwDrive,
+    UserProcess,
+    HwNetworkLatency
+}
