@@ -195,23 +195,24 @@ public partial class PackageManager
         }
         
         // When either heartbeat is lost, all three components are cycled together, not just the
-        // silent one.
-        if (!processorHeartbeat.IsProcessAlive() ||
-            !recorderHeartbeat.IsProcessAlive())
+        // silent one. Each heartbeat is asked once: every IsProcessAlive call moves its state.
+        var processorAlive = processorHeartbeat.IsProcessAlive();
+        var recorderAlive = recorderHeartbeat.IsProcessAlive();
+        if (!processorAlive || !recorderAlive)
         {
-            if (!processorHeartbeat.IsProcessAlive())
+            if (!processorAlive)
             {
                 _logger.Error(processorHeartbeat.GetKillInfo());
             }
 
-            if (!recorderHeartbeat.IsProcessAlive())
+            if (!recorderAlive)
             {
                 _logger.Error(recorderHeartbeat.GetKillInfo());
             }
 
             // A thread dump is taken only when the processor heartbeat is the one that stopped. A
             // dead recorder alone still kills Java, but without a dump.
-            KillJavaByPID(!processorHeartbeat.IsProcessAlive());
+            KillJavaByPID(!processorAlive);
 
             // Resetting both heartbeats after the kills gives the restarted components a fresh
             // window before the next check can declare them dead again.
@@ -612,7 +613,7 @@ public partial class PackageManager
 
     private string BuildClasspathParameters()
     {
-        var currentDir = new DirectoryInfo(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+        var currentDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         var parentDir = currentDir.Parent.FullName;
         parentDir = Path.Combine(parentDir, "processor", "pelvator-processor", "BOOT-INF", "lib");
         string[] filenames = Directory.GetFiles(parentDir, "*.jar");

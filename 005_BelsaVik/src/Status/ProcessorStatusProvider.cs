@@ -1,5 +1,5 @@
 using System;
-using System.Windows;
+using System.Windows.Threading;
 using BelsaVik.Notifications.Service;
 
 namespace BelsaVik.Status
@@ -12,6 +12,9 @@ namespace BelsaVik.Status
         private bool _taskLevelRecordingOn;
         private bool _taskLevelRecordingLastState;
         private readonly INotificationService _notificationService;
+        // The UI thread's dispatcher (Application.Current's: the provider is built on that thread);
+        // held, and invoked at Send as Invoke(Action) does, in forms that Mono's WindowsBase has too.
+        private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
         public ProcessorStatusProvider(INotificationService notificationService)
         {
             _notificationService = notificationService;
@@ -59,13 +62,13 @@ namespace BelsaVik.Status
         /// </summary>
         private void AddNotificationSafe(Notification notification)
         {
-            if (Application.Current.Dispatcher.CheckAccess())
+            if (_dispatcher.CheckAccess())
             {
                 _notificationService.AddNotification(notification, false);
             }
             else
             {
-                Application.Current.Dispatcher.Invoke(new Action(() =>
+                _dispatcher.Invoke(DispatcherPriority.Send, new Action(() =>
                 {
                     _notificationService.AddNotification(notification, false);
                 }));

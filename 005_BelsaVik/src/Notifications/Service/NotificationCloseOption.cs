@@ -6,5 +6,6 @@ namespace BelsaVik.Notifications.Service;
 public enum NotificationCloseOption
 {
     Close,
-    OpenPelvatorCenter
+    OpenPelvatorCenter,
+    ClosedByUser
 }

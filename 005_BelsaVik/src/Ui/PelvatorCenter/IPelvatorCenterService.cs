@@ -1,6 +1,5 @@
 using System;
 using GarleVik.Log;
-using GarleVik.Recorder.Settings;
 using BelsaVik.Configuration.Remote;
 using BelsaVik.Notifications.Service;
 

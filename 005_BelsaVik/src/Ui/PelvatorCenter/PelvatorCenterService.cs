@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Windows.Media;
-using GarleVik.Constants;
 using GarleVik.Log;
 using GarleVik.Utils;
 using ReactiveUI.Fody.Helpers;
@@ -11,7 +10,6 @@ using BelsaVik.Notifications.Service;
 using BelsaVik.Resources.Styles.Colors;
 using BelsaVik.Ui.PelvatorCenter.ViewModels;
 using BelsaVik.Ui.PelvatorCenter.Views;
-using BelsaVik.Ui.Services;
 using ReactiveUI;
 using Icon = System.Drawing.Icon;
 using GarleVik.Configuration.RuntimeConfiguration;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using GarleVik.Constants;
 using GarleVik.Log;
 using GarleVik.Utils;
 using BelsaVik.Configuration.Remote;
@@ -11,6 +10,9 @@ using BelsaVik.Ui.Tray.Status;
 
 namespace BelsaVik.Ui.Tray
 {
+    // The class, not the BelsaVik.Resources namespace of the Pelvator Center.
+    using Resources = BelsaVik.Properties.Resources;
+
     /// <summary>
     /// Maps the agent's status string to a tray icon and tooltip. Status strings are matched
     /// exactly against fixed texts that each end in "\n", so a change to any text here must match
@@ -44,9 +46,10 @@ namespace BelsaVik.Ui.Tray
         /// assignment.
         /// </summary>
         private const string _unsyncTooltipText = "PELVATOR.ai - Not collecting data. Synchronize your sy";
-        private const string _agentDisabledText = "PELVATOR.ai - Not collecting data. PELVATOR Connect App disabled.";
+        private const string _agentDisabledText = "PELVATOR.ai - Not collecting data. Connect App disabled.";
         private const string _agentRecording = "PELVATOR.ai - Collecting data and task level recording in progress.";
-        private const string _browserRestartNeeded = "PELVATOR.ai - Collecting data. Browser extension requires action";
+        private const string _agentRecordingTooltipText = "PELVATOR.ai - Collecting data, task level recording in progress";
+        private const string _browserRestartNeeded = "PELVATOR.ai - Collecting data. Browser extension needs action";
         private const string _browserText =
             "Please restart your PC to start using the PELVATOR.ai browser extension";
  
@@ -230,7 +233,7 @@ namespace BelsaVik.Ui.Tray
                 Icon.Unsync => (_notifyIcon.Text = _unsyncTooltipText),
                 Icon.NotReady => (_notifyIcon.Text = _notReadyText),
                 Icon.Disabled => (_notifyIcon.Text = _agentDisabledText),
-                Icon.Recording => (_notifyIcon.Text = _agentRecording),
+                Icon.Recording => (_notifyIcon.Text = _agentRecordingTooltipText),
                 Icon.ServerError => (_notifyIcon.Text = _serverErrorText),
                 Icon.BrowserRestart => (_notifyIcon.Text = _browserRestartNeeded),
                 _ => (_notifyIcon.Text = _notReadyText),
