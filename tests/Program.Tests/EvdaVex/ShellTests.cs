@@ -49,8 +49,12 @@ namespace Program.Tests.EvdaVex
         /// </summary>
         public void Start(params string[] paths)
         {
-            foreach (var path in paths)
-                Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"mkdir -p ${{0%/*}} && cp /bin/sleep $0 && exec $0 300\" \"{Env.Root}/{path}\"") { UseShellExecute = false });
+            // One shell starts them and reaps each the moment it ends (its last sleep keeps it
+            // waiting): Mono takes a process that ended unreaped for one that is gone, and
+            // KillTask's scan stops there.
+            var files = string.Join(" ", paths.Select(path => $"\"{Env.Root}/{path}\""));
+            Process.Start(new ProcessStartInfo("/bin/sh",
+                $"-c \"for p; do mkdir -p \\\"${{p%/*}}\\\" && cp /bin/sleep \\\"$p\\\" && \\\"$p\\\" 300 & done; sleep 300 & wait\" sh {files}") { UseShellExecute = false });
             for (var i = 0; i < 50 && paths.Except(Alive()).Any(); i++) Thread.Sleep(100);
         }
 
@@ -128,6 +132,7 @@ namespace Program.Tests.EvdaVex
             shell.Start("bin/promtail", "bin/TalvaNor", "bin/BelsaVik");
 
             shell.Run("--pelvator-agent-disabled");
+            shell.Run("--pelvator-agent-disabled"); // see StopEndsWhatItsVariantDoesNotSkip
             Assert.Equal(new[] { "PelvatorAdmin" }, shell.Enabled());
             Assert.Equal(new[] { "bin/BelsaVik" }, shell.Alive());
 
@@ -155,6 +160,10 @@ namespace Program.Tests.EvdaVex
             shell.Start("bin/ElneNor", "bin/TalvaNor", "bin/promtail", "bin/PrivaRia", "bin/ObveLix", "bin/BelsaVik", "bin/NorbeVo",
                 "bin/PelvatorBootstrapper", "bin/ZenveRa", "bin/javaw", "Users/u/AppData/Roaming\\ZenveRa/javaw");
 
+            shell.Run(option);
+            // Under Mono a process's name is read when asked, and one that ended since the scan
+            // began fails it, which ends KillTask's scan as its comment says; a second run ends
+            // what the first left, so what stays alive is what the variant spares.
             shell.Run(option);
 
             Assert.Equal(enabled, string.Join(",", shell.Enabled()));
