@@ -64,12 +64,12 @@ public static class Program
             }
         }) { IsBackground = true }.Start();
 
+        collectors.ForEach(collector => collector.UpdateNetworkOptimizations(optimizations));
         var shipping = DateTime.Now.AddMilliseconds(IntervalUtil.IntervalShippingMs);
         while (true)
         {
             try
             {
-                collectors.ForEach(collector => collector.UpdateNetworkOptimizations(optimizations));
                 Thread.Sleep(IntervalUtil.IntervalSamplingMs);
                 sampled.ForEach(collector => collector.Update());
                 if (DateTime.Now < shipping)
@@ -84,6 +84,7 @@ public static class Program
                 }
                 collectors.ForEach(collector => collector.Refresh());
                 enabled = agent.IsMonitorEnabled(user, out _, out _, out _, out optimizations);
+                collectors.ForEach(collector => collector.UpdateNetworkOptimizations(optimizations));
                 agent.IsNetworkPerProcessMonitorEnabled(user);
             }
             catch (Exception e)

@@ -1,5 +1,6 @@
 using System;
 using GarleVik.Log;
+using GarleVik.Process;
 
 namespace GarleVik.Powershell
 {
@@ -19,15 +20,11 @@ namespace GarleVik.Powershell
         {
             try
             {
-                var startInfo = new System.Diagnostics.ProcessStartInfo("powershell", $"-NoProfile -NonInteractive -Command \"{command}\"")
+                using (var process = ProcessBuilder.BuildProcess("powershell", $"-NoProfile -NonInteractive -Command \"{command}\"", Environment.CurrentDirectory))
                 {
-                    UseShellExecute = false,
-                    CreateNoWindow = true
-                };
-                using (var process = System.Diagnostics.Process.Start(startInfo))
-                {
-                    process?.WaitForExit();
-                    _logger?.Debug($"Powershell command: {command}, exit code: {process?.ExitCode}");
+                    process.Start();
+                    process.WaitForExit();
+                    _logger?.Debug($"Powershell command: {command}, exit code: {process.ExitCode}");
                 }
             }
             catch (Exception e)

@@ -15,8 +15,6 @@ namespace GarleVik.Apps.HodSupport
     /// </summary>
     public class HodDatabase
     {
-        private static ILogger _debugLogger;
-
         /// <summary>
         /// Lower-case extensions with a leading dot, from the last database loaded.
         /// </summary>
@@ -43,22 +41,22 @@ namespace GarleVik.Apps.HodSupport
                 if (database == null) return null;
                 Patterns = database.FilePatterns
                     .Select(pattern => "." + pattern.TrimStart('*', '.').ToLowerInvariant()).ToList();
-                _debugLogger?.Debug($"HOD database loaded: {dbFile}");
+                DebugLogger?.Debug($"HOD database loaded: {dbFile}");
                 return database;
             }
             catch (Exception e)
             {
-                _debugLogger?.Error($"HOD database not loaded: {dbFile}: {e.Message}");
+                DebugLogger?.Error($"HOD database not loaded: {dbFile}: {e.Message}");
                 return null;
             }
         }
 
         public static void EnableDebug(ILogger logger)
         {
-            _debugLogger = logger;
+            DebugLogger = logger;
         }
 
-        internal static ILogger DebugLogger => _debugLogger;
+        internal static ILogger DebugLogger { get; private set; }
 
         public string[] GetCleanUpPaths()
         {
