@@ -263,6 +263,12 @@ public partial class PackageManager
     {
         try
         {
+            // Tracked workers go first, their Exited handlers off, so none is started again.
+            foreach (var handle in pelvatorAppsDictionary.Values.Where(handle => handle != null).ToList())
+            {
+                CleanUpProcess(handle);
+            }
+
             TerminateOrphanProcesses();
         }
         catch (Exception e)

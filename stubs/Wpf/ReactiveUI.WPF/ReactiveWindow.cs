@@ -1,13 +1,16 @@
-// Stand-in for ReactiveUI.WPF's ReactiveWindow<TViewModel> (ReactiveUI.WPF is not served), compile
-// only: a WPF Window that is the IViewFor of its view model, so the XAML's rxui:ReactiveWindow and
-// ReactiveUI's bindings build.
+// Stand-in for ReactiveUI.WPF's ReactiveWindow<TViewModel> (ReactiveUI.WPF is not served): a WPF
+// Window that is the IViewFor of its view model, so the XAML's rxui:ReactiveWindow and ReactiveUI's
+// bindings build, and an ICanActivate, active from Loaded to Unloaded, so WhenActivated works.
+using System;
+using System.Reactive;
+using System.Reactive.Linq;
 using System.Windows;
 
 [assembly: System.Windows.Markup.XmlnsDefinition("http://reactiveui.net", "ReactiveUI")]
 
 namespace ReactiveUI
 {
-    public class ReactiveWindow<TViewModel> : Window, IViewFor<TViewModel> where TViewModel : class
+    public class ReactiveWindow<TViewModel> : Window, IViewFor<TViewModel>, ICanActivate where TViewModel : class
     {
         public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(
             nameof(ViewModel), typeof(TViewModel), typeof(ReactiveWindow<TViewModel>), new PropertyMetadata(null));
@@ -23,5 +26,11 @@ namespace ReactiveUI
             get => ViewModel;
             set => ViewModel = (TViewModel)value;
         }
+
+        IObservable<Unit> ICanActivate.Activated =>
+            Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(h => Loaded += h, h => Loaded -= h).Select(_ => Unit.Default);
+
+        IObservable<Unit> ICanActivate.Deactivated =>
+            Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(h => Unloaded += h, h => Unloaded -= h).Select(_ => Unit.Default);
     }
 }

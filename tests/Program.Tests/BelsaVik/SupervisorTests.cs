@@ -12,8 +12,10 @@ using BelsaVik.Notifications.Service;
 using BelsaVik.Package;
 using BelsaVik.Status;
 using BelsaVik.Ui.Tray;
+using GarleVik.Configuration.RuntimeConfiguration;
 using GarleVik.Log;
 using GarleVik.Utils;
+using ReactiveUI;
 using Xunit;
 
 namespace Program.Tests.BelsaVik
@@ -89,8 +91,15 @@ namespace Program.Tests.BelsaVik
                     Status = new SystemStatusProvider(Logger);
                     Status.SystemStatusChanged += (_, status) => Statuses.Add(status);
                     Listener = new RemoteConfigurationListener(Logger, Config, Status.OnStatusNotification);
-                    // SupervisorApp.OnConfigurationChange ends by storing the configuration so.
-                    Listener.Listen((_, generic) => Config.Runtime.StoreAndReload(generic));
+                    // As SupervisorApp.OnConfigurationChange: the workers start on leaving Excluded or
+                    // Dead and stop on entering them; the configuration is stored last.
+                    Listener.Listen((_, generic) =>
+                    {
+                        var old = Config.Runtime.RuntimeConfiguration.GenericConfiguration.Mode;
+                        if (old is WorkingMode.Excluded or WorkingMode.Dead && generic.Mode != old) Packages?.Start();
+                        if (generic.Mode is WorkingMode.Excluded or WorkingMode.Dead) Packages?.Terminate();
+                        Config.Runtime.StoreAndReload(generic);
+                    });
                     Packages = new PackageManager(Logger, Config, Listener, Notifications);
                 }
                 catch (Exception e)
@@ -107,8 +116,8 @@ namespace Program.Tests.BelsaVik
             RecorderPipe = Pipe("heartbeatRecorder");
         }
 
-        public static string Parameters(bool hideTrayIcon, int hashCode) =>
-            $"{{\"hideTrayIcon\":{hideTrayIcon.ToString().ToLower()},\"hashCode\":{hashCode},\"agentUuid\":\"A1\",\"memberUuid\":\"M1\"," +
+        public static string Parameters(bool hideTrayIcon, int hashCode, WorkingMode mode = WorkingMode.Normal) =>
+            $"{{\"hideTrayIcon\":{hideTrayIcon.ToString().ToLower()},\"hashCode\":{hashCode},\"workingMode\":{(int)mode},\"agentUuid\":\"A1\",\"memberUuid\":\"M1\"," +
             "\"notificationRequestInterval\":60,\"notificationDisplayTime\":5,\"enableNotifications\":true,\"notificationSnoozeOptions\":true}";
 
         public static StreamWriter Pipe(string name)
@@ -237,7 +246,7 @@ namespace Program.Tests.BelsaVik
         }
 
         [Fact]
-        public void PackageManagerStartsRestartsCyclesOnLostHeartbeatAndStopsTheWorkers()
+        public void PackageManagerStartsRestartsCyclesOnLostHeartbeatAndStopsTheWorkersWhenExcludedOrSwitchedOff()
         {
             int Pid(string name) => Process.GetProcessesByName(name).Select(p => p.Id).FirstOrDefault();
             s.Packages.SetAgentEnabled(true);
@@ -268,6 +277,15 @@ namespace Program.Tests.BelsaVik
             Assert.DoesNotContain("No Hearbeat from ProcessName: Processor", s.Log());
             Supervisor.WaitFor(() => Pid("ZenveRa") is var now && now != 0 && now != recorder);
 
+            // Excluded: stopped and not started again; back to Normal: started.
+            s.Generic = Supervisor.Parameters(false, 8, WorkingMode.Excluded);
+            s.Listener.GetConfiguration();
+            Thread.Sleep(5000);
+            Assert.Equal(new[] { 0, 0, 0 }, new[] { Pid("ZenveRa"), Pid("PrivaRia"), Pid("javaw") });
+            s.Generic = Supervisor.Parameters(false, 9);
+            s.Listener.GetConfiguration();
+            Supervisor.WaitFor(() => Pid("ZenveRa") != 0 && Pid("PrivaRia") != 0 && Pid("javaw") != 0);
+
             // Switched off: stopped (Java by its pid.txt, the others by name) and not started again.
             s.Packages.SetAgentEnabled(false);
             s.Packages.Terminate();
@@ -282,6 +300,10 @@ namespace Program.Tests.BelsaVik
         {
             s.Tick(s.Notifications, "ConfigTimer_Elapsed");
             s.Tick(s.Notifications, "NotificationsTimer_Elapsed");
+            var snoozed = new List<bool>();
+            using (s.Notifications.WhenAnyValue(n => n.SnoozeEnabled).Subscribe(snoozed.Add))
+                s.OnUi(() => { s.Notifications.UnSnoozeNotifications(); s.Notifications.PermanentlySnoozeNotifications(); });
+            Assert.Equal(new[] { true, false, true }, snoozed);
 
             Assert.Contains("/api/agent/agent-notification/id/A1", s.Queries);
             Assert.Contains(s.Notifications.Notifications, n => n.Id == "n1" && n.Type == NotificationType.Warning && n.WasShown);
@@ -312,11 +334,11 @@ namespace Program.Tests.BelsaVik
                 tray.AgentStartStopCalled(this, true);
                 status.ErrorMessage = Recording;
                 s.Status.OnStatusNotification(this, status);
-                Assert.Equal("PELVATOR.ai - Collecting data, task level recording in progress", Property("Text"));
+                Assert.Equal("PELVATOR.ai - Collecting data and task level recording in progr", Property("Text"));
 
                 tray.AgentStartStopCalled(this, false);
                 s.Status.OnStatusNotification(this, status);
-                Assert.Equal("PELVATOR.ai - Not collecting data. Connect App disabled.", Property("Text"));
+                Assert.Equal("PELVATOR.ai - Not collecting data. PELVATOR Connect App disable", Property("Text"));
 
                 var hide = !s.Listener.GetGenericConfiguration().HideTrayIcon;
                 s.Generic = Supervisor.Parameters(hide, 7);

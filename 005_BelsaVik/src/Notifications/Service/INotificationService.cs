@@ -3,7 +3,7 @@ using DynamicData.Binding;
 namespace BelsaVik.Notifications.Service
 {
     using global::ReactiveUI;
-    using ReactiveUI.Fody.Helpers;
+    using ReactiveUI.SourceGenerators;
     using System;
     using System.Reactive;
     using System.Threading.Tasks;

@@ -4,7 +4,8 @@ namespace BelsaVik.Notifications.Service;
 
 /// <summary>
 /// One notification of the cache and the popups. It converts both ways with NotificationResponse,
-/// the shape the server sends and Notifications.json stores.
+/// the shape the server sends and Notifications.json stores. A url is taken and not kept: nothing
+/// reads it.
 /// </summary>
 public class Notification
 {
@@ -16,7 +17,6 @@ public class Notification
         Message = message;
         EventDateUtc = eventDateUtc;
         Type = type;
-        Url = url;
     }
 
     public string Id { get; }
@@ -24,16 +24,15 @@ public class Notification
     public string Message { get; }
     public DateTime EventDateUtc { get; }
     public NotificationType Type { get; }
-    public string Url { get; }
     public bool WasShown { get; set; }
 
     public static implicit operator Notification(NotificationResponse response) =>
-        new(response.Id, response.Title, response.Message, response.Timestamp, response.Type, response.Url ?? "");
+        new(response.Id, response.Title, response.Message, response.Timestamp, response.Type);
 
     public static implicit operator NotificationResponse(Notification notification) => new()
     {
         Id = notification.Id, Title = notification.Title, Message = notification.Message,
-        Timestamp = notification.EventDateUtc, Type = notification.Type, Url = notification.Url
+        Timestamp = notification.EventDateUtc, Type = notification.Type
     };
 }
 
@@ -44,5 +43,4 @@ public class NotificationResponse
     [JsonProperty("message")] public string Message { get; set; }
     [JsonProperty("timestamp")] public DateTime Timestamp { get; set; }
     [JsonProperty("type")] public NotificationType Type { get; set; }
-    [JsonProperty("url")] public string Url { get; set; }
 }

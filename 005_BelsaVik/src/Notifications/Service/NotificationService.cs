@@ -8,7 +8,7 @@ using BelsaVik.Notifications.Views;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Serilog;
 using Serilog.Core;
 using System;
@@ -25,7 +25,7 @@ using ILogger = GarleVik.Log.ILogger;
 
 namespace BelsaVik.Notifications.Service
 {
-    public class NotificationService : ReactiveObject, INotificationService
+    public partial class NotificationService : ReactiveObject, INotificationService
     {
         public event PropertyChangedEventHandler? PropertyChanged;
         private string apiUrl = null!;
@@ -58,16 +58,16 @@ namespace BelsaVik.Notifications.Service
         private List<AgentMessage> AgentMessages { get; set; } = [];
 
         [Reactive]
-        public bool SnoozeEnabled { get; private set; }
+        public partial bool SnoozeEnabled { get; private set; }
 
         [Reactive]
-        public bool NotificationsEnabled { get; private set; }
+        public partial bool NotificationsEnabled { get; private set; }
 
         [Reactive]
-        public bool AllowUserToDisableAgent { get; private set; }
+        public partial bool AllowUserToDisableAgent { get; private set; }
 
         [Reactive]
-        public bool SnoozeAdditionalOptionsEnabled { get; private set; }
+        public partial bool SnoozeAdditionalOptionsEnabled { get; private set; }
 
         public DateTime SnoozedTo { get; private set; }
         private bool SnoozePermanentEnabled { get; set; }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -77,8 +76,6 @@ public class NotificationWindow : IDisposable
             buttons.Children.Add(button);
         }
 
-        if (!string.IsNullOrEmpty(_notification.Url))
-            AddButton("Open", () => Process.Start(new ProcessStartInfo(_notification.Url) { UseShellExecute = true }));
         AddButton("Open Pelvator Center", () => Finish(NotificationCloseOption.OpenPelvatorCenter));
         AddButton("Close", () => Finish(NotificationCloseOption.ClosedByUser));
         var panel = new StackPanel { Margin = new Thickness(12) };

@@ -3,7 +3,7 @@ using System.IO;
 using System.Windows.Media;
 using GarleVik.Log;
 using GarleVik.Utils;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using BelsaVik.Configuration.Remote;
 using BelsaVik.Notifications;
 using BelsaVik.Notifications.Service;

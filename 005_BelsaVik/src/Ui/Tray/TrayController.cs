@@ -46,10 +46,10 @@ namespace BelsaVik.Ui.Tray
         /// assignment.
         /// </summary>
         private const string _unsyncTooltipText = "PELVATOR.ai - Not collecting data. Synchronize your sy";
-        private const string _agentDisabledText = "PELVATOR.ai - Not collecting data. Connect App disabled.";
+        private const string _agentDisabledText = "PELVATOR.ai - Not collecting data. PELVATOR Connect App disable";
         private const string _agentRecording = "PELVATOR.ai - Collecting data and task level recording in progress.";
-        private const string _agentRecordingTooltipText = "PELVATOR.ai - Collecting data, task level recording in progress";
-        private const string _browserRestartNeeded = "PELVATOR.ai - Collecting data. Browser extension needs action";
+        private const string _agentRecordingTooltipText = "PELVATOR.ai - Collecting data and task level recording in progr";
+        private const string _browserRestartNeeded = "PELVATOR.ai - Collecting data. Browser extension requires actio";
         private const string _browserText =
             "Please restart your PC to start using the PELVATOR.ai browser extension";
  

@@ -14,7 +14,7 @@ using BelsaVik.Configuration.Remote;
 using BelsaVik.Notifications.Service;
 using Newtonsoft.Json;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace BelsaVik.Ui.PelvatorCenter.ViewModels
 {
@@ -22,7 +22,7 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
     /// View model for the companion panel. Logger, listener and server URL are injected after
     /// construction through setters, so methods that use them assume those setters ran first.
     /// </summary>
-    public class PelvatorCenterViewModel : ReactiveObject
+    public partial class PelvatorCenterViewModel : ReactiveObject
     {
         public INotificationService _notificationService;
         public event EventHandler<bool> RestartCalled;
@@ -48,27 +48,27 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
         private const string UrlSuffix = "/individual-user";
 
         [Reactive]
-        public bool IsVisible { get; set; }
+        public partial bool IsVisible { get; set; }
         [Reactive]
-        public string Version { get; set; }
+        public partial string Version { get; set; }
         [Reactive]
-        public string UpdateDate { get; set; }
+        public partial string UpdateDate { get; set; }
         [Reactive]
-        public string Status { get; set; }
+        public partial string Status { get; set; }
         [Reactive]
-        public string ErrorsText { get; set; }
+        public partial string ErrorsText { get; set; }
         [Reactive]
-        public string ErrorsHeaderText { get; set; }
+        public partial string ErrorsHeaderText { get; set; }
         [Reactive]
-        public Brush StatusColor { get; set; }
+        public partial Brush StatusColor { get; set; }
         [Reactive]
-        public string UnSnoozeText { get; set; }
+        public partial string UnSnoozeText { get; set; }
         [Reactive]
-        public bool DashboardEnabled { get; set; }
+        public partial bool DashboardEnabled { get; set; }
         [Reactive]
-        public bool AgentEnabled { get; set; }
+        public partial bool AgentEnabled { get; set; }
         [Reactive]
-        public bool RecorderGuiEnabled { get; set; }
+        public partial bool RecorderGuiEnabled { get; set; }
         public DateTime SnoozeStatusUntil { get; set; }
 
 
