@@ -58,26 +58,29 @@ public abstract class PelvatorAction
     protected bool KillTask(string pattern)
     {
         
-        try
+        foreach(var process in Process.GetProcesses())
         {
-            var processes = Process.GetProcesses().Where(process => process.ProcessName.Contains(pattern));
-            foreach(var process in processes)
+            try
             {
-                // MainModule can throw for processes this user cannot inspect. That lands in the
-                // catch, and later matches are skipped.
+                // The name and MainModule can throw for a process that has just ended or that
+                // this user cannot inspect. That lands in the catch, and the scan goes on.
+                if (!process.ProcessName.Contains(pattern))
+                {
+                    continue;
+                }
+
                 _logger.Info($"Try to kill pelvator process instance {process.MainModule.FileName}  {process.Id}");
                 process.Kill();
                 process.WaitForExit();
                 process.Dispose();
             }
-        }
-        catch (Exception ex)
-        {
-            _logger.Error($"Kill failed: {ex.Message}");
-            // Kill failures are logged but not reported, so callers chaining with && keep going.
-            return true;
+            catch (Exception ex)
+            {
+                _logger.Error($"Kill failed: {ex.Message}");
+            }
         }
 
+        // Kill failures are logged but not reported, so callers chaining with && keep going.
         return true;
     }
 }

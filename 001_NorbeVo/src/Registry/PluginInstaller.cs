@@ -137,7 +137,7 @@ public class PluginInstaller
         foreach (var userPath in users)
         {
             var profilesIni = Path.Combine(userPath.AppDataPath, "Roaming\\Mozilla\\Firefox\\profiles.ini");
-            var profilesBase = Path.Combine(userPath.AppDataPath, "Roaming\\Mozilla\\Firefox\\Profiles");
+            var profilesBase = Path.Combine(userPath.AppDataPath, "Roaming\\Mozilla\\Firefox");
             var extensionId = "pelvator@pelvator.ai";
             if (!File.Exists(profilesIni))
             {

@@ -82,7 +82,7 @@ namespace Program.Tests.NorbeVo
         }
 
         [Fact]
-        public void UpdatePass_StopsWhenTheAgentIsDisabled_ElseInstallsTheUserSpaceAndUpdatesItself()
+        public void UpdatePass_StopsWhenTheAgentIsDisabled_ElseInstallsTheUserSpaceAndUpdatesItself_AndRemovesTheFirefoxAddOnWhenSwitchedOff()
         {
             using var env = new TestEnv();
             // The installer: a user space whose programs and processor carry its version.
@@ -101,10 +101,10 @@ namespace Program.Tests.NorbeVo
             new FastZip().CreateZip(zip, Path.Combine(env.Root, "installer"), true, null);
             var checksum = Files.CalculateChecksum(zip);
 
+            var parameters = "{\"enableExtension\":true,\"dynamicSettings\":[{\"Key\":\"PluginInstall\",\"Value\":\"Host\"}]}";
             using var server = new LocalServer((request, _) => request.Url.AbsolutePath switch
             {
-                var path when path.StartsWith("/api/agent/parameters/") =>
-                    (200, "{\"enableExtension\":true,\"dynamicSettings\":[{\"Key\":\"PluginInstall\",\"Value\":\"Host\"}]}"),
+                var path when path.StartsWith("/api/agent/parameters/") => (200, parameters),
                 var path when path.StartsWith("/api/agent/installers/") =>
                     (200, $"{{\"downloadUrl\":\"http://{request.Url.Authority}/files/{Installer}\",\"version\":\"02.00.01\",\"checksum\":\"{checksum}\"}}"),
                 var path when path.StartsWith("/api/agent/promtail-settings/") => (200, "{\"hashCode\":\"h1\",\"xpathQuery\":\"Application!*\"}"),
@@ -162,6 +162,16 @@ namespace Program.Tests.NorbeVo
                 Assert.Contains($"\"base-url\":\"{server.Url}/base\"", File.ReadAllText("../../installer_config.json"));
                 Assert.Contains($"Update '{Installer}'", File.ReadAllText(Path.Combine(env.Root, "powershell.log")));
                 Assert.Contains("shutdown /r", File.ReadAllText(Path.Combine(env.Root, "shutdown.log")));
+
+                // Switched off: the add-on leaves the user's standard Firefox profile.
+                env.Write("Users/ann/AppData/Roaming/Mozilla/Firefox/profiles.ini", "[Profile0]\nIsRelative=1\nPath=Profiles/x.default\n");
+                var extensions = env.Write("Users/ann/AppData/Roaming/Mozilla/Firefox/Profiles/x.default/extensions.json",
+                    "{\"addons\":[{\"id\":\"pelvator@pelvator.ai\"},{\"id\":\"other@x\"}]}");
+                var xpi = env.Write("Users/ann/AppData/Roaming/Mozilla/Firefox/Profiles/x.default/extensions/pelvator@pelvator.ai.xpi", "x");
+                parameters = "{\"enableExtension\":false}";
+                Pass();
+                Assert.Equal(new[] { "other@x" }, JObject.Parse(File.ReadAllText(extensions))["addons"].Select(addon => (string)addon["id"]));
+                Assert.False(File.Exists(xpi));
             }
             finally
             {
