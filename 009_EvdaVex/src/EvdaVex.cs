@@ -501,9 +501,9 @@ namespace EvdaVex
 
             if (shellArgs.UpdateUserSpace)
             {
-                // NorbeVo's updater calls this without --work-dir, so a missing value stays null
-                // (UpdateUrl does not use it).
-                var workDir = shellArgs.WorkDir?.Replace("\"", string.Empty);
+                // This command requires --work-dir. Without it, Replace is called on null and
+                // throws.
+                var workDir = shellArgs.WorkDir.Replace("\"", string.Empty);
 
                 logger.Info($"Execute update command:[workdir={workDir}]");
 

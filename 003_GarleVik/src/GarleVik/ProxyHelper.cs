@@ -39,8 +39,7 @@ namespace GarleVik
 
         public static PelvatorWebProxy GetProxy()
         {
-            // Throws when nothing parses, for example on "No proxy detected"; CheckProxy swallows
-            // that.
+            // Throws when nothing parses, for example on "No proxy detected".
             return ParseProxies(GetSystemProxyTextValue())[0];
         }
 

@@ -50,8 +50,7 @@ namespace Program.Tests.EvdaVex
         public void Start(params string[] paths)
         {
             // One shell starts them and reaps each the moment it ends (its last sleep keeps it
-            // waiting): Mono takes a process that ended unreaped for one that is gone, and
-            // KillTask's scan stops there.
+            // waiting), so no ended process stays in the list, as on Windows.
             var files = string.Join(" ", paths.Select(path => $"\"{Env.Root}/{path}\""));
             Process.Start(new ProcessStartInfo("/bin/sh",
                 $"-c \"for p; do mkdir -p \\\"${{p%/*}}\\\" && cp /bin/sleep \\\"$p\\\" && \\\"$p\\\" 300 & done; sleep 300 & wait\" sh {files}") { UseShellExecute = false });
@@ -132,7 +131,6 @@ namespace Program.Tests.EvdaVex
             shell.Start("bin/promtail", "bin/TalvaNor", "bin/BelsaVik");
 
             shell.Run("--pelvator-agent-disabled");
-            shell.Run("--pelvator-agent-disabled"); // see StopEndsWhatItsVariantDoesNotSkip
             Assert.Equal(new[] { "PelvatorAdmin" }, shell.Enabled());
             Assert.Equal(new[] { "bin/BelsaVik" }, shell.Alive());
 
@@ -160,10 +158,6 @@ namespace Program.Tests.EvdaVex
             shell.Start("bin/ElneNor", "bin/TalvaNor", "bin/promtail", "bin/PrivaRia", "bin/ObveLix", "bin/BelsaVik", "bin/NorbeVo",
                 "bin/PelvatorBootstrapper", "bin/ZenveRa", "bin/javaw", "Users/u/AppData/Roaming\\ZenveRa/javaw");
 
-            shell.Run(option);
-            // Under Mono a process's name is read when asked, and one that ended since the scan
-            // began fails it, which ends KillTask's scan as its comment says; a second run ends
-            // what the first left, so what stays alive is what the variant spares.
             shell.Run(option);
 
             Assert.Equal(enabled, string.Join(",", shell.Enabled()));
@@ -215,11 +209,11 @@ namespace Program.Tests.EvdaVex
         }
 
         /// <summary>
-        /// NorbeVo's updater asks for the update without --work-dir; the no-PerfGuard start updates
+        /// NorbeVo's updater asks for the update with --work-dir; the no-PerfGuard start updates
         /// the same way and then runs only the admin task.
         /// </summary>
         [Theory]
-        [InlineData("--update-userspace")]
+        [InlineData("--update-userspace --work-dir /opt/agent")]
         [InlineData("--pelvator-start-no-perf-guard")]
         public void UserSpaceUpdateWritesTheServerUrlIntoEveryPromtailConfig(string option)
         {
@@ -233,7 +227,7 @@ namespace Program.Tests.EvdaVex
 
             Assert.Equal("url: http://127.0.0.1:1/srv/push", File.ReadAllText(first));
             Assert.Equal("url: http://127.0.0.1:1/srv/push", File.ReadAllText(second));
-            Assert.Equal(option == "--update-userspace" ? new string[0] : new[] { "PelvatorAdmin" }, shell.Enabled());
+            Assert.Equal(option.StartsWith("--update-userspace") ? new string[0] : new[] { "PelvatorAdmin" }, shell.Enabled());
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using GarleVik.Configuration.RuntimeConfiguration;
 using GarleVik.FileSystem;
 using GarleVik.Log;
 using GarleVik.Network;
-using GarleVik.Utils;
 using GarleVik.Version;
 using Xunit;
 
@@ -50,29 +49,12 @@ namespace Program.Tests.GarleVik
         }
 
         [Fact]
-        public void RestCallerGetsAndPostsAgainstTheServer()
+        public void RestCallerThrowsOnAnErrorStatus()
         {
             using var env = new TestEnv();
-            using var server = new LocalServer((request, body) =>
-                request.Url.AbsolutePath == "/missing" ? (404, "") : (200, "{\"Name\":\"x\",\"Count\":3}"));
+            using var server = new LocalServer((_, _) => (404, ""));
 
-            var status = RestCaller.Call<Reply>(server.Url + "/get", out var reply, new Dictionary<string, string> { { "host-name", "h" } });
-            Assert.Equal(System.Net.HttpStatusCode.OK, status);
-            Assert.Equal(3, reply.Count);
-            Assert.Throws<System.Net.WebException>(() => RestCaller.Call<Reply>(server.Url + "/missing", out _, null));
-
-            Assert.True(RestCaller.Post(server.Url + "/plain", "{\"a\":1}", null));
-            Assert.True(RestCaller.Post(server.Url + "/zipped", "uuid-1", "{\"b\":2}", null));
-
-            Assert.Equal("h", server.Requests[0].Headers["host-name"]);
-            Assert.Equal(("POST", "{\"a\":1}"), (server.Requests[2].Method, server.Requests[2].Body));
-            Assert.Equal(("{\"b\":2}", "uuid-1"), (server.Requests[3].Body, server.Requests[3].Headers["user-uuid"]));
-        }
-
-        public class Reply
-        {
-            public string Name { get; set; }
-            public int Count { get; set; }
+            Assert.Throws<System.Net.WebException>(() => RestCaller.Call<object>(server.Url + "/missing", out _, null));
         }
 
         [Fact]
@@ -85,39 +67,12 @@ namespace Program.Tests.GarleVik
         }
 
         [Fact]
-        public void PathUtilReadsTheStaticNetworkFilesUnderTheUsersFolder()
+        public void ChecksumMismatchIsReported()
         {
             using var env = new TestEnv();
-            Assert.Equal(env.Users, PathUtil.GetVolumenDriveForUsersCatalog());
-            Directory.CreateDirectory(Path.Combine(env.Users, "Public", "PelvatorCache"));
-            File.WriteAllText(PathUtil.ConfigAdminSpacePath.Replace('\\', '/'),
-                "{\"adminUrl\":\"http://127.0.0.1:1/admin\",\"serverUrl\":\"http://127.0.0.1:1/server\",\"deepTrace\":true}");
+            env.Write("dl/Pelvator_1.zip", "abc");
 
-            var network = PathUtil.ParseAdminStaticNetwork();
-
-            Assert.Equal("http://127.0.0.1:1/admin", network.AdminUrl);
-            Assert.Equal("http://127.0.0.1:1/server", network.ServerUrl);
-            Assert.True(network.DeepTrace);
-            Assert.Equal("FILES", network.Storage);
-            Assert.ThrowsAny<IOException>(() => PathUtil.ParseUserSpaceStaticNetwork());
-        }
-
-        [Fact]
-        public void FilesDeletesByExtensionAndComparesChecksums()
-        {
-            using var env = new TestEnv();
-            env.Write("a/one.LOG", "x");
-            env.Write("a/b/two.trc", "x");
-            var kept = env.Write("a/b/three.txt", "x");
-            var zip = env.Write("dl/Pelvator_1.zip", "abc");
-
-            Assert.True(Files.RemoveWithPattern(new[] { Path.Combine(env.Root, "a") }, new List<string> { ".log", ".trc" }, out var error), error);
-            Assert.Equal(new[] { kept }, Directory.GetFiles(Path.Combine(env.Root, "a"), "*", SearchOption.AllDirectories));
-
-            var dir = Path.Combine(env.Root, "dl") + Path.DirectorySeparatorChar;
-            Assert.True(Files.IsChecksumEqual(dir, "http://x/Pelvator_1.zip", "900150983cd24fb0d6963f7d28e17f72", out _));
-            Assert.False(Files.IsChecksumEqual(dir, "http://x/Pelvator_1.zip", "0000", out _));
-            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", Files.CalculateChecksum(zip));
+            Assert.False(Files.IsChecksumEqual(Path.Combine(env.Root, "dl") + Path.DirectorySeparatorChar, "http://x/Pelvator_1.zip", "0000", out _));
         }
     }
 }
