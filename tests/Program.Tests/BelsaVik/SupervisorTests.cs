@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.IO.Pipes;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Threading;
 using BelsaVik;
 using BelsaVik.Communication.NamedPipes;
@@ -227,6 +228,14 @@ namespace Program.Tests.BelsaVik
             s.OnUi(() => recording = s.Packages.IsTaskLevelRecordingOn()); // as ComponentsMonitor asks
             Assert.True(recording);
             Assert.Contains(s.Notifications.Notifications, n => n.Title == "Start of recording" && n.WasShown);
+
+            // A line that doesn't decode is dropped; the pipe goes on to read the next heartbeat.
+            int Errors() => Regex.Matches(s.Log(), "Error when trying to read heartbeat from heartbeatRecorder").Count;
+            var errors = Errors();
+            s.RecorderPipe.WriteLine("Recording start");
+            Supervisor.WaitFor(() => Errors() > errors);
+            s.RecorderPipe.WriteLine(epoch + 1);
+            Supervisor.WaitFor(() => s.Log().Contains("message: " + (epoch + 1)));
         }
 
         [Fact]

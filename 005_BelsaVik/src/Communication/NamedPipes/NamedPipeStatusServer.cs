@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using System.Threading;
 using GarleVik.Log;
 using GarleVik.Utils;
@@ -50,7 +51,7 @@ public class NamedPipeStatusServer : IDisposable
                 if (_pipe?.IsConnected != true)
                     if (!Connect()) continue;
 
-                if (sr == null) sr = new StreamReader(_pipe);
+                if (sr == null) sr = new StreamReader(_pipe, Encoding.UTF8, true, 1024, true);
 
                 var input = sr.ReadLine();
                 if (!string.IsNullOrEmpty(input))
