@@ -71,14 +71,17 @@ public sealed class NetworkPerformanceReporter : IDisposable
     public Dictionary<int, long> GetMapOfProcessWithNetwork()
     {
         var returnMap = new Dictionary<int, long>();
-        foreach (var processID in setOfProcessID)
+        lock (setOfProcessID)
         {
-            // PIDs with a zero count are left out of the result.
-            if (MapOfProcessWithNetworkBandwith.ContainsKey(processID) && MapOfProcessWithNetworkBandwith[processID] > 0)
+            foreach (var processID in setOfProcessID)
             {
-                var currentNetworkBandwithValue = MapOfProcessWithNetworkBandwith[processID];
-                MapOfProcessWithNetworkBandwith[processID] = 0;
-                returnMap.Add(processID,currentNetworkBandwithValue);
+                // PIDs with a zero count are left out of the result.
+                if (MapOfProcessWithNetworkBandwith.ContainsKey(processID) && MapOfProcessWithNetworkBandwith[processID] > 0)
+                {
+                    var currentNetworkBandwithValue = MapOfProcessWithNetworkBandwith[processID];
+                    MapOfProcessWithNetworkBandwith[processID] = 0;
+                    returnMap.Add(processID,currentNetworkBandwithValue);
+                }
             }
         }
         
@@ -93,13 +96,16 @@ public sealed class NetworkPerformanceReporter : IDisposable
     public  Dictionary<int, long> GetMapOfProcessWithSentNetwork()
     {
         var returnMap = new Dictionary<int, long>();
-        foreach (var processID in setOfProcessID)
+        lock (setOfProcessID)
         {
-            if (MapOfProcessWithSentNetworkBandwith.ContainsKey(processID) && MapOfProcessWithSentNetworkBandwith[processID] > 0)
+            foreach (var processID in setOfProcessID)
             {
-                var currentNetworkBandwithValue = MapOfProcessWithSentNetworkBandwith[processID];
-                MapOfProcessWithSentNetworkBandwith[processID] = 0;
-                returnMap.Add(processID,currentNetworkBandwithValue);
+                if (MapOfProcessWithSentNetworkBandwith.ContainsKey(processID) && MapOfProcessWithSentNetworkBandwith[processID] > 0)
+                {
+                    var currentNetworkBandwithValue = MapOfProcessWithSentNetworkBandwith[processID];
+                    MapOfProcessWithSentNetworkBandwith[processID] = 0;
+                    returnMap.Add(processID,currentNetworkBandwithValue);
+                }
             }
         }
 
@@ -120,6 +126,27 @@ public sealed class NetworkPerformanceReporter : IDisposable
                 m_EtwSession.Source.Kernel.UdpIpRecv +=
                     delegate(UdpIpTraceData data)
                     {
+                        lock (setOfProcessID)
+                        {
+                            setOfProcessID.Add(data.ProcessID);
+                            foreach (var processIDItem in setOfProcessID)
+                            {
+                                if (!MapOfProcessWithNetworkBandwith.ContainsKey(processIDItem))
+                                {
+                                    MapOfProcessWithNetworkBandwith.Add(processIDItem, 0);
+                                }
+
+                                if (data.ProcessID == processIDItem)
+                                {
+                                    MapOfProcessWithNetworkBandwith[processIDItem] += data.size;
+                                }
+                            }
+                        }
+                    };
+                m_EtwSession.Source.Kernel.TcpIpRecv += delegate(TcpIpTraceData data)
+                {
+                    lock (setOfProcessID)
+                    {
                         setOfProcessID.Add(data.ProcessID);
                         foreach (var processIDItem in setOfProcessID)
                         {
@@ -133,64 +160,54 @@ public sealed class NetworkPerformanceReporter : IDisposable
                                 MapOfProcessWithNetworkBandwith[processIDItem] += data.size;
                             }
                         }
-                    };
-                m_EtwSession.Source.Kernel.TcpIpRecv += delegate(TcpIpTraceData data)
-                {
-                    setOfProcessID.Add(data.ProcessID);
-                    foreach (var processIDItem in setOfProcessID)
-                    {
-                        if (!MapOfProcessWithNetworkBandwith.ContainsKey(processIDItem))
-                        {
-                            MapOfProcessWithNetworkBandwith.Add(processIDItem, 0);
-                        }
-
-                        if (data.ProcessID == processIDItem)
-                        {
-                            MapOfProcessWithNetworkBandwith[processIDItem] += data.size;
-                        }
                     }
                 };
                 m_EtwSession.Source.Kernel.UdpIpSend += delegate(UdpIpTraceData data)
                 {
-                    setOfProcessID.Add(data.ProcessID);
-                    foreach (var processIDItem in setOfProcessID)
+                    lock (setOfProcessID)
                     {
-                        if (!MapOfProcessWithNetworkBandwith.ContainsKey(processIDItem))
+                        setOfProcessID.Add(data.ProcessID);
+                        foreach (var processIDItem in setOfProcessID)
                         {
-                            MapOfProcessWithNetworkBandwith.Add(processIDItem, 0);
-                        }
+                            if (!MapOfProcessWithNetworkBandwith.ContainsKey(processIDItem))
+                            {
+                                MapOfProcessWithNetworkBandwith.Add(processIDItem, 0);
+                            }
 
-                        if (data.ProcessID == processIDItem)
-                        {
-                            MapOfProcessWithNetworkBandwith[processIDItem] += data.size;
+                            if (data.ProcessID == processIDItem)
+                            {
+                                MapOfProcessWithNetworkBandwith[processIDItem] += data.size;
+                            }
                         }
                     }
                 };
-                // Unlike the other handlers, this one does not add the sender to setOfProcessID,
-                // so a PID seen only through TCP sends is never counted.
                 m_EtwSession.Source.Kernel.TcpIpSend += delegate(TcpIpSendTraceData data)
                 {
-                    foreach (var processIDItem in setOfProcessID)
+                    lock (setOfProcessID)
                     {
-                        if (!MapOfProcessWithNetworkBandwith.ContainsKey(processIDItem))
+                        setOfProcessID.Add(data.ProcessID);
+                        foreach (var processIDItem in setOfProcessID)
                         {
-                            MapOfProcessWithNetworkBandwith.Add(processIDItem, 0);
-                        }
+                            if (!MapOfProcessWithNetworkBandwith.ContainsKey(processIDItem))
+                            {
+                                MapOfProcessWithNetworkBandwith.Add(processIDItem, 0);
+                            }
 
-                        if (data.ProcessID == processIDItem)
-                        {
-                            MapOfProcessWithNetworkBandwith[processIDItem] += data.size;
-                        }
+                            if (data.ProcessID == processIDItem)
+                            {
+                                MapOfProcessWithNetworkBandwith[processIDItem] += data.size;
+                            }
 
-                        if (!MapOfProcessWithSentNetworkBandwith.ContainsKey(processIDItem))
-                        {
-                            MapOfProcessWithSentNetworkBandwith.Add(processIDItem, 0);
-                        }
+                            if (!MapOfProcessWithSentNetworkBandwith.ContainsKey(processIDItem))
+                            {
+                                MapOfProcessWithSentNetworkBandwith.Add(processIDItem, 0);
+                            }
 
-                        if (data.ProcessID == processIDItem)
-                        {
-                            // TCP sends are added to both the total map and the sent map.
-                            MapOfProcessWithSentNetworkBandwith[processIDItem] += data.size;
+                            if (data.ProcessID == processIDItem)
+                            {
+                                // TCP sends are added to both the total map and the sent map.
+                                MapOfProcessWithSentNetworkBandwith[processIDItem] += data.size;
+                            }
                         }
                     }
                 };
