@@ -6,6 +6,7 @@ using System.Threading;
 using GarleVik.Log;
 using TalvaNor.Remote;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Linq;
@@ -18,9 +19,9 @@ public class NetworkLatencyMonitor : Monitor
     public static long value;
     private static List<String> urls { get; set; }
 
-    public static List<NetworkLatencyModel> result = new List<NetworkLatencyModel>();
+    public static ConcurrentBag<NetworkLatencyModel> result = new ConcurrentBag<NetworkLatencyModel>();
 
-    public static Dictionary<string, NetworkLatencyModel> resultMap = new Dictionary<string, NetworkLatencyModel>();
+    public static ConcurrentDictionary<string, NetworkLatencyModel> resultMap = new ConcurrentDictionary<string, NetworkLatencyModel>();
 
     /// <summary>
     /// Probes each configured address in turn, waiting 2.5 s before each one. One address can match
@@ -68,7 +69,7 @@ public class NetworkLatencyMonitor : Monitor
         foreach(var item in urls)
         {
             if(!resultMap.ContainsKey(item)){
-                resultMap = new Dictionary<string, NetworkLatencyModel>();
+                resultMap = new ConcurrentDictionary<string, NetworkLatencyModel>();
                 return;
             }
         }
@@ -106,7 +107,7 @@ public class NetworkLatencyMonitor : Monitor
                     retur.protocol = "http/https";
 
                     if(!resultMap.ContainsKey(url)) {
-                        resultMap.Add(url, retur);
+                        resultMap.TryAdd(url, retur);
                     }
                     else {
                         resultMap[url] = retur;
@@ -145,14 +146,13 @@ public class NetworkLatencyMonitor : Monitor
                     var retur = new NetworkLatencyModel();
                     retur.name = url;
                     retur.resultRoundTrip = stopwatch.ElapsedMilliseconds;
-                    // This records the socket send-timeout setting, not a measured time.
-                    retur.resultNetworkLatency = client.SendTimeout;
+                    retur.resultNetworkLatency = stopwatch.ElapsedMilliseconds;
                     client.EndConnect(connectResult);
                     stopwatch.Stop();
                     retur.protocol = "tcp";
 
                     if(!resultMap.ContainsKey(url)) {
-                        resultMap.Add(url, retur);
+                        resultMap.TryAdd(url, retur);
                     }
                     else {
                         resultMap[url] = retur;
@@ -162,7 +162,7 @@ public class NetworkLatencyMonitor : Monitor
                 }
                 else
                 {
-                    client.EndConnect(connectResult);
+                    client.Close();
                 }
             }
         }
@@ -214,7 +214,7 @@ public class NetworkLatencyMonitor : Monitor
         // Zero marks a failed ping, and failed pings keep the previous map entry.
         if(value != 0) {
             if(!resultMap.ContainsKey(url)) {
-                resultMap.Add(url, retur);
+                resultMap.TryAdd(url, retur);
             }
             else {
                 resultMap[url] = retur;
