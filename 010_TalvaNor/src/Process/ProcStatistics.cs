@@ -294,8 +294,9 @@ public static class ProcStatistics
     }
 
     /// <summary>
-    /// Returns the name of the webview's own parent when known, else the webview's name; null if
-    /// the PID is absent or is not a webview.
+    /// Returns the name of the webview's own parent when known, else the webview's name; for a
+    /// process that is not a webview, such as the application hosting one, its own name; null if
+    /// the PID is absent.
     /// </summary>
     private static string FindParentProcessName(int pid, Dictionary<int, PELVATOR_PROCESS> map)
     {
@@ -310,6 +311,7 @@ public static class ProcStatistics
                 }
                 return current.NameProcess;
             }
+            return current.NameProcess;
         }
 
         return null;

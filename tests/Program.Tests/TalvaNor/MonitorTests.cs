@@ -14,7 +14,7 @@ namespace Program.Tests.TalvaNor
     public class MonitorTests
     {
         private static string Parameters(int shippingSeconds, int port) =>
-            "{\"enableMetricsCollection\":true,\"enableHmCpuUsagePercentPelvatorProcess\":true,\"enableHmCpuUsagePercentTop\":true," +
+            "{\"enableMetricsCollection\":true,\"enableHmCpuUsagePercentPelvatorProcess\":true,\"enableHmMemoryUsagePercentPelvatorProcess\":true,\"enableHmCpuUsagePercentTop\":true," +
             "\"enableHmMemoryUsagePercent\":true,\"enableHmMemoryUsageGb\":true,\"enableHmMemoryUsageTop\":true," +
             "\"enableHmDiskUsagePercent\":true,\"enableHmDiskUsageTop\":true,\"enableHmNetworkUsageRound\":true," +
             "\"networkProcessesMonitorEnabled\":false,\"enableNetworkLatencyTest\":true,\"networkLatencyTestToolsIntervalMin\":1," +
@@ -62,6 +62,13 @@ namespace Program.Tests.TalvaNor
             using var server = new LocalServer((request, body) => (200, request.Url.AbsolutePath.StartsWith("/api/agent/parameters/") ? Parameters(2, port) : ""));
             port = new Uri(server.Url).Port;
             var (user, work) = Install(env, server.Url);
+            // An agent application hosting a webview that holds 40 MB until its input closes.
+            var host = Path.Combine(env.Root, "ElneNorHost");
+            File.Copy("/bin/sh", host);
+            File.Copy("/bin/sh", Path.Combine(env.Root, "msedgewebview2"));
+            Start("chmod", $"+x {host} {env.Root}/msedgewebview2").WaitForExit();
+            var script = env.Write("webview.sh", "x=$(head -c 40000000 /dev/zero | tr '\\0' x)\nread y\n");
+            var webview = Process.Start(new ProcessStartInfo(host, $"-c \"{env.Root}/msedgewebview2 {script}; :\"") { UseShellExecute = false, RedirectStandardInput = true });
             var monitor = Monitor(work);
             var probed = $"http://127.0.0.1:{port}/\"";
             try
@@ -72,6 +79,7 @@ namespace Program.Tests.TalvaNor
             {
                 monitor.Kill();
                 user.Kill();
+                webview.StandardInput.Close();
             }
 
             var shipped = server.Requests.ToList().First(r => r.Body.Contains(probed));
@@ -87,6 +95,7 @@ namespace Program.Tests.TalvaNor
             Assert.Equal(memTotalKb / 1024, Value("processes", "Total computer RAM"), 2);
             Assert.InRange(Value("processes", "Total"), 1, memTotalKb / 1024);
             Assert.Contains(metrics, m => (string)m["MetricType"] == "cpu" && (string)m["ResourceMetric"] == "top");
+            Assert.InRange(Value("mem", "ElneNorHost"), 30, 1000);
             Assert.Contains(metrics, m => (string)m["MetricType"] == "mem" && (string)m["ResourceMetric"] == "top");
             Assert.InRange(Value("network_latency", $"http://127.0.0.1:{port}/"), 0, 10000);
             Assert.InRange(Value("network_latency", $"tcp://127.0.0.1:{port}"), 0, 5000);
