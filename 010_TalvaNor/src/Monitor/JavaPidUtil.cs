@@ -8,6 +8,7 @@ namespace TalvaNor.Monitor;
 public static class JavaPidUtil
 {
     private static Dictionary<string, int> mapOfUserJavaPid = new Dictionary<string, int>();
+    private static Dictionary<string, string> mapOfUserPidFile = new Dictionary<string, string>();
     private static string _pidFile;
 
     public static int ReadPid(string username)
@@ -18,10 +19,11 @@ public static class JavaPidUtil
             {
                 mapOfUserJavaPid.Add(username, 0);
             }
-            // The path is resolved once from the first user to ask and then shared by all users.
-            if (string.IsNullOrEmpty(_pidFile))
+            // The path is resolved once for each user and kept for that user.
+            if (!mapOfUserPidFile.TryGetValue(username, out _pidFile) || string.IsNullOrEmpty(_pidFile))
             {
                 InitPath(username);
+                mapOfUserPidFile[username] = _pidFile;
             }
 
             var pid = mapOfUserJavaPid[username];

@@ -250,7 +250,7 @@ public class ProcessMonitor : Monitor
         var count = 1;
         foreach (var accountingStatistics in _topProcessesCpu)
         {
-            Console.WriteLine($"Top {count}: {accountingStatistics.ToString()}");
+            Console.WriteLine($"Top {count}: {accountingStatistics?.ToString()}");
             count = count + 1;
         }
     }
