@@ -56,13 +56,12 @@ public class ProcessMetricsNetworkProcessTop : VictoriaBaseMetrics
 
             decimal networkUsage = topProcess.IOUsage / topProcess._processAvgUtil.CounterIo / 1024;
             
-            // Added before the threshold test, so entries below the threshold are still subtracted
-            // from the remainder even though no record is saved for them.
-            netUsage += (double)networkUsage;
-            
-            // Compares raw I/O with the threshold, unlike the averaged value that is saved.
+            // Compares raw I/O with the threshold, unlike the averaged value that is saved; entries
+            // at or below it are neither saved nor subtracted and so remain in the remainder.
             if (topProcess.IOUsage <= _threshold)
                 continue;
+            
+            netUsage += (double)networkUsage;
             
             PusherSingleton.Save(new PelvatorMetricDB()
             {

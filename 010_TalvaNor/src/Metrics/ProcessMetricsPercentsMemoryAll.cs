@@ -71,8 +71,8 @@ public class ProcessMetricsPercentsMemoryAll : VictoriaBaseMetrics
 
     private static double getRAMsize()
     {
-        ManagementClass mcOs = new ManagementClass("Win32_ComputerSystem");
-        ManagementObjectCollection moc = mcOs.GetInstances();
+        using ManagementClass mcOs = new ManagementClass("Win32_ComputerSystem");
+        using ManagementObjectCollection moc = mcOs.GetInstances();
 
         double outerValue = 0;
         foreach (ManagementObject item in moc)

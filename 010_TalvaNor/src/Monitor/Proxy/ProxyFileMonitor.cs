@@ -35,9 +35,7 @@ public class ProxyFileMonitor
             var config = JsonUtils.GetJsonObject<PelvatorProxy>();
             if (config.Ip != null)
             {
-                currentProxySettings = new PelvatorProxy();
-                currentProxySettings.Ip = config.Ip;
-                currentProxySettings.Port = (config.Port = config.Port);
+                currentProxySettings = new PelvatorProxy(config.Ip, config.Port);
             }
             else
                 currentProxySettings = new PelvatorProxy(NoProxy, 6969);
