@@ -33,6 +33,19 @@ namespace Program.Tests.GarleVik
         }
 
         [Fact]
+        public void LogRollsToANewFileAtTheSizeLimit()
+        {
+            using var env = new TestEnv();
+            PelvatorMainLogger.ConfigureLogger(Path.Combine(env.Root, "logs", "app.log"));
+            ILogger logger = new PelvatorMainLogger();
+            for (var i = 0; i < 10; i++) logger.Info(new string('x', 1000000));
+            logger.Info("after the limit");
+            Serilog.Log.CloseAndFlush();
+
+            Assert.Contains(Directory.GetFiles(Path.Combine(env.Root, "logs")), f => File.ReadAllText(f).Contains("after the limit"));
+        }
+
+        [Fact]
         public void ConfigurationParserReadsAdminConfigAndKeepsDefaultsForMissingKeys()
         {
             using var env = new TestEnv();
