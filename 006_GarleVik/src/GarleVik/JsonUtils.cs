@@ -29,7 +29,7 @@ namespace GarleVik
             string publicCatalogPath = PathUtil.GetVolumenDriveForUsersCatalog();
             // The folder is created up front; a missing Network.json still returns a default
             // object.
-            string catalogPath = pelvatorCachePath = Path.Combine(publicCatalogPath, @"Public\PelvatorCache\Network\");
+            string catalogPath = Path.Combine(publicCatalogPath, @"Public\PelvatorCache\Network\");
             if (!Directory.Exists(catalogPath))
             {
                 Directory.CreateDirectory(catalogPath);

@@ -70,8 +70,10 @@ namespace GarleVik.FileSystem
                     yield break;
                 }
 
+                var seen = new HashSet<string>();
                 foreach (var info in fsis) 
-                    yield return info;
+                    if (seen.Add(info.FullName))
+                        yield return info;
                 
                 // Recursion walks every subdirectory with "*" and applies the patterns at each
                 // level, so folders whose own names do not match are still searched.

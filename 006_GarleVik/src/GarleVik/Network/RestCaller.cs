@@ -36,7 +36,7 @@ namespace GarleVik.Network
             request.Timeout = 2000;
             request.ContentType = "application/json";
             request.Accept = "application/json, application/*+json";
-            request.AutomaticDecompression = DecompressionMethods.GZip;
+            request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             request.Headers.Add(HttpRequestHeader.AcceptEncoding, "gzip,deflate");
             request.Headers.Add(HttpRequestHeader.Authorization, "{raw}." + Token);
             request.UserAgent = UserAgentVersion;
@@ -101,7 +101,7 @@ namespace GarleVik.Network
             request.Timeout = 2000;
             request.ContentType = "application/json";
             request.Accept = "application/json, application/*+json";
-            request.AutomaticDecompression = DecompressionMethods.GZip;
+            request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             request.Headers.Add(HttpRequestHeader.AcceptEncoding, "gzip,deflate");
             request.Headers.Add(HttpRequestHeader.Authorization, "{raw}." + Token);
             request.UserAgent = UserAgentVersion;
@@ -163,7 +163,7 @@ namespace GarleVik.Network
                 request.Timeout = 10000;
                 request.ContentType = "application/json";
                 request.Accept = "application/json, application/*+json";
-                request.AutomaticDecompression = DecompressionMethods.GZip;
+                request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 request.Headers.Add(HttpRequestHeader.AcceptEncoding, "gzip,deflate");
                 request.Headers.Add(HttpRequestHeader.Authorization, "{raw}." + Token);
                 request.Headers.Add(HostName, Environment.MachineName ?? String.Empty);
@@ -191,9 +191,8 @@ namespace GarleVik.Network
                 // ContentLength must be set before GetRequestStream; it is the UTF-8 byte count,
                 // not the character count, so "é" counts as 2.
                 request.ContentLength = byteArray.Length;
-                var stream = request.GetRequestStream();
-                stream.Write(byteArray, 0, byteArray.Length);
-                stream.Close();
+                using (var stream = request.GetRequestStream())
+                    stream.Write(byteArray, 0, byteArray.Length);
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
                     var statusCode = response.StatusCode;
@@ -219,7 +218,7 @@ namespace GarleVik.Network
                 request.Timeout = 15000;
                 request.ContentType = "application/json";
                 request.Accept = "application/json, application/*+json";
-                request.AutomaticDecompression = DecompressionMethods.GZip;
+                request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 request.Headers.Add(HttpRequestHeader.AcceptEncoding, "gzip,deflate");
                 request.Headers.Add(HttpRequestHeader.Authorization, "{raw}." + Token);
                 request.Headers.Add(HostName, Environment.MachineName ?? String.Empty);
@@ -261,9 +260,8 @@ namespace GarleVik.Network
                 }
                 // Length is that of the compressed bytes, which is what goes on the wire.
                 request.ContentLength = byteArray.Length;
-                var stream = request.GetRequestStream();
-                stream.Write(byteArray, 0, byteArray.Length);
-                stream.Close();
+                using (var stream = request.GetRequestStream())
+                    stream.Write(byteArray, 0, byteArray.Length);
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
                     var statusCode = response.StatusCode;

@@ -48,6 +48,7 @@ namespace GarleVik.Users
                 new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId)
             ) processList = searcher.Get();
 
+            using (processList)
             foreach (ManagementObject obj in processList.OfType<ManagementObject>())
             {
                 // GetOwner fills slot 0 with the user and slot 1 with the domain.

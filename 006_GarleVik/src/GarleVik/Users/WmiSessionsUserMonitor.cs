@@ -24,8 +24,9 @@ namespace GarleVik.Users
             var users = new List<string>();
             try
             {
-                var searcher = new ManagementObjectSearcher(Query);
-                foreach (ManagementObject mo in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher(Query))
+                using (var processes = searcher.Get())
+                foreach (ManagementObject mo in processes)
                 {
                     var argList = new string[] { string.Empty, string.Empty };
                     var returnVal = System.Convert.ToInt32(mo.InvokeMethod(GetOwner, argList));
