@@ -1,9 +1,12 @@
 using GarleVik.Configuration;
 using GarleVik.Configuration.RuntimeConfiguration;
+using GarleVik.Container;
 using GarleVik.FileSystem;
 using GarleVik.Log;
 using GarleVik.Network;
 using GarleVik.Version;
+using TalvaNor.Configuration;
+using TalvaNor.Database.Models;
 using Xunit;
 
 namespace Program.Tests.GarleVik
@@ -73,6 +76,52 @@ namespace Program.Tests.GarleVik
             env.Write("dl/Pelvator_1.zip", "abc");
 
             Assert.False(Files.IsChecksumEqual(Path.Combine(env.Root, "dl") + Path.DirectorySeparatorChar, "http://x/Pelvator_1.zip", "0000", out _));
+        }
+
+        [Fact]
+        public void RemoveWithNameSearchesSubfoldersButNotIgnoredOnes()
+        {
+            using var env = new TestEnv();
+            var nested = env.Write("dl/a/x.zip", "1");
+            var ignored = env.Write("dl/skip/x.zip", "2");
+
+            Assert.True(Files.RemoveWithName(Path.Combine(env.Root, "dl"), new List<string> { "skip" }, "x.zip", out _));
+            Assert.False(File.Exists(nested));
+            Assert.True(File.Exists(ignored));
+            Assert.True(Files.RemoveWithName(Path.Combine(env.Root, "missing"), "x.zip", out _));
+        }
+
+        [Fact]
+        public void ShrunkBufferOverwritesItsOldestSample()
+        {
+            var buffer = new CircularBuffer(3);
+            foreach (var sample in new[] { 1, 2, 9 })
+                buffer.AddSample(sample);
+            buffer.Resize(2);
+            buffer.AddSample(3);
+            Assert.Equal(6, buffer.Value);
+        }
+
+        [Fact]
+        public void OfflineHmConfigurationIsStoredOverAnEmptyFile()
+        {
+            using var env = new TestEnv();
+            var cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(env.Root);
+            try
+            {
+                // As AgentMonitor.CheckConfig joins them, from an empty file.
+                ConfigurationProvider.memoryConfiguration = null;
+                File.WriteAllText("config.json", "");
+                ConfigurationProvider.ConfigurationGetter("ann");
+                ConfigurationProvider.UpdateConfigurationHM("ann", ConfigurationHM.Default());
+                Assert.Contains("\"ann\"", File.ReadAllText("config.json"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+                ConfigurationProvider.memoryConfiguration = null;
+            }
         }
     }
 }

@@ -56,7 +56,7 @@ namespace GarleVik.Container
             }
 
             _size = size;
-            _currentIndex = _size - 1;
+            _currentIndex = 0;
             _samples = newSamples;
             UpdateSum();
         }

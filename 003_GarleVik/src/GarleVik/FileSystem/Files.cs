@@ -21,7 +21,7 @@ namespace GarleVik.FileSystem
         /// <returns>Returns list of full paths to all matching files in the folder.</returns>
         public static List<string> GetWithName(string root, string filename)
         {
-            List<string> matches = null;
+            List<string> matches = new List<string>();
             try
             {
                 matches = Directory.GetFiles(root)
@@ -57,18 +57,19 @@ namespace GarleVik.FileSystem
             try
             {
                 var files = Directory.GetFiles(root).ToList();
+                var subdirs = Directory.GetDirectories(root).ToList();
                 foreach (string ignoredFolder in ignoredFolders)
                 {
                     files.RemoveAll(f => f.Contains(ignoredFolder));
+                    subdirs.RemoveAll(f => f.Contains(ignoredFolder));
                     Thread.Sleep(1);
                 }
 
                 matches = files
                     .Where(file => Path.GetFileName(file).Equals(filename)).ToList();
-                var subdirs = files.Where(subDir => GetWithName(subDir, filename)?.Count > 0);
                 foreach (var dir in subdirs)
                 {
-                    matches.AddRange(GetWithName(dir, filename));
+                    matches.AddRange(GetWithName(dir, ignoredFolders, filename));
                     Thread.Sleep(1);
                 }
             }
