@@ -88,7 +88,7 @@ namespace TalvaNor.Configuration
                 string shptc = File.ReadAllText(OfflineConfigurationFile);
                 try
                 {
-                    var all = JsonConvert.DeserializeObject<Dictionary<string, ConfigurationHM>>(shptc);
+                    var all = JsonConvert.DeserializeObject<Dictionary<string, ConfigurationHM>>(shptc) ?? new Dictionary<string, ConfigurationHM>();
                     // The cache and the dictionary "all" are the same object, so adding the user
                     // below also adds it to the cache before it is saved.
                     if (memoryConfiguration == null)
@@ -107,9 +107,10 @@ namespace TalvaNor.Configuration
                 }
                 catch (Exception e)
                 {
-                    // Any parse or lookup failure deletes the file, so the next call takes the
-                    // branch that writes a new file holding only this user.
-                    File.Delete(OfflineConfigurationFile);
+                    // A file that does not parse is deleted, so the next call takes the branch that
+                    // writes a new file holding only this user; a failed write keeps the file.
+                    if (memoryConfiguration == null)
+                        File.Delete(OfflineConfigurationFile);
                     return ConfigurationHM.Default();
                 }
             }
