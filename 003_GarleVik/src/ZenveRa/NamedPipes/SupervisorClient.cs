@@ -54,8 +54,9 @@ namespace ZenveRa.NamedPipes
 
         public void InitCollecting()
         {
-            // readData loops without end, so it runs on its own thread.
-            Thread thread = new Thread(readData);
+            // readData loops without end, so it runs on its own thread, a background one so that it
+            // doesn't keep the process alive.
+            Thread thread = new Thread(readData) { IsBackground = true };
             thread.Start();
         }
 
@@ -96,6 +97,9 @@ namespace ZenveRa.NamedPipes
         public void readData()
         {
             StringBuilder messageBuilder = new StringBuilder();
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            int depth = 0;
+            bool inString = false, escaped = false;
 
 
             while (true)
@@ -108,28 +112,38 @@ namespace ZenveRa.NamedPipes
                     }
                     byte[] buf = new byte[1024];
                     int bytesRead = _pipe.Read(buf, 0, buf.Length);
-                    // Each chunk is decoded on its own, so a multi-byte UTF-8 character split
-                    // across a 1024-byte boundary is not rebuilt.
-                    String _data = Encoding.UTF8.GetString(buf, 0, bytesRead);
-                    // A full 1024-byte read is taken to mean more data follows, so it is buffered;
-                    // any shorter read ends the message.
-                    if (bytesRead == 1024)
+                    // One decoder for the stream, so a multi-byte UTF-8 character split across two
+                    // reads is rebuilt.
+                    char[] _data = new char[decoder.GetCharCount(buf, 0, bytesRead)];
+                    decoder.GetChars(buf, 0, bytesRead, _data, 0);
+                    // A message is a JSON object: it ends where its outer brace closes, however the
+                    // reads split or join the messages; braces inside strings don't count.
+                    foreach (char c in _data)
                     {
-                        messageBuilder.Append(_data);
-                    }
-                    else
-                    {
-                        messageBuilder.Append(_data);
+                        messageBuilder.Append(c);
+                        if (escaped || inString && c == '\\')
+                            escaped = !escaped;
+                        else if (c == '"')
+                            inString = !inString;
+                        else if (!inString && (c == '{' || c == '}'))
+                            depth += c == '{' ? 1 : -1;
+                        if (inString || c != '}' || depth != 0)
+                        {
+                            continue;
+                        }
                         try
                         {
                             var temp = JsonConvert.DeserializeObject<MessagePipeSupervisor>(messageBuilder.ToString());
                             // Remove then Add keeps only the newest message per type; Add alone
-                            // would throw on a duplicate key.
-                            if (data.ContainsKey(temp.MessageType))
+                            // would throw on a duplicate key. getData takes from another thread.
+                            lock (data)
                             {
-                                data.Remove(temp.MessageType);
+                                if (data.ContainsKey(temp.MessageType))
+                                {
+                                    data.Remove(temp.MessageType);
+                                }
+                                data.Add(temp.MessageType, temp);
                             }
-                            data.Add(temp.MessageType, temp);
                         }
                         catch (Exception e)
                         {
@@ -154,11 +168,14 @@ namespace ZenveRa.NamedPipes
         public static MessagePipeSupervisor getData(PipeOutputMessageType messageType)
         {
             MessagePipeSupervisor result = null;
-            if (data.ContainsKey(messageType))
+            lock (data)
             {
-                var temp =  data[messageType];
-                data.Remove(messageType);
-                result = temp;
+                if (data.ContainsKey(messageType))
+                {
+                    var temp =  data[messageType];
+                    data.Remove(messageType);
+                    result = temp;
+                }
             }
             return result;
         }
