@@ -45,7 +45,7 @@ public class CustomFormatter : ITextFormatter
 
         output.Write("> ");
 
-        output.Write(logEvent.MessageTemplate!.ToString());
+        logEvent.RenderMessage(output);
 
         output.Write(Environment.NewLine);
     }
