@@ -33,8 +33,8 @@ namespace GarleVik.Users
             _logger.Debug($"Found active users: {string.Join(", ", users)}");
             return users
                 .Where(s => !string.IsNullOrWhiteSpace(s))
+                .Select(user => user.Split('\\').Last())
                 .Distinct()
-                .Select(user => user.Split('\\')[1])
                 .ToList();
         }
     }
