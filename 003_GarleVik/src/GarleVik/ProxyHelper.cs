@@ -114,8 +114,11 @@ namespace GarleVik
             var proxyConfig = new WINHTTP_CURRENT_USER_IE_PROXY_CONFIG();
             if (WinHttpGetIEProxyConfigForCurrentUser(ref proxyConfig))
             {
-                // The strings that WinHTTP allocates here are never freed.
+                // The strings that WinHTTP allocates are freed once the proxy is read.
                 var proxyUrl = Marshal.PtrToStringUni(proxyConfig.lpszProxy);
+                Marshal.FreeHGlobal(proxyConfig.lpszAutoConfigUrl);
+                Marshal.FreeHGlobal(proxyConfig.lpszProxy);
+                Marshal.FreeHGlobal(proxyConfig.lpszProxyBypass);
                 if (!string.IsNullOrEmpty(proxyUrl))
                     return "Proxy: " + proxyUrl;
                 return "No proxy detected";

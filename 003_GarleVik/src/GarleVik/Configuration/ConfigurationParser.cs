@@ -9,9 +9,9 @@ public static class ConfigurationParser
     public static T Parse<T>(string configFile)
     {
         // FileShare.ReadWrite lets the file be read while another writer holds it open.
-        var jsonDataString =
-            new StreamReader(new FileStream(configFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                .ReadToEnd();
+        using var reader =
+            new StreamReader(new FileStream(configFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        var jsonDataString = reader.ReadToEnd();
         // An empty or whitespace-only file yields default(T), null for reference types, rather
         // than a parse exception.
         if(string.IsNullOrWhiteSpace(jsonDataString))

@@ -66,7 +66,7 @@ namespace GarleVik.FileSystem
 
                 foreach (var subDir in _root.EnumerateDirectories("*"))
                 {
-                    var dirEnumer = new FileSystemEnumerable(subDir, _patterns, _option);
+                    var dirEnumer = new FileSystemEnumerable(subDir, _patterns, _option) { _logger = _logger };
                     foreach (FileSystemInfo dirSubDir in dirEnumer)
                     {
                         yield return dirSubDir;

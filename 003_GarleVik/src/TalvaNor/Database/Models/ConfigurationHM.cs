@@ -218,8 +218,7 @@ namespace TalvaNor.Database.Models
             }
         }
         /// <summary>
-        /// Uses the same field list as Equals, so equal configs hash equally; EnableHmNetworkUsage
-        /// is in neither.
+        /// Uses the same field list as Equals, so equal configs hash equally.
         /// </summary>
         public override int GetHashCode()
         {
@@ -240,6 +239,7 @@ namespace TalvaNor.Database.Models
             hash.Add(NetworkProcessesMonitorEnabled);
             hash.Add(EnableHmDiskUsagePercent);
             hash.Add(EnableHmDiskUsageTop);
+            hash.Add(EnableHmNetworkUsage);
             hash.Add(EnableHmNetworkUsageRound);
             hash.Add(EnableHmNetworkUsagePelvatorProcess);
             hash.Add(EnableHmNetworkUsageTopProcesses);
@@ -270,6 +270,7 @@ namespace TalvaNor.Database.Models
                 && NetworkProcessesMonitorEnabled == other.NetworkProcessesMonitorEnabled
                 && EnableHmDiskUsagePercent == other.EnableHmDiskUsagePercent
                 && EnableHmDiskUsageTop == other.EnableHmDiskUsageTop
+                && EnableHmNetworkUsage == other.EnableHmNetworkUsage
                 && EnableHmNetworkUsageRound == other.EnableHmNetworkUsageRound
                 && EnableHmNetworkUsagePelvatorProcess == other.EnableHmNetworkUsagePelvatorProcess
                 && EnableHmNetworkUsageTopProcesses == other.EnableHmNetworkUsageTopProcesses
