@@ -200,15 +200,17 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
 
         /// <summary>
         /// Once a second, shows the attributes of the foreground application. While recording, it
-        /// only keeps the record prompt on screen. Each call makes a new token source, and an
-        /// earlier loop keeps running on the old one.
+        /// only keeps the record prompt on screen. Each call cancels the earlier loop and runs the
+        /// new one on its own token source.
         /// </summary>
         public void startTrackingAppName(DataGrid AttributesTable, TaskLevelView view, TextBlock textBlock)
         {
+            _cancellStartTrackingAppName?.Cancel();
             _cancellStartTrackingAppName = new CancellationTokenSource();
+            var token = _cancellStartTrackingAppName.Token;
             Task.Run(() =>
             {
-                while (!_cancellStartTrackingAppName.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     if (isRunningRecording)
                     {
@@ -327,11 +329,11 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
                     }
                     Thread.Sleep(1000);
                 }
-            }, _cancellStartTrackingAppName.Token);
+            }, token);
         }
 
         /// <summary>
-        /// Does not cancel anything. It starts a new tracking loop and clears any leftover
+        /// Restarts the tracking loop, which ends the earlier one, and clears any leftover
         /// highlight.
         /// </summary>
         public void StopTracking(DataGrid AttributesTable, TaskLevelView view, TextBlock textBlock)
@@ -356,6 +358,7 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
             System.Drawing.Pen p = new System.Drawing.Pen(System.Drawing.Color.Yellow, 3);
             g.DrawRectangle(p, new System.Drawing.Rectangle(data.x, data.y, data.width, data.height));
             g.Dispose();
+            p.Dispose();
             ReleaseDC(IntPtr.Zero, hdc);
         }
 
@@ -366,9 +369,16 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
                 return "Unknown";
 
             GetWindowThreadProcessId(hWnd, out uint processId);
-            // GetProcessById throws if the process exited between the two calls. The name keeps
-            // its original casing, unlike GetProcessName.
-            return Process.GetProcessById((int)processId).ProcessName;
+            // The name keeps its original casing, unlike GetProcessName.
+            try
+            {
+                return Process.GetProcessById((int)processId).ProcessName;
+            }
+            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+            {
+                // The process exited after its window was read.
+                return "Unknown";
+            }
         }
 
         private string GetProcessName()
@@ -380,7 +390,15 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
             GetWindowThreadProcessId(hWnd, out uint processId);
             
             // Lower-cased so the match against configured names and "zenvera" ignores case.
-            return Process.GetProcessById((int)processId).ProcessName.ToLower();
+            try
+            {
+                return Process.GetProcessById((int)processId).ProcessName.ToLower();
+            }
+            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+            {
+                // The process exited after its window was read.
+                return "Unknown";
+            }
         }
     }
 }
