@@ -84,9 +84,10 @@ namespace PrivaRia
                 }
                 catch (IOException e)
                 {
-                    // On failure the stream is dropped and rebuilt after two seconds; this loop
+                    // On failure the stream is disposed and rebuilt after two seconds; this loop
                     // only exits once a client connects.
                     Thread.Sleep(2000);
+                    inputPipe?.Dispose();
                     inputPipe = null;
                     continue;
                 }
@@ -145,9 +146,9 @@ namespace PrivaRia
                         {
                             using (Graphics graphics = Graphics.FromImage(originalImage))
                             {
-                                Font font = new Font("Arial", 5, FontStyle.Bold); // Police pour les numéros
-                                SolidBrush brush = new SolidBrush(Color.Red); // Couleur des numéros
-                                StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                                using Font font = new Font("Arial", 5, FontStyle.Bold); // Police pour les numéros
+                                using SolidBrush brush = new SolidBrush(Color.Red); // Couleur des numéros
+                                using StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
 
                                 int boxNumber = 1;
 
@@ -303,7 +304,7 @@ namespace PrivaRia
                     }
 
                     var decoder = await BitmapDecoder.CreateAsync(stream);
-                    SoftwareBitmap softwareBitmap = await decoder.GetSoftwareBitmapAsync();
+                    using SoftwareBitmap softwareBitmap = await decoder.GetSoftwareBitmapAsync();
 
                     if (ocrEngine == null)
                     {
