@@ -230,7 +230,10 @@ namespace ElneNor
 
         private static RuntimeConfiguration.Network ParseStaticNetwork()
         {
-            return JsonConvert.DeserializeObject<RuntimeConfiguration.Network>(new StreamReader(new FileStream(PathUtil.ConfigAdminSpacePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd());
+            using (var reader = new StreamReader(new FileStream(PathUtil.ConfigAdminSpacePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return JsonConvert.DeserializeObject<RuntimeConfiguration.Network>(reader.ReadToEnd());
+            }
         }
 
         private string GetAgentVersion()

@@ -15,10 +15,10 @@ namespace ElneNor
     internal static class UtilityApp
     {
         [STAThread]
-        public static async Task Main(string[] args)
+        public static void Main(string[] args)
         {
-            // Installs a plain context so the async Main continuation is not bound to a Windows
-            // Forms context before Application.Run.
+            // Installs a plain context, so the command-line parsing that Main waits on below
+            // continues on the thread pool.
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
             var builder = new ContainerBuilder();
 
@@ -56,7 +56,7 @@ namespace ElneNor
             };
 
             // The handler only records the parsed values as an instance in the container. It must
-            // run before builder.Build, which is why InvokeAsync is awaited first.
+            // run before builder.Build, which is why Invoke runs first.
             rootCommand.SetHandler((context) =>
                 {
                     var utilityConfiguration = new AppUtilityCmdArgs
@@ -76,7 +76,7 @@ namespace ElneNor
                     builder.RegisterInstance(utilityConfiguration);
                 }
                 );
-            await rootCommand.InvokeAsync(args);
+            rootCommand.Invoke(args);
 
             // The log file goes under the shared Public folder on the volume that holds the users
             // catalog.

@@ -20,17 +20,18 @@ namespace ElneNor.Communication
 		}
 
 		/// <summary>
-		/// Errors are logged and not rethrown, so the caller cannot tell if delivery failed.
+		/// Errors are logged and not rethrown; returns whether the server accepted the status.
 		/// </summary>
-		public void SendStatus(string content, ILogger logger)
+		public bool SendStatus(string content, ILogger logger)
 		{
 			try
 			{
-				RestCaller.Post(this._endpoint, content, logger);
+				return RestCaller.Post(this._endpoint, content, logger);
 			}
 			catch (Exception e)
 			{
 				logger.Error(e.Message);
+				return false;
 			}
 		}
 	}

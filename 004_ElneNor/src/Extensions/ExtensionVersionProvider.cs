@@ -28,7 +28,7 @@ namespace ElneNor.Extensions
 
 		/// <summary>
 		/// Posts only when the serialized status differs from the last one sent; a failed post
-		/// still counts as sent, since the reporter swallows its own errors.
+		/// does not count as sent, so it is posted again on the next call.
 		/// </summary>
 		public void SendStatus(List<string> users)
 		{
@@ -47,8 +47,10 @@ namespace ElneNor.Extensions
 				if (json != this.lastSentStatus)
 				{
 					this._logger.Info("Send status status=" + json + "]");
-					this._statusReporter.SendStatus(json, this._logger);
-					this.lastSentStatus = json;
+					if (this._statusReporter.SendStatus(json, this._logger))
+					{
+						this.lastSentStatus = json;
+					}
 				}
 			}
 			catch (Exception ex)

@@ -10,7 +10,8 @@ namespace ElneNor.Registry
         /// </summary>
         public static string GetValue(object regClass, string key)
         {
-            var value = GetRegistryKey(regClass, key)?.GetValue(string.Empty);
+            using var regKey = GetRegistryKey(regClass, key);
+            var value = regKey?.GetValue(string.Empty);
             return value == null ? null : value.ToString();
         }
         

@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using ElneNor;
+using ElneNor.Communication;
+using ElneNor.Extensions;
+using GarleVik.Log;
 using Xunit;
 
 namespace Program.Tests.ElneNor
@@ -108,6 +111,19 @@ namespace Program.Tests.ElneNor
             Assert.Equal("/api/agent/status", post.Path);
             Assert.Equal("{\"userName\":\"bob\",\"extensions\":[{\"browser\":\"chrome\",\"extensionId\":\"mfjhecbpfpgaamljbngeepkpalfddabc\",\"version\":\"1.2.3\"}," +
                 "{\"browser\":\"firefox\",\"extensionId\":\"pelvator@pelvator.ai\",\"version\":\"2.0.1\"}]}", post.Body);
+        }
+
+        [Fact]
+        public void PostsAStatusAgainWhenItsPostFailed()
+        {
+            // The context's status loop calls SendStatus every five minutes; two calls stand for two rounds.
+            _env.Write(@"Users/bob/AppData/Local/Google/Chrome/User Data/Default/Extensions/mfjhecbpfpgaamljbngeepkpalfddabc/1.2.3_0/manifest.json", "{\"version\":\"1.2.3\"}");
+            var posts = 0;
+            using var server = new LocalServer((request, body) => (++posts == 1 ? 500 : 200, ""));
+            var provider = new ExtensionVersionProvider(new StatusReporter(server.Url), new PelvatorMainLogger());
+            provider.SendStatus(new List<string> { "bob" });
+            provider.SendStatus(new List<string> { "bob" });
+            Assert.Equal(2, server.Requests.Count);
         }
 
         [Fact]
