@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using System.IO.Pipes;
 using System.Reflection;
@@ -236,6 +237,20 @@ namespace Program.Tests.BelsaVik
             Supervisor.WaitFor(() => Errors() > errors);
             s.RecorderPipe.WriteLine(epoch + 1);
             Supervisor.WaitFor(() => s.Log().Contains("message: " + (epoch + 1)));
+
+            // A fractional heartbeat reads the same where the decimal separator is a comma.
+            var german = new CultureInfo("de-DE");
+            CultureInfo.DefaultThreadCurrentCulture = german;
+            try
+            {
+                s.RecorderPipe.WriteLine(epoch + 2 + ".5");
+                Supervisor.WaitFor(() => s.Log().Contains("message: " + (epoch + 2) + ".5"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+            Assert.Contains("timestamp: " + DateTimeOffset.FromUnixTimeSeconds(epoch + 2).UtcDateTime.ToString(german), s.Log());
         }
 
         [Fact]

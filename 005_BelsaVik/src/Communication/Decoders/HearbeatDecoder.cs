@@ -1,3 +1,4 @@
+using System.Globalization;
 using GarleVik.Log;
 using BelsaVik.Package;
 
@@ -20,7 +21,7 @@ public class HearbeatDecoder : IMessageDecoder
     {
         // Expects epoch seconds as text; fractional seconds are truncated, for example
         // "1700000000.9" becomes 1700000000. Non-numeric text throws FormatException.
-        var epochToDateTime = EpochToDateTime((long)Convert.ToDouble(message));
+        var epochToDateTime = EpochToDateTime((long)Convert.ToDouble(message, CultureInfo.InvariantCulture));
         _hearbeatProvider.Set(epochToDateTime);
         _logger.Debug($"Got heartbeat from {_processName}, timestamp: {epochToDateTime}, message: {message}");
     }

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using System.Threading;
 using GarleVik.Log;
 using GarleVik.Utils;
@@ -69,7 +71,7 @@ public class HeartbeatServer : IDisposable
                 if (_pipe?.IsConnected != true)
                     if (!Connect()) continue;
 
-                if (sr == null) sr = new StreamReader(_pipe);
+                if (sr == null) sr = new StreamReader(_pipe, Encoding.UTF8, true, 1024, true);
 
                 var input = sr.ReadLine();
                 if (!string.IsNullOrEmpty(input))
@@ -87,7 +89,7 @@ public class HeartbeatServer : IDisposable
                     {
                         // Fractional seconds are truncated. For example, "1700000000.7" is read as
                         // 1700000000 seconds.
-                        LastTimeStamp = EpochToDateTime((long)Convert.ToDouble(input));
+                        LastTimeStamp = EpochToDateTime((long)Convert.ToDouble(input, CultureInfo.InvariantCulture));
                         _logger.Debug($"Got heartbeat from {_processName}, timestamp: {LastTimeStamp}, message: {input}");
                     }
                 }
