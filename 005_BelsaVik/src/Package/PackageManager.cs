@@ -313,6 +313,9 @@ public partial class PackageManager
                     return;
                 }
 
+                if (!IsClientJava(Process.GetProcessById(pidNumber)))
+                    return;
+
                 if (doThreadDump)
                 {
                     // Old dumps are pruned before the new one is written, so up to four dump files
@@ -357,6 +360,8 @@ public partial class PackageManager
                 try
                 {
                     var process = Process.GetProcessById(Int32.Parse(pid));
+                    // A pid left from an earlier session may now be another program's.
+                    if (!IsClientJava(process)) break;
                     _logger.Info($"killing Orphan PelvatorJava process {process.Id}");
                     process.Kill();
                     process.WaitForExit(waitInterval);
@@ -420,6 +425,11 @@ public partial class PackageManager
         // A null path never matches, so processes whose module path can't be resolved are left
         // alone.
         return filepath != null && filepath.Contains("Roaming\\ZenveRa");
+    }
+
+    private bool IsClientJava(Process process)
+    {
+        return string.Equals(process.MainModule.FileName, JavaAppParam.Path + JavaAppParam.Executable, StringComparison.OrdinalIgnoreCase);
     }
     private void StartPackages()
     {
@@ -571,6 +581,9 @@ public partial class PackageManager
         try
         {
             process.Start();
+            // Their output is read and dropped, so a full pipe never blocks the component.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             _logger.Info(
                 $"Started process {process.Id} {appType.ToString()} :{arg.BuildProcessArgParameters()}");
         }
@@ -900,6 +913,8 @@ public partial class PackageManager
 
     private void KillProcessTree(Process process)
     {
+        // A worker that has exited is null here until its restart.
+        if (process == null) return;
         try
         {
             _logger.Info($"Terminating {process.ProcessName}, pid: {process.Id}");

@@ -66,8 +66,10 @@ namespace Program.Tests.BelsaVik
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             File.WriteAllText("NotificationSettings.json", "{\"SnoozedTo\":\"" + DateTime.UtcNow + "\",\"SnoozePermanent\":true,\"NotificationsEnabled\":true}");
             // The workers: one small native program (Mono finds native processes by file name, as
-            // Windows does) that writes its pid to pid.txt in its folder and waits.
-            var worker = Env.Write("worker.c", "#include <stdio.h>\n#include <unistd.h>\nint main(void) { FILE *f = fopen(\"pid.txt\", \"w\"); " +
+            // Windows does) that writes its pid to pid.txt in its folder and waits; the recorder and
+            // PrivaRia (fewer arguments than Java) first log more than their output pipes hold.
+            var worker = Env.Write("worker.c", "#include <stdio.h>\n#include <unistd.h>\nint main(int argc, char **argv) { " +
+                "for (int i = 0; argc < 4 && i < 100000; i++) { puts(\"log line\"); fputs(\"log line\\n\", stderr); } FILE *f = fopen(\"pid.txt\", \"w\"); " +
                 "fprintf(f, \"%d\", getpid()); fclose(f); for (;;) pause(); }\n");
             Process.Start("cc", $"-o {worker}.exe {worker}").WaitForExit();
             foreach (var exe in new[] { @"recorder/ZenveRa.exe", "PrivaRia/PrivaRia.exe", "zulu21.38.21-ca-jre21.0.5-win_x64/bin/javaw.exe" })
@@ -278,7 +280,7 @@ namespace Program.Tests.BelsaVik
 
             string Args(int pid) => File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ');
             var pidFile = Path.Combine(s.Install, "pid.txt");
-            Supervisor.WaitFor(() => File.Exists(pidFile) && Pid("ZenveRa") != 0 && Pid("PrivaRia") != 0);
+            Supervisor.WaitFor(() => new[] { "", "recorder", "PrivaRia" }.All(dir => File.Exists(Path.Combine(s.Install, dir, "pid.txt"))) && Pid("ZenveRa") != 0 && Pid("PrivaRia") != 0);
             var java = Args(Pid("javaw"));
             Assert.Contains($"-DadminUrl={s.Server.Url}", java);
             Assert.Contains(Path.Combine(s.Install, "processor", "pelvator-processor", "BOOT-INF", "lib", "app.jar"), java);
@@ -290,25 +292,36 @@ namespace Program.Tests.BelsaVik
             Process.GetProcessById(recorder).Kill();
             Supervisor.WaitFor(() => Pid("ZenveRa") is var now && now != 0 && now != recorder);
 
-            // A recorder heartbeat older than 5 minutes, seen on two checks, cycles the workers.
+            // A recorder heartbeat older than 5 minutes, seen on two checks, cycles the workers, also
+            // while the recorder that just exited waits for its restart.
             var stale = DateTimeOffset.UtcNow.AddMinutes(-10).ToUnixTimeSeconds();
             s.RecorderPipe.WriteLine(stale);
             Supervisor.WaitFor(() => s.Log().Contains("message: " + stale));
             recorder = Pid("ZenveRa");
             Assert.True(s.Packages.CheckComponentsRunning());
+            int Restarts() => Regex.Matches(s.Log(), @"Restarting\. \[name=RECORDER").Count;
+            var restarts = Restarts();
+            var ocr = Pid("PrivaRia");
+            Process.GetProcessById(recorder).Kill();
+            Supervisor.WaitFor(() => Restarts() > restarts);
             s.Packages.CheckComponentsRunning();
             Assert.Contains("No Hearbeat from ProcessName: Recorder", s.Log());
             Assert.DoesNotContain("No Hearbeat from ProcessName: Processor", s.Log());
-            Supervisor.WaitFor(() => Pid("ZenveRa") is var now && now != 0 && now != recorder);
+            Supervisor.WaitFor(() => Pid("ZenveRa") is var now && now != 0 && now != recorder && Pid("PrivaRia") is var o && o != 0 && o != ocr && Pid("javaw") != 0);
 
-            // Excluded: stopped and not started again; back to Normal: started.
+            // Excluded: stopped and not started again; back to Normal: started, leaving the program
+            // that now has the pid of the pid file left by the stopped Java.
             s.Generic = Supervisor.Parameters(false, 8, WorkingMode.Excluded);
             s.Listener.GetConfiguration();
             Thread.Sleep(5000);
             Assert.Equal(new[] { 0, 0, 0 }, new[] { Pid("ZenveRa"), Pid("PrivaRia"), Pid("javaw") });
+            using var other = Process.Start("sleep", "60");
+            File.WriteAllText(pidFile, other.Id.ToString());
             s.Generic = Supervisor.Parameters(false, 9);
             s.Listener.GetConfiguration();
             Supervisor.WaitFor(() => Pid("ZenveRa") != 0 && Pid("PrivaRia") != 0 && Pid("javaw") != 0);
+            Assert.False(other.HasExited);
+            other.Kill();
 
             // Switched off: stopped (Java by its pid.txt, the others by name) and not started again.
             s.Packages.SetAgentEnabled(false);
