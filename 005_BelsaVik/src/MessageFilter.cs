@@ -31,6 +31,7 @@ namespace BelsaVik
             {
                 WmCloseEvent?.Invoke(this, new EventArgs());
                 handled = true;
+                return;
             }
             handled = false;
         }

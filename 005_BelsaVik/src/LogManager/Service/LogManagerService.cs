@@ -29,6 +29,7 @@ public class LogManagerService : ILogManagerService, IDisposable
     {
         //Cancellation signal
         managerTimer.Tick -= ManagerTimer_Elapsed;
+        managerTimer.Stop();
     }
 
     /// <summary>

@@ -98,9 +98,9 @@ namespace BelsaVik.Ui.Tray
                 return;
             }
 
-            // The recording check comes before the null/empty and snooze checks, so a null status
-            // while enabled throws here rather than falling through to Normal.
-            if (status.Equals(_agentRecording + "\n"))
+            // The recording check comes before the null/empty and snooze checks, so recording shows
+            // even while the status is snoozed.
+            if (string.Equals(status, _agentRecording + "\n"))
             {
                 Update(Icon.Recording);
                 return;
