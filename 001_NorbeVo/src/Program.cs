@@ -78,8 +78,12 @@ namespace NorbeVo
       });
 
       // Must run before the main loop, which dereferences _updaterConfiguration; if the handler
-      // never runs, that field stays null and the loop throws.
-      await rootCommand.InvokeAsync(arguments, null);
+      // never runs (help, version or a parse error), the program ends with the parser's exit code.
+      var parseExitCode = await rootCommand.InvokeAsync(arguments, null);
+      if (_updaterConfiguration == null)
+      {
+        return parseExitCode;
+      }
 
       AppDomain.CurrentDomain.ProcessExit += ProcessExit!;
 

@@ -49,6 +49,12 @@ namespace Program.Tests.NorbeVo
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll").Append(typeof(Updater).Assembly.Location + ".config"))
                 File.Copy(file, Path.Combine(updaterDir, Path.GetFileName(file)));
 
+            // Help alone runs no pass.
+            using var help = Process.Start(new ProcessStartInfo("mono", "NorbeVo.exe --help") { WorkingDirectory = updaterDir, UseShellExecute = false });
+            Assert.True(help.WaitForExit(120000));
+            Assert.Equal(0, help.ExitCode);
+            Assert.True(File.Exists(Path.Combine(env.Root, "root", "Pelvator_Agent_0.9.0.zip")));
+
             using var updater = Process.Start(new ProcessStartInfo("mono", "NorbeVo.exe --register-task --config {}")
                 { WorkingDirectory = updaterDir, UseShellExecute = false });
             Assert.True(updater.WaitForExit(120000));
