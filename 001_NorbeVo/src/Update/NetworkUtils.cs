@@ -35,8 +35,7 @@ namespace NorbeVo.Update
       {
         using (WebClient client = new WebClient())
         {
-          // Returns only the file name, not the full path; on failure it still returns the name
-          // even though no file was written.
+          // Returns only the file name, not the full path; null on failure.
           localPath = Path.GetFileName(url);
           // Plain concatenation, so dest must already end with a path separator.
           var destination = dest + localPath;
@@ -49,6 +48,7 @@ namespace NorbeVo.Update
       catch (Exception e)
       {
         _logger.Error("Unable to download from remote: " + e.Message);
+        localPath = null;
       }
       return localPath;
     }

@@ -1440,6 +1440,7 @@ namespace NorbeVo.Update
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {

@@ -13,6 +13,7 @@ using NorbeVo.Registry;
 using NorbeVo.Update;
 using NorbeVo.Users;
 using Xunit;
+using VersionInstalled = NorbeVo.Configuration.VersionInstalled.VersionInstalled;
 
 namespace Program.Tests.NorbeVo
 {
@@ -40,6 +41,22 @@ namespace Program.Tests.NorbeVo
 
         private static string[] TaskPaths(TestEnv env) =>
             JArray.Parse(File.ReadAllText(Path.Combine(env.Root, "tasks.json"))).Select(task => (string)task["path"]).ToArray();
+
+        /// <summary>
+        /// ann signed in, as `who` lists her, with a profile; the powershell and shutdown stand-ins log
+        /// under env. Returns the variables it replaced.
+        /// </summary>
+        private static Dictionary<string, string> SignIn(TestEnv env)
+        {
+            Directory.CreateDirectory(Path.Combine(env.Users, "ann", "AppData"));
+            var who = env.Write("bin/who", "#!/bin/sh\necho 'ann      pts/1        2026-01-01 10:00'\n");
+            Process.Start("chmod", "+x " + who).WaitForExit();
+            var saved = new[] { "PATH", "POWERSHELL_LOG", "SHUTDOWN_LOG" }.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(who) + ":" + saved["PATH"]);
+            Environment.SetEnvironmentVariable("POWERSHELL_LOG", Path.Combine(env.Root, "powershell.log"));
+            Environment.SetEnvironmentVariable("SHUTDOWN_LOG", Path.Combine(env.Root, "shutdown.log"));
+            return saved;
+        }
 
         [Fact]
         public void RegisterTask_RegistersTheAdminTasksAndExits()
@@ -118,14 +135,7 @@ namespace Program.Tests.NorbeVo
             });
             server.Files["/files/" + Installer] = File.ReadAllBytes(zip);
             var updaterDir = Layout(env, server.Url);
-            Directory.CreateDirectory(Path.Combine(env.Users, "ann", "AppData"));
-            // The signed-in users, as `who` lists them.
-            var who = env.Write("bin/who", "#!/bin/sh\necho 'ann      pts/1        2026-01-01 10:00'\n");
-            Process.Start("chmod", "+x " + who).WaitForExit();
-            var saved = new[] { "PATH", "POWERSHELL_LOG", "SHUTDOWN_LOG" }.ToDictionary(name => name, Environment.GetEnvironmentVariable);
-            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(who) + ":" + saved["PATH"]);
-            Environment.SetEnvironmentVariable("POWERSHELL_LOG", Path.Combine(env.Root, "powershell.log"));
-            Environment.SetEnvironmentVariable("SHUTDOWN_LOG", Path.Combine(env.Root, "shutdown.log"));
+            var saved = SignIn(env);
             var cwd = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(updaterDir);
             try
@@ -192,6 +202,38 @@ namespace Program.Tests.NorbeVo
 
             Assert.Contains(@"Native host registered: SOFTWARE\Google\Chrome\",
                 File.ReadAllText(Directory.GetFiles(Path.Combine(env.Users, "Public"), "updater*.log").Single()));
+        }
+
+        [Fact]
+        public void UpdatePass_StopsAtAnInstallerThatDoesNotUnzip_AFailedDownloadGivesNoFile_AndTheMarkersStoreAgain()
+        {
+            using var env = new TestEnv();
+            const string url = "http://127.0.0.1:9";
+            var updaterDir = Layout(env, url);
+            env.Write("root/" + Installer, "cut short");
+            var saved = SignIn(env);
+            var cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(updaterDir);
+            try
+            {
+                var logger = new PelvatorMainLogger();
+                PluginInstaller.Init(logger);
+                var usersMonitor = new UsersMonitor(logger);
+                usersMonitor.GetUserPathsToInstall();
+                var updater = new Updater(ConfigurationParser.Parse<Config>("../../admin_config.json"), url, url, url, logger, usersMonitor.Users, null, usersMonitor);
+
+                Assert.False(updater.PrepareUpdate());
+                Assert.False(File.Exists(Path.Combine(env.Root, "shutdown.log")));
+                Assert.Null(new NetworkUtils(url, logger, null).Download(env.Root + "/", url + "/" + Installer));
+                var installed = new VersionInstalled { Version = "020001" };
+                installed.Store(env.Root, true);
+                installed.Store(env.Root, true);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+                foreach (var pair in saved) Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+            }
         }
     }
 }

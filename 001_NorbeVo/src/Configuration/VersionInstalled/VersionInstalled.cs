@@ -32,7 +32,7 @@ public class VersionInstalled
 
 		if (sendNotification)
 		{
-			File.Create(path + AgentUpdatedFile);
+			using (File.Create(path + AgentUpdatedFile)){}
 		}
 		
 		// Disposing the handle at once lets the following WriteAllText open the same file.
