@@ -1054,9 +1054,9 @@ namespace NorbeVo.Update
             var configuration = BuildInstallerConfigurationParam(UpdateModeArg, components, Directory.GetParent(Paths.GetRootPath()).ToString());
             var configurationParam = new UpdaterConfiguration(user.InstallerInfo?.Name,
                 UpdateMode.SelfUpdate, configuration);
-            PerformUpdate(user, configurationParam, "");
+            var exitCode = PerformUpdate(user, configurationParam, "");
 
-            return true;
+            return exitCode == 0;
         }
 
         private void ComponentUpdate(User user)
