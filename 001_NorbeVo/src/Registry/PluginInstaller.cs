@@ -285,6 +285,7 @@ public class PluginInstaller
                 {
                     extensionKey = registry.CreateSubKey(i + "\\" + registryKeyPath, true);
                 }
+                using (extensionKey)
                 if (extensionKey != null)
                 {
                     // Value names that are not integers are ignored both here and when choosing a
@@ -338,7 +339,7 @@ public class PluginInstaller
         {
             if (userSID.Equals(i, StringComparison.OrdinalIgnoreCase))
             {
-                var extensionKey = registry.OpenSubKey(i + "\\" + registryKeyPath, true);
+                using var extensionKey = registry.OpenSubKey(i + "\\" + registryKeyPath, true);
                 if (extensionKey != null)
                 {
                     var currentValues = new Dictionary<int, string>();

@@ -12,7 +12,11 @@ public static class RegEdit
     /// Reads the key's default (unnamed) value. A missing key gives null, but a missing default
     /// value makes ToString throw.
     /// </summary>
-    public static string GetValue(object regClass, string key) => GetRegistryKey(regClass, key)?.GetValue(String.Empty).ToString();
+    public static string GetValue(object regClass, string key)
+    {
+        using var registryKey = GetRegistryKey(regClass, key);
+        return registryKey?.GetValue(String.Empty).ToString();
+    }
     
     /// <summary>
     /// A substring match, not equality.
@@ -21,7 +25,7 @@ public static class RegEdit
 
     public static bool WriteValue(object regClass, string key, string value)
     {
-        var registryKey = GetRegistryKey(regClass, key, true);
+        using var registryKey = GetRegistryKey(regClass, key, true);
         if (registryKey == null)
         {
             return false;
@@ -50,9 +54,10 @@ public static class RegEdit
     /// </summary>
     public static bool CreateKey(object regClass, string key)
     {
-        if (GetRegistryKey(regClass, key, true) == null)
+        using var registryKey = GetRegistryKey(regClass, key, true);
+        if (registryKey == null)
         {
-            (regClass as RegistryKey)?.CreateSubKey(key);
+            (regClass as RegistryKey)?.CreateSubKey(key)?.Dispose();
             return true;
         }
 
