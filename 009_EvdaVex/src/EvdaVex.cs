@@ -219,7 +219,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             //  if Bootstrapper-stop in progress, we must wait otherwise we will fail
@@ -227,7 +227,7 @@ namespace EvdaVex
             if (!WaitForPreviousToFinish(logger))
             {
                 Environment.ExitCode = -1;
-                return 0;
+                return Environment.ExitCode;
             }
 
 
@@ -248,7 +248,7 @@ namespace EvdaVex
                 // time, a newly started instance still sees this one and keeps waiting in
                 // WaitForPreviousToFinish.
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
             
             // This branch logs the PelvatorStart name, but it constructs PelvatorStart with the
@@ -264,7 +264,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.PelvatorEnableTasks)
@@ -278,7 +278,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
             
             if (shellArgs.PelvatorAgentDisabled)
@@ -292,7 +292,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.PelvatorStop)
@@ -310,7 +310,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.PromtailStop)
@@ -324,7 +324,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.PromtailStart)
@@ -338,7 +338,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.PelvatorStopNoPerfGuard)
@@ -352,7 +352,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.PelvatorUserStopNoPerfGuard)
@@ -366,7 +366,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             // Either no-PerfGuard start flag runs the same PelvatorStartNoPerfGuard command.
@@ -381,7 +381,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.UpdaterStopUser)
@@ -395,7 +395,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
             
             if (shellArgs.UpdaterStop)
@@ -409,7 +409,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
             
             if (shellArgs.BootstrapperStop) 
@@ -423,7 +423,7 @@ namespace EvdaVex
                 } 
  
                 Thread.Sleep(5 * 1000); 
-                return 0; 
+                return Environment.ExitCode; 
             } 
  
             if (shellArgs.Uninstall)
@@ -475,18 +475,18 @@ namespace EvdaVex
                 // This restore step runs before the client and cache are removed.
                 userSpaceManager.PelvatorRestore();
 
-                if (userSpaceManager.RemoveClient())
+                if (!userSpaceManager.RemoveClient())
                 {
                     Environment.ExitCode = -1;
                 }
 
-                if (adminSpaceManager.RemoveCache())
+                if (!adminSpaceManager.RemoveCache())
                 {
                     Environment.ExitCode = -1;
                 }
 
                 // RemoveAdminSpace is only called when a non-empty work directory was given.
-                if (workDir != string.Empty && adminSpaceManager.RemoveAdminSpace(workDir))
+                if (workDir != string.Empty && !adminSpaceManager.RemoveAdminSpace(workDir))
                 {
                     Environment.ExitCode = -1;
                 }
@@ -496,7 +496,7 @@ namespace EvdaVex
                 userSpaceManager.CleanChromeRegistryForUsers();
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.UpdateUserSpace)
@@ -509,13 +509,13 @@ namespace EvdaVex
 
                 var userSpaceManager = new UserSpaceManager(logger);
 
-                if (userSpaceManager.UpdateUrl(workDir))
+                if (!userSpaceManager.UpdateUrl(workDir))
                 {
                     Environment.ExitCode = -1;
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             // The proxy step does not return, so a later ForceReset or RegisterTasks flag in the
@@ -560,7 +560,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             if (shellArgs.RegisterTasks)
@@ -637,7 +637,7 @@ namespace EvdaVex
                 }
 
                 Thread.Sleep(5 * 1000);
-                return 0;
+                return Environment.ExitCode;
             }
 
             return 0;

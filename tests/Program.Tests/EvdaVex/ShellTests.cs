@@ -16,13 +16,14 @@ namespace Program.Tests.EvdaVex
 
         public Shell() => Environment.SetEnvironmentVariable("SCHTASKS_STORE", Path.Combine(Env.Root, "tasks.json"));
 
-        public void Run(params string[] args)
+        public int Run(params string[] args)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EvdaVex.exe");
             var info = new ProcessStartInfo("mono", $"\"{exe}\" {string.Join(" ", args)}") { UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             using var process = Process.Start(info);
             process.WaitForExit();
+            return process.ExitCode;
         }
 
         /// <summary>
@@ -197,7 +198,7 @@ namespace Program.Tests.EvdaVex
             var cache = shell.Env.Write(@"Users\Public\PelvatorCache\StaticNetwork.json", "{}");
             shell.Tasks(("PelvatorAdmin", true, false), ("SolreRo", true, false), ("ZenveRa_u", true, false), ("Other", true, false));
 
-            shell.Run("--uninstall", "--work-dir", install);
+            Assert.Equal(0, shell.Run("--uninstall", "--work-dir", install));
 
             Assert.Equal("--restore", File.ReadAllText(Path.Combine(shell.Env.Root, "restored")).Trim());
             Assert.Equal(new[] { "Other" }, shell.Stored());
@@ -223,8 +224,7 @@ namespace Program.Tests.EvdaVex
             var second = shell.Env.Write(@"Users\b\AppData\Roaming\ZenveRa\logger\promtail_config.yaml", "url: @ServerUrl@/push");
             shell.Tasks(("PelvatorAdmin", false, false), ("SolreRo", false, false));
 
-            shell.Run(option);
-
+            Assert.Equal(0, shell.Run(option));
             Assert.Equal("url: http://127.0.0.1:1/srv/push", File.ReadAllText(first));
             Assert.Equal("url: http://127.0.0.1:1/srv/push", File.ReadAllText(second));
             Assert.Equal(option.StartsWith("--update-userspace") ? new string[0] : new[] { "PelvatorAdmin" }, shell.Enabled());
@@ -241,6 +241,13 @@ namespace Program.Tests.EvdaVex
 
             Assert.False(File.Exists(stored));
             Assert.True(File.Exists(Path.Combine(work, "restart")));
+        }
+
+        [Fact]
+        public void ACommandThatFailsEndsWithAFailureCode()
+        {
+            using var shell = new Shell();
+            Assert.NotEqual(0, shell.Run("--force-reset", "--work-dir", Path.Combine(shell.Env.Root, "missing")));
         }
 
         [Fact]
