@@ -628,6 +628,8 @@ namespace EvdaVex
                         var workDir = shellArgs.WorkDir.Replace("\"", string.Empty);
 
                         logger.Info($"Wordir path : {workDir}");
+
+                        AddFirefoxPluginToRegistry(workDir, logger);
                     }
                 }
                 catch (Exception ex)
@@ -711,7 +713,7 @@ namespace EvdaVex
                 var pathToFetchFrom = workdir + "\\Plugins\\PELVATOR-ai-firefox.xpi";
                 var version = "2024.6.2";
                 var subkey =
-                    $"SOFTWARE\\Wow6432Node\\Mozilla\\Firefox\\Extensions{FirefoxExtensionId}";
+                    $"SOFTWARE\\Wow6432Node\\Mozilla\\Firefox\\Extensions\\{FirefoxExtensionId}";
                 using (var newKey = Registry.LocalMachine.CreateSubKey(subkey))
                 {
                     newKey?.SetValue("path", pathToFetchFrom, RegistryValueKind.String);

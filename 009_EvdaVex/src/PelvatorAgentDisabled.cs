@@ -57,7 +57,7 @@ public class PelvatorAgentDisabled : PelvatorAction
                 // enumerated.
                 foreach (var task in service.AllTasks.Where(task => userTasks.Any(s => task.Name.Contains(s))).ToList())
                 {
-                    if (!UpdateScheduledTask($"/change /tn \"{task.Name}\" /Disable"))
+                    if (!UpdateScheduledTask($"/change /tn \"{task.Path}\" /Disable"))
                     {
                         result = false;
                     }

@@ -34,7 +34,7 @@ public class PelvatorEnableTasks : PelvatorAction
             {
                 foreach (var task in service.AllTasks.Where(task => userTasks.Any(s => task.Name.Contains(s))).ToList())
                 {
-                    if (!UpdateScheduledTask($"/change /tn \"{task.Name}\" /Enable"))
+                    if (!UpdateScheduledTask($"/change /tn \"{task.Path}\" /Enable"))
                     {
                         result = false;
                     }

@@ -62,7 +62,7 @@ public class PluginUninstaller
             {
                 // The key is opened writable so a value can be deleted. A missing policy key
                 // returns null and is skipped.
-                RegistryKey key = regKeysmth.OpenSubKey(subKeyName + "\\" + registryKeyPath, true);
+                using RegistryKey key = regKeysmth.OpenSubKey(subKeyName + "\\" + registryKeyPath, true);
                 if (key != null)
                 {
                     Dictionary<int, string> entries = new Dictionary<int, string>();

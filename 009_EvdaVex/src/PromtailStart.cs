@@ -27,10 +27,10 @@ namespace EvdaVex
                     // while the TaskService is still open.
                     foreach (var task in tasks.ToList())
                     {
-                        UpdateScheduledTask($"/change /tn \"{task.Name}\" /Enable");
+                        UpdateScheduledTask($"/change /tn \"{task.Path}\" /Enable");
                         // The task is enabled before it is run, since a disabled task cannot be
                         // started.
-                        UpdateScheduledTask($"/run /tn \"{task.Name}\"");
+                        UpdateScheduledTask($"/run /tn \"{task.Path}\"");
                     }
                 }
 

@@ -26,8 +26,8 @@ namespace EvdaVex
                     {
                         // The running instance is ended first and the task is then disabled, so
                         // the trigger cannot start it again.
-                        UpdateScheduledTask($"/end /tn \"{task.Name}\"");
-                        UpdateScheduledTask($"/change /tn \"{task.Name}\" /Disable");
+                        UpdateScheduledTask($"/end /tn \"{task.Path}\"");
+                        UpdateScheduledTask($"/change /tn \"{task.Path}\" /Disable");
                     }
                 }
 

@@ -19,8 +19,8 @@ namespace EvdaVex
             {
                 string taskExecPath = Path.Combine(AdminRootPathProvider.RootPath, "periodicals", "updater", "NorbeVo.exe");
                 _logger.Info($"Execute register tasks {taskExecPath}");
-                // Standard output is redirected but never read, so output large enough to fill the
-                // pipe buffer could block the child while WaitForExit waits with no timeout.
+                // Standard output is redirected and read to its end before the wait, so output that
+                // fills the pipe buffer cannot block the child.
                 var proc = new Process
                 {
                     StartInfo = new ProcessStartInfo
@@ -34,6 +34,7 @@ namespace EvdaVex
                     }
                 };
                 proc.Start();
+                proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
                 // Returns true once the process exits, whatever its exit code; false only when the
                 // start throws.

@@ -162,6 +162,7 @@ namespace EvdaVex
                     }
                 };
                 proc.Start();
+                proc.StandardOutput.ReadToEnd();
                 // Waits with no timeout and ignores the exit code; true means only that the tool
                 // was started and has exited.
                 proc.WaitForExit();
