@@ -115,6 +115,9 @@ public class MyHost : Host
             if (process.Id == currentProcess.Id)
                 continue;
          var   cmdLineProcess = ProcessUtils.GetCommandLine(process);
+            // A host whose command line can't be read can't be matched to an extension.
+            if (cmdLineProcess == null)
+                continue;
             
              // Each other instance's ID is extracted with the same rules as this process's, so the
              // two IDs compare like for like.

@@ -55,6 +55,10 @@ namespace Program.Tests.ObveLix
         public void StartingForAnExtensionEndsItsOlderHostAndTakesThatBrowsersPipes()
         {
             using var env = new TestEnv();
+            // A host that has ended and is not yet reaped: found by its name, its command line gone.
+            var ended = Path.Combine(Directory.CreateDirectory(Path.Combine(env.Root, "ended")).FullName, "ObveLix");
+            File.Copy("/bin/true", ended);
+            using var reaper = Process.Start("/bin/sh", $"-c \"$0 & exec sleep 60\" {ended}");
             var older = Start(env, $"chrome-extension://{ChromeId}/");
             WaitFor(() => Directory.Exists(Path.Combine(env.Users, "Public", "PelvatorCache", "logs")) && Log(env, ChromeId).Contains("pipe wait"));
             var edge = Start(env, $"chrome-extension://{EdgeId}/ --parent-window=0");
@@ -68,6 +72,7 @@ namespace Program.Tests.ObveLix
             Assert.Equal(2, Count(Log(env, ChromeId), "Create named pipe: pelvator_chrome_configuration_" + Hash));
             Stop(edge);
             Stop(host);
+            reaper.Kill();
         }
 
         [Fact]
