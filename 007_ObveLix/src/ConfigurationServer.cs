@@ -53,6 +53,7 @@ public class ConfigurationServer : IDisposable
     private void Read()
     {
         var message = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
         while (true)
         {
             // Reconnects whenever no client is attached; a failed attempt retries on the next loop
@@ -67,7 +68,10 @@ public class ConfigurationServer : IDisposable
 
             var readBuffer = new byte[1024];
             var amountRead = _pipe?.Read(readBuffer, 0, readBuffer.Length) ?? 0;
-            var content = Encoding.UTF8.GetString(readBuffer, 0, amountRead);
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(readBuffer.Length)];
+            // The decoder keeps the first bytes of a character split between two reads for the
+            // next one; the read that ends a message flushes it.
+            var content = new string(chars, 0, decoder.GetChars(readBuffer, 0, amountRead, chars, 0, amountRead != 1024));
             // A full 1024-byte read is taken to mean more data follows, so it is buffered. A
             // shorter read ends the message. A message of exactly 1024 bytes waits for the next
             // read before it is parsed.

@@ -101,9 +101,8 @@ internal class Program
             else if (arg.Contains("--unregister"))
             {
                 Host.Unregister();
-                // Exits after unregistering, so Listen is never reached. The exit code is 1 even
-                // on success.
-                Environment.Exit(1);
+                // Exits after unregistering, so Listen is never reached.
+                Environment.Exit(0);
             }
         }
 

@@ -128,7 +128,7 @@ namespace Program.Tests.ObveLix
                 Assert.Equal(new[] { $"chrome-extension://{ChromeId}/" }, json["allowed_origins"].Select(origin => (string)origin));
                 Assert.All(keys, key => Assert.Contains(manifest, File.ReadAllText(Path.Combine(key, "values.xml"))));
 
-                Assert.Equal(1, Run("--unregister"));
+                Assert.Equal(0, Run("--unregister"));
                 Assert.All(keys, key => Assert.False(Directory.Exists(key)));
             }
             finally
