@@ -963,6 +963,10 @@ namespace NorbeVo.Update
             catch (Exception exc)
             {
                 _logger.Error($"Download Installer error " + exc.Message);
+                // An installer that doesn't unzip is removed, as one that fails the checksum is, so
+                // the next pass downloads it again.
+                Files.RemoveWithName(dir, Path.GetFileName(user.InstallerInfo?.DownloadUrl ?? user.InstallerInfo?.Name), out error);
+                LogErrorForInstallerRemoval(error);
                 Environment.Exit(1);
             }
         }
