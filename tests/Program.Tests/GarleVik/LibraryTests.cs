@@ -4,7 +4,9 @@ using GarleVik.Container;
 using GarleVik.FileSystem;
 using GarleVik.Log;
 using GarleVik.Network;
+using GarleVik.Utils;
 using GarleVik.Version;
+using GarleVik.zmq;
 using TalvaNor.Configuration;
 using TalvaNor.Database.Models;
 using Xunit;
@@ -13,6 +15,10 @@ namespace Program.Tests.GarleVik
 {
     public class LibraryTests
     {
+        // The supervisor's end of the pipe stays open for the run: under Mono the library's reader
+        // doesn't see it close and would read nothing in a loop.
+        private static System.IO.Pipes.NamedPipeClientStream _supervisor;
+
         [Fact]
         public void LogFileGetsTheLinesTheLevelSwitchLetsThrough()
         {
@@ -46,6 +52,22 @@ namespace Program.Tests.GarleVik
             Serilog.Log.CloseAndFlush();
 
             Assert.Contains(Directory.GetFiles(Path.Combine(env.Root, "logs")), f => File.ReadAllText(f).Contains("after the limit"));
+        }
+
+        [Fact]
+        public void SupervisorPipeTakesTwoMessagesWrittenAtOnce()
+        {
+            var pipe = _supervisor = new System.IO.Pipes.NamedPipeClientStream("supervisor_" + StringUtils.Sha256Hash(Environment.UserDomainName + "\\" + Environment.UserName));
+            var connecting = Task.Run(() => pipe.Connect(30000));
+            var listener = new MessageListener((PipeOutputMessageType)1, new PelvatorMainLogger());
+            connecting.Wait();
+            var bytes = System.Text.Encoding.UTF8.GetBytes("{\"MessageType\":0,\"Content\":\"a\"}{\"MessageType\":1,\"Content\":\"b\"}");
+            pipe.Write(bytes, 0, bytes.Length);
+
+            string content = null;
+            Task.Run(() => listener.WaitForMessages(c => { content = c; listener.Terminate(); })).Wait(5000);
+            listener.Terminate();
+            Assert.Equal("b", content);
         }
 
         [Fact]

@@ -22,8 +22,7 @@ namespace ZenveRa.NamedPipes
         private NamedPipeServerStream _pipe;
 
         /// <summary>
-        /// Static and shared by all instances; it is touched from the reader thread and from
-        /// getData without a common lock.
+        /// Static and shared by all instances; the reader thread and getData take its lock.
         /// </summary>
         private static Dictionary<PipeOutputMessageType, MessagePipeSupervisor> data = new Dictionary<PipeOutputMessageType, MessagePipeSupervisor>();
 
@@ -47,8 +46,9 @@ namespace ZenveRa.NamedPipes
 
         public void InitCollecting()
         {
-            // The reader loop never ends on its own; it stops only when Connect fails.
-            var myNewThread = new Thread(readData);
+            // The reader loop never ends on its own; it stops only when Connect fails. Its thread is
+            // a background one, so it doesn't keep the process alive.
+            var myNewThread = new Thread(readData) { IsBackground = true };
             myNewThread.Start();
         }
 
@@ -80,6 +80,9 @@ namespace ZenveRa.NamedPipes
         public void readData()
         {
             var builder = new StringBuilder();
+            var decoder = Encoding.UTF8.GetDecoder();
+            int depth = 0;
+            bool inString = false, escaped = false;
             // The lock is taken again on each pass, so getData and other callers can interleave
             // between reads.
             while (true)
@@ -90,42 +93,50 @@ namespace ZenveRa.NamedPipes
 
                     var buffer = new byte[1024];
                     var numBytes = _pipe.Read(buffer, 0, buffer.Length);
-                    var readed = Encoding.UTF8.GetString(buffer, 0, numBytes);
+                    // One decoder for the stream, so a multi-byte UTF-8 character split across two
+                    // reads is rebuilt.
+                    var readed = new char[decoder.GetCharCount(buffer, 0, numBytes)];
+                    decoder.GetChars(buffer, 0, numBytes, readed, 0);
 
-                    // A full 1024-byte read means the message may continue, so the text is kept
-                    // and the next read is appended. A message of exactly 1024 bytes waits for the
-                    // following read before it is parsed.
-                    if (numBytes == 1024)
+                    // A message is a JSON object: it ends where its outer brace closes, however the
+                    // reads split or join the messages; braces inside strings don't count.
+                    foreach (var c in readed)
                     {
-                        builder.Append(readed);
-                        continue;
-                    }
+                        builder.Append(c);
+                        if (escaped || inString && c == '\\')
+                            escaped = !escaped;
+                        else if (c == '"')
+                            inString = !inString;
+                        else if (!inString && (c == '{' || c == '}'))
+                            depth += c == '{' ? 1 : -1;
+                        if (inString || c != '}' || depth != 0)
+                            continue;
 
-                    // A short read ends the message; the whole buffer is parsed as one JSON
-                    // object.
-                    builder.Append(readed);
+                        try
+                        {
+                            var pipeMessage = JsonConvert.DeserializeObject<MessagePipeSupervisor>(builder.ToString());
 
-                    try
-                    {
-                        var pipeMessage = JsonConvert.DeserializeObject<MessagePipeSupervisor>(builder.ToString());
+                            // Only the newest message of each type is kept; an older unread one is
+                            // replaced. getData takes from another thread.
+                            lock (data)
+                            {
+                                if (data.ContainsKey(pipeMessage.MessageType))
+                                    data.Remove(pipeMessage.MessageType);
 
-                        // Only the newest message of each type is kept; an older unread one is
-                        // replaced.
-                        if (data.ContainsKey(pipeMessage.MessageType))
-                            data.Remove(pipeMessage.MessageType);
-
-                        data.Add(pipeMessage.MessageType, pipeMessage);
-                    }
-                    catch (Exception)
-                    {
-                        _logger.Error($"Cant process msg : {builder}");
-                    }
-                    finally
-                    {
-                        // The buffer is reset on success and on failure, so a bad message never
-                        // leaks into the next one.
-                        builder = new StringBuilder();
-                        Thread.Sleep(1);
+                                data.Add(pipeMessage.MessageType, pipeMessage);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            _logger.Error($"Cant process msg : {builder}");
+                        }
+                        finally
+                        {
+                            // The buffer is reset on success and on failure, so a bad message never
+                            // leaks into the next one.
+                            builder = new StringBuilder();
+                            Thread.Sleep(1);
+                        }
                     }
                 }
         }
@@ -137,11 +148,14 @@ namespace ZenveRa.NamedPipes
         public static MessagePipeSupervisor getData(PipeOutputMessageType messageType)
         {
             MessagePipeSupervisor output = null;
-            if (data.ContainsKey(messageType))
+            lock (data)
             {
-                var row = data[messageType];
-                data.Remove(messageType);
-                output = row;
+                if (data.ContainsKey(messageType))
+                {
+                    var row = data[messageType];
+                    data.Remove(messageType);
+                    output = row;
+                }
             }
 
             return output;
