@@ -26,6 +26,7 @@ namespace Program.Tests.GarleVik
             PelvatorMainLogger.ConfigureLogger(Path.Combine(env.Root, "logs", "app.log"));
             ILogger logger = new PelvatorMainLogger();
             logger.Info("first info");
+            Serilog.Log.Information("a {X}", 1);
             PelvatorMainLogger.SetLogLevel(LogLevel.Warn);
             logger.Info("dropped info");
             logger.Error("kept error");
@@ -37,6 +38,7 @@ namespace Program.Tests.GarleVik
             Assert.Contains("[INFO]", text);
             Assert.Contains("LibraryTests.cs", text);
             Assert.Contains("first info", text);
+            Assert.Contains("> a 1", text);
             Assert.Contains("kept error", text);
             Assert.DoesNotContain("dropped info", text);
         }

@@ -43,7 +43,7 @@ namespace GarleVik.Log
             output.Write("> ");
 
             // 5. Zpráva (Message)
-            output.Write(logEvent.MessageTemplate.ToString());
+            logEvent.RenderMessage(output);
 
             // Nový řádek pro každou zprávu
             output.Write(Environment.NewLine);
