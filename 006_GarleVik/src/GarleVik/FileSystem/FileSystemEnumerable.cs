@@ -82,9 +82,9 @@ namespace GarleVik.FileSystem
 
                 foreach (var dir in _root.EnumerateDirectories("*", SearchOption.TopDirectoryOnly))
                 {
-                    // Subenumerables are created without the logger, so path-length errors below
-                    // the root are not logged.
-                    var subEnumerable = new FileSystemEnumerable(dir, _patterns, _option);
+                    // Subenumerables get the logger, so path-length errors below the root are
+                    // logged too.
+                    var subEnumerable = new FileSystemEnumerable(dir, _patterns, _option) { _logger = _logger };
 
                     foreach (var info in subEnumerable)
                         yield return info;

@@ -31,7 +31,7 @@ namespace GarleVik.Users
             users.AddRange(_terminal.GetActiveUsers());
             users.AddRange(_wmi.GetActiveUsers());
             _logger.Debug($"Found active users: {String.Join(", ", users)}");
-            return users.Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().Select(user => user.Split('\\').Last()).ToList();
+            return users.Where(s => !string.IsNullOrWhiteSpace(s)).Select(user => user.Split('\\').Last()).Distinct().ToList();
         }
     }
 }
