@@ -36,9 +36,9 @@ namespace GarleVik
         static void setPath()
         {
             var path = PathUtil.GetVolumenDriveForUsersCatalog();
-            pelvatorCachePath = Path.Combine(path, @"Public\PelvatorCache\" + "Network" + @"\");
-            if (!Directory.Exists(pelvatorCachePath))
-                Directory.CreateDirectory(pelvatorCachePath);
+            var catalogPath = Path.Combine(path, @"Public\PelvatorCache\" + "Network" + @"\");
+            if (!Directory.Exists(catalogPath))
+                Directory.CreateDirectory(catalogPath);
             path = PathUtil.GetVolumenDriveForUsersCatalog();
             pelvatorCachePath = Path.Combine(path, @"Public\PelvatorCache\" + "Network" + @"\" + "Network.json");
         }

@@ -54,9 +54,11 @@ namespace GarleVik.FileSystem
                     yield break;
                 }
 
+                var seen = new HashSet<string>();
                 foreach (FileSystemInfo file in files)
                 {
-                    yield return file;
+                    if (seen.Add(file.FullName))
+                        yield return file;
                 }
 
                 if (_option != SearchOption.AllDirectories)

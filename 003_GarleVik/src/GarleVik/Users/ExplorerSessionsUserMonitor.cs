@@ -48,6 +48,7 @@ namespace GarleVik.Users
                 processList = searcher.Get();
             }
             // Process the query results
+            using (processList)
             foreach (ManagementObject obj in processList.OfType<ManagementObject>())
             {
                 var argList = new object[] { string.Empty, string.Empty };
