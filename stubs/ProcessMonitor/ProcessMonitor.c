@@ -1,5 +1,5 @@
 /* Stand-in for ProcessMonitor.dll, the agent's native process sampler (not in the repo), built by
- * 010_TalvaNor/TalvaNor.csproj into libProcessMonitor.so. InitProcess samples every process from
+ * TalvaNor/TalvaNor.csproj into libProcessMonitor.so. InitProcess samples every process from
  * /proc once a second, forever, on a thread of its own; GetProcesses answers the last full sample
  * (NULL before the first) as 1000 rows of PELVATOR_PROCESS, the layout TalvaNor.Process.PELVATOR_PROCESS
  * reads; unused rows have PID 0. CPU is a percent of the whole machine, IO the KB read and written per second, memory
