@@ -145,16 +145,16 @@ namespace HodRestoreTool
 		private List<string> GetWin32Users()
 		{
 			var users = new List<string>();
-			var theSelectQuery = new SelectQuery("Win32_Account");
-			using (var searcher = new ManagementObjectSearcher(theSelectQuery))
+			var query = new SelectQuery("Win32_Account");
+			using (var searcher = new ManagementObjectSearcher(query))
 			{
-				foreach (ManagementObject usr in searcher.Get())
+				foreach (ManagementObject account in searcher.Get())
 				{
 					// Accounts whose Name is missing, empty or not a string are skipped.
-					var s = usr["Name"];
-					if (!string.IsNullOrEmpty(s as string))
+					var name = account["Name"];
+					if (!string.IsNullOrEmpty(name as string))
 					{
-						users.Add((string) s);
+						users.Add((string) name);
 					}
 				}
 			}
