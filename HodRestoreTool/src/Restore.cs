@@ -76,16 +76,16 @@ namespace HodRestoreTool
 			RemoveLogs(HodDatabase.Patterns);
 		}
 
-		private static string GetLogin(string s)
+		private static string GetLogin(string loginWithDomain)
 		{
-			var index = s.IndexOf("\\", StringComparison.Ordinal);
+			var index = loginWithDomain.IndexOf("\\", StringComparison.Ordinal);
 
 			if (index <= -1)
 			{
-				return s;
+				return loginWithDomain;
 			}
 
-			return s.Substring(index + 1, s.Length - index - 1);
+			return loginWithDomain.Substring(index + 1, loginWithDomain.Length - index - 1);
 		}
 
 		private void RemoveLogs(List<string> patterns)
@@ -104,7 +104,7 @@ namespace HodRestoreTool
 			var wmiSessionsUsers = _wmiSessionsUserMonitor.GetActiveUsers();
 			// Names from all four sources are merged and stripped of any domain prefix. They are
 			// then deduplicated so each login is processed only once.
-			var sids = terminalUsers
+			var logins = terminalUsers
 				.Union(explorers)
 				.Union(wmiSessionsUsers)
 				.Union(winUsers)
@@ -112,9 +112,9 @@ namespace HodRestoreTool
 				.Distinct()
 				.ToList();
 
-			foreach (var sid in sids)
+			foreach (var login in logins)
 			{
-				var userPath = UserUtils.GetAppDataDirPath(sid);
+				var userPath = UserUtils.GetAppDataDirPath(login);
 				// Skip users with no profile path or no app data folder. The path is built by
 				// string concatenation, so _pelvatorAppDataDir must carry its own leading separator.
 				if (string.IsNullOrEmpty(userPath) || !Directory.Exists(userPath + _pelvatorAppDataDir))
