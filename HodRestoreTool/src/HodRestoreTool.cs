@@ -13,7 +13,7 @@ namespace HodRestoreTool
         {
             // Configure the log file before anything logs, because Restore does all its work
             // inside its constructor. The file sits in Public\PelvatorCache\logs on the users drive.
-            GarleVik.Log.PelvatorMainLogger.ConfigureLogger(System.IO.Path.Combine(GarleVik.Utils.PathUtil.GetVolumenDriveForUsersCatalog(), @"Public\PelvatorCache\logs\hodRestore.log"));
+            PelvatorMainLogger.ConfigureLogger(System.IO.Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), @"Public\PelvatorCache\logs\hodRestore.log"));
             var logger = new PelvatorMainLogger();
             var restore = new Restore(logger);
             var result = restore.Initialized;

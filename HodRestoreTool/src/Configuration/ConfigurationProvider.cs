@@ -8,12 +8,12 @@ namespace HodRestoreTool.Configuration
     public static class ConfigurationProvider
     {
         private const string ConfigurationFile = "../admin_config.json";
-        private static GarleVik.Configuration.RuntimeConfiguration.UpdateConfiguration _configuration;
+        private static UpdateConfiguration _configuration;
 
         /// <summary>
         /// Loaded on first call and cached; later calls return the same instance.
         /// </summary>
-        public static GarleVik.Configuration.RuntimeConfiguration.UpdateConfiguration Get()
+        public static UpdateConfiguration Get()
         {
             if (_configuration == null)
             {
