@@ -16,9 +16,8 @@ namespace HodRestoreTool
             PelvatorMainLogger.ConfigureLogger(System.IO.Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), @"Public\PelvatorCache\logs\hodRestore.log"));
             var logger = new PelvatorMainLogger();
             var restore = new Restore(logger);
-            var result = restore.Initialized;
 
-            logger.Info($"Pelvator Hod Restore tool is set to {result}");
+            logger.Info($"Pelvator Hod Restore tool is set to {restore.Initialized}");
         }
     }
 }

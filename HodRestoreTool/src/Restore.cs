@@ -44,7 +44,8 @@ namespace HodRestoreTool
 			var updateConfiguration = ConfigurationProvider.Get();
 			_pelvatorAppDataDir = updateConfiguration.AppDataPath;
 			_logger = logger;
-			var userUtils = new UserUtils(_logger);
+			// Sets the logger that UserUtils' static methods use.
+			new UserUtils(_logger);
 
 			_terminalSessionUserMonitor = new TerminalSessionUserMonitor(_logger);
 
