@@ -53,7 +53,7 @@ namespace HodRestoreTool
 
 			_wmiSessionsUserMonitor = new WmiSessionsUserMonitor(_logger);
 
-			GetHodDbPaths();
+			RestoreEveryUser();
 		}
 
 		private void RestoreConfiguration()
@@ -97,7 +97,7 @@ namespace HodRestoreTool
 			}
 		}
 
-		private void GetHodDbPaths()
+		private void RestoreEveryUser()
 		{
 			var winUsers = GetWin32Users();
 			var terminalUsers = _terminalSessionUserMonitor.GetActiveSessionUsers();
