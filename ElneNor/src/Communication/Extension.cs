@@ -3,7 +3,7 @@ namespace ElneNor.Communication
 	using Newtonsoft.Json;
 
 	/// <summary>
-	/// One add-on found in one browser; the JSON names are what the admin server receives.
+	/// One add-on found in one browser; the JSON names are what the status endpoint of the server URL receives.
 	/// </summary>
 	public class Extension
 	{

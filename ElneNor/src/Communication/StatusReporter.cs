@@ -7,16 +7,16 @@ namespace ElneNor.Communication
 	public class StatusReporter
 	{
 		/// <summary>
-		/// Appended directly to the admin URL, so a trailing slash on that URL gives a double
+		/// Appended directly to the server URL, so a trailing slash on that URL gives a double
 		/// slash.
 		/// </summary>
 		private const string Endpoint = "/api/agent/status";
 
 		private readonly string _endpoint;
 
-		public StatusReporter(string adminUrl)
+		public StatusReporter(string serverUrl)
 		{
-			this._endpoint = adminUrl + Endpoint;
+			this._endpoint = serverUrl + Endpoint;
 		}
 
 		/// <summary>
