@@ -191,7 +191,7 @@ namespace ElneNor
                 // SendStatus logs its own failures. The same user list from startup is sent every
                 // five minutes.
                 _extensionVersionProvider.SendStatus(_currentUsers);
-                Task.Delay(5 * 60 * 1000).Wait();
+                Task.Delay(5 * MinToMsFactor).Wait();
             }
         }
 
