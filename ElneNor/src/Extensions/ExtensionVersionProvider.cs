@@ -72,23 +72,23 @@ namespace ElneNor.Extensions
 				{
 					Status status = new Status { UserName = user, Extensions = new List<Extension>() };
 
-					Extension chromeVersion = this.CheckChromeExtensions(user);
-					Extension edgeVersion = this.CheckEdgeExtensions(user);
-					Extension firefoxVersion = this.CheckFirefoxExtensions(user);
+					Extension chromeExtension = this.CheckChromeExtensions(user);
+					Extension edgeExtension = this.CheckEdgeExtensions(user);
+					Extension firefoxExtension = this.CheckFirefoxExtensions(user);
 
-					if (chromeVersion != null)
+					if (chromeExtension != null)
 					{
-						status.Extensions.Add(chromeVersion);
+						status.Extensions.Add(chromeExtension);
 					}
 
-					if (edgeVersion != null)
+					if (edgeExtension != null)
 					{
-						status.Extensions.Add(edgeVersion);
+						status.Extensions.Add(edgeExtension);
 					}
 
-					if (firefoxVersion != null)
+					if (firefoxExtension != null)
 					{
-						status.Extensions.Add(firefoxVersion);
+						status.Extensions.Add(firefoxExtension);
 					}
 
 					if (status.Extensions.Count > 0)
