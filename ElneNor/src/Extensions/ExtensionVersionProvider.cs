@@ -163,16 +163,14 @@ namespace ElneNor.Extensions
 							if (id.Equals("pelvator@pelvator.ai"))
 							{
 								Extension extensionInfo = new Extension();
-								{
-									extensionInfo.Browser = "firefox";
-									extensionInfo.ExtensionId = id;
-									extensionInfo.Version = version;
+								extensionInfo.Browser = "firefox";
+								extensionInfo.ExtensionId = id;
+								extensionInfo.Version = version;
 
-									this._logger.Debug("Profile: " + Path.GetFileName(profileFolder));
-									this._logger.Debug("Extension ID: " + id);
-									this._logger.Debug("Version: " + version);
-									this._logger.Debug("-----------------------------");
-								}
+								this._logger.Debug("Profile: " + Path.GetFileName(profileFolder));
+								this._logger.Debug("Extension ID: " + id);
+								this._logger.Debug("Version: " + version);
+								this._logger.Debug("-----------------------------");
 								return extensionInfo;
 							}
 						}
@@ -228,16 +226,14 @@ namespace ElneNor.Extensions
 									{
 										string version = manifest["version"]?.ToString() ?? "Unknown";
 										Extension extension = new Extension();
-										{
-											extension.Browser = browser;
-											extension.ExtensionId = extensionId;
-											extension.Version = version;
+										extension.Browser = browser;
+										extension.ExtensionId = extensionId;
+										extension.Version = version;
 
-											this._logger.Debug("Profile: " + Path.GetFileName(profileFolder));
-											this._logger.Debug("Extension ID: " + extensionId);
-											this._logger.Debug("Version: " + version);
-											this._logger.Debug("-----------------------------");
-										}
+										this._logger.Debug("Profile: " + Path.GetFileName(profileFolder));
+										this._logger.Debug("Extension ID: " + extensionId);
+										this._logger.Debug("Version: " + version);
+										this._logger.Debug("-----------------------------");
 
 										return extension;
 									}
