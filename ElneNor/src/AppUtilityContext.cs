@@ -38,7 +38,7 @@ namespace ElneNor
 
         private const string HostName = "host-name";
         private const string AgentVersion = "agent-version";
-        private const string _configPath = @"../../admin_config.json";
+        private const string ConfigPath = @"../../admin_config.json";
         private const string Endpoint = "/api/agent/performance-guard/configuration";
         private const string EndpointParameters = "/api/agent/parameters/";
         /// <summary>
@@ -225,7 +225,7 @@ namespace ElneNor
         {
             // The path is relative to the current working directory, not the executable's
             // location.
-            return JsonConvert.DeserializeObject<RuntimeConfiguration.Config>(new StreamReader(new FileStream(_configPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd());
+            return JsonConvert.DeserializeObject<RuntimeConfiguration.Config>(new StreamReader(new FileStream(ConfigPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd());
         }
 
         private static RuntimeConfiguration.Network ParseStaticNetwork()
