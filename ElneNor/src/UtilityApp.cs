@@ -59,7 +59,7 @@ namespace ElneNor
             // run before builder.Build, which is why Invoke runs first.
             rootCommand.SetHandler((context) =>
                 {
-                    var utilityConfiguration = new AppUtilityCmdArgs
+                    var cmdArgs = new AppUtilityCmdArgs
                     {
                         AdminMode = context.ParseResult.GetValueForOption(adminOption),
                         ExecutionPeriod = context.ParseResult.GetValueForOption(periodOption),
@@ -73,7 +73,7 @@ namespace ElneNor
                     };
                     // With --help or a parse error the handler is not called, so no
                     // AppUtilityCmdArgs is registered and resolving the context fails later.
-                    builder.RegisterInstance(utilityConfiguration);
+                    builder.RegisterInstance(cmdArgs);
                 }
                 );
             rootCommand.Invoke(args);
