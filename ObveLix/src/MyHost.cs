@@ -28,7 +28,7 @@ public class MyHost : Host
     private const string EdgeExtensionId = "manadnkdekhhfjhdkgmhnpeknbanccgn";
     private const string FirefoxExtensionId = "pelvator@pelvator.ai";
 
-    private ConfigurationServer? chromeConfigServer;
+    private ConfigurationServer? configurationServer;
     private NativeMessageServer? nativeMessageServer;
     private NamedPipeServerStream? messagesServer;
 
@@ -45,26 +45,26 @@ public class MyHost : Host
             // string.
             if (currentExtensionId.Contains(ChromeExtensionId))
             {
-                chromeConfigServer = new ConfigurationServer(Logger, PelvatorChromeConfiguration);
+                configurationServer = new ConfigurationServer(Logger, PelvatorChromeConfiguration);
                 nativeMessageServer = new NativeMessageServer(Logger, PelvatorChromeNativeMessaging);
                 logger.Info("Start in Chrome Mode");
             }
             else if (currentExtensionId.Contains(EdgeExtensionId))
             {
-                chromeConfigServer = new ConfigurationServer(Logger, PelvatorEdgeConfiguration);
+                configurationServer = new ConfigurationServer(Logger, PelvatorEdgeConfiguration);
                 nativeMessageServer = new NativeMessageServer(Logger, PelvatorEdgeNativeMessaging);
                 logger.Info("Start in Edge Mode");
             }
             else if (currentExtensionId.Contains(FirefoxExtensionId))
             {
-                chromeConfigServer = new ConfigurationServer(Logger, PelvatorFirefoxConfiguration);
+                configurationServer = new ConfigurationServer(Logger, PelvatorFirefoxConfiguration);
                 nativeMessageServer = new NativeMessageServer(Logger, PelvatorFirefoxNativeMessaging);
                 logger.Info("Start in Firefox Mode");
             }
             else
             {
                 // An unrecognised or empty extension ID falls back to Chrome pipe names.
-                chromeConfigServer = new ConfigurationServer(Logger, PelvatorChromeConfiguration);
+                configurationServer = new ConfigurationServer(Logger, PelvatorChromeConfiguration);
                 nativeMessageServer = new NativeMessageServer(Logger, PelvatorChromeNativeMessaging);
                 logger.Info("Start in Chrome Mode");
             }
