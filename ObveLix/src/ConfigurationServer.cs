@@ -85,7 +85,7 @@ public class ConfigurationServer : IDisposable
                 {
                     _config = JsonConvert.DeserializeObject<Configuration>(message.ToString());
                     // Only a configuration that parsed to non-null is sent on to the extension.
-                    if (_config != null) SendMessage(_config?.GetJObject()!);
+                    if (_config != null) SendMessage(_config.GetJObject());
                 }
                 catch (Exception exception)
                 {
@@ -153,7 +153,7 @@ public class ConfigurationServer : IDisposable
     public void SendMessage(JObject data)
     {
         _logger!.Debug("Sending Message config to plugin:" + JsonConvert.SerializeObject(data));
-        var content = Encoding.UTF8.GetBytes(data.ToString(Newtonsoft.Json.Formatting.None));
+        var content = Encoding.UTF8.GetBytes(data.ToString(Formatting.None));
 
         var stdout = Console.OpenStandardOutput();
         // Native messaging framing is a 4-byte little-endian length followed by UTF-8 JSON. For

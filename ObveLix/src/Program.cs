@@ -28,8 +28,7 @@ internal class Program
     private static void Main(string[] args)
     {
         
-        var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
-        var processesByName = System.Diagnostics.Process.GetProcessesByName(currentProcess.ProcessName);
+        var currentProcess = Process.GetCurrentProcess();
         var cmdLine = ProcessUtils.GetCommandLine(currentProcess);
         if (cmdLine == null)
             return;
@@ -57,7 +56,7 @@ internal class Program
 
        
         // Logs go under Public on the users volume, shared by all accounts.
-        GarleVik.Log.PelvatorMainLogger.ConfigureLogger(Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(),
+        PelvatorMainLogger.ConfigureLogger(Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(),
             "Public\\PelvatorCache\\logs\\extension_host_" + currentExtensionId + "_.log"));
         logger = new PelvatorMainLogger();
         VersionProvider.Construct(
