@@ -65,7 +65,7 @@ namespace PrivaRia
 
         private void InitInput()
         {
-            System.Console.WriteLine("Waiting for connection input pipe "+ inputPipeName);
+            Console.WriteLine("Waiting for connection input pipe "+ inputPipeName);
             // Up to five server instances may share this name.
             inputPipe = new NamedPipeServerStream(inputPipeName, PipeDirection.InOut, 5);
             while (true)
@@ -94,7 +94,7 @@ namespace PrivaRia
 
             }
 
-            System.Console.WriteLine("Connected Input pipe");
+            Console.WriteLine("Connected Input pipe");
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace PrivaRia
 
 
 
-                    PrivaRia.models.OcrContent ocrContent = await ProcessImage(Guid.NewGuid().ToString(),imageBytesDebug);
+                    OcrContent ocrContent = await ProcessImage(Guid.NewGuid().ToString(),imageBytesDebug);
 
                     // Si le traitement echoue on continu 
                     if (!string.IsNullOrEmpty(ocrContent.error))
@@ -155,7 +155,7 @@ namespace PrivaRia
                                 // Parcourir chaque zone reconnue et dessiner un rectangle autour
                                 foreach (var word in ocrContent.words)
                                 {
-                                    PrivaRia.models.BoundingBox boundingBox = word.bbox;
+                                    BoundingBox boundingBox = word.bbox;
                                     // Créer un rectangle à partir des coordonnées
                                     Rectangle rect = new Rectangle((int)boundingBox.left, (int)boundingBox.top, (int)boundingBox.width, (int)boundingBox.height);
 
@@ -222,13 +222,13 @@ namespace PrivaRia
                             }
 
                             byte[] allBytes = memoryStream.ToArray();
-                            string jsonString = System.Text.Encoding.UTF8.GetString(allBytes);
+                            string jsonString = Encoding.UTF8.GetString(allBytes);
 
                             PrivaRiaLogger.Info("Read  bytes from the pipe " + jsonString.Length);
                             // A request carries uuid and data; Json.NET reads the byte array from
                             // a base64 string.
                             OcrInputData imput = JsonConvert.DeserializeObject<OcrInputData>(jsonString);
-                            Task<models.OcrContent> task = ProcessImage(imput.uuid,imput.data);
+                            Task<OcrContent> task = ProcessImage(imput.uuid,imput.data);
                             
                             // Result blocks this thread until recognition finishes, so requests
                             // are handled one at a time.
@@ -243,7 +243,7 @@ namespace PrivaRia
                         inputPipe.Close();
                         inputPipe.Dispose();
                         InitInput();
-                        System.Threading.Thread.Sleep(2000);
+                        Thread.Sleep(2000);
                     }
                 }
                 catch (Exception e)
@@ -252,7 +252,7 @@ namespace PrivaRia
                     inputPipe.Close();
                     inputPipe.Dispose();
                     InitInput();
-                    System.Threading.Thread.Sleep(2000);
+                    Thread.Sleep(2000);
                 }
             }
         }
@@ -283,10 +283,10 @@ namespace PrivaRia
         /// <summary>
         /// Never throws; decode or recognition failures are logged and returned in the error field.
         /// </summary>
-        private static async Task<models.OcrContent > ProcessImage(string uuid,byte[] imageBytes)
+        private static async Task<OcrContent> ProcessImage(string uuid,byte[] imageBytes)
         {
 
-            models.OcrContent ocrContent = new models.OcrContent();
+            OcrContent ocrContent = new OcrContent();
             ocrContent.uuid = uuid;
             try
             {
@@ -344,7 +344,7 @@ namespace PrivaRia
 
                     OcrResult ocrResult = await ocrEngine.RecognizeAsync(softwareBitmap);
 
-                    List<PrivaRia.models.WordWithBoundingBox> wordWithBoundingBoxes = new List<PrivaRia.models.WordWithBoundingBox>();
+                    List<WordWithBoundingBox> wordWithBoundingBoxes = new List<WordWithBoundingBox>();
 
                     foreach (var item in ocrResult.Lines)
                     {
