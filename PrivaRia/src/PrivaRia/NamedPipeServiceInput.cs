@@ -227,12 +227,12 @@ namespace PrivaRia
                             PrivaRiaLogger.Info("Read  bytes from the pipe " + jsonString.Length);
                             // A request carries uuid and data; Json.NET reads the byte array from
                             // a base64 string.
-                            OcrInputData imput = JsonConvert.DeserializeObject<OcrInputData>(jsonString);
-                            Task<OcrContent> task = ProcessImage(imput.uuid,imput.data);
+                            OcrInputData input = JsonConvert.DeserializeObject<OcrInputData>(jsonString);
+                            Task<OcrContent> task = ProcessImage(input.uuid,input.data);
                             
                             // Result blocks this thread until recognition finishes, so requests
                             // are handled one at a time.
-                            PrivaRiaLogger.Info("Print result uuid: "+ imput.uuid+" from OCR  " + task.Result);
+                            PrivaRiaLogger.Info("Print result uuid: "+ input.uuid+" from OCR  " + task.Result);
                             SendOcrText(task.Result);
                         }
                     }
@@ -346,13 +346,12 @@ namespace PrivaRia
 
                     List<WordWithBoundingBox> wordWithBoundingBoxes = new List<WordWithBoundingBox>();
 
-                    foreach (var item in ocrResult.Lines)
+                    foreach (var line in ocrResult.Lines)
                     {
-                        foreach (var item1 in item.Words)
+                        foreach (var word in line.Words)
                         {
 
-                            PrivaRia.models.WordWithBoundingBox wordWithBoundingBox = new PrivaRia.models.WordWithBoundingBox(item1);
-                            wordWithBoundingBoxes.Add(wordWithBoundingBox);
+                            wordWithBoundingBoxes.Add(new WordWithBoundingBox(word));
                         }
                     }
 

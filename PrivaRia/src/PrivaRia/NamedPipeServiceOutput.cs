@@ -56,9 +56,9 @@ namespace PrivaRia
                     {
                         // The writer is not disposed, which would close the pipe; each result is
                         // one line of JSON.
-                        StreamWriter _streamString = new StreamWriter(outputPipe);
-                        _streamString.WriteLine(text);
-                        _streamString.Flush();
+                        StreamWriter writer = new StreamWriter(outputPipe);
+                        writer.WriteLine(text);
+                        writer.Flush();
                     }
                     else
                     {
