@@ -47,11 +47,11 @@ class Program
 
         // The constructor blocks until a client connects to the input pipe, so the output task
         // below only starts after that connection.
-        Task task = new Task(new NamedPipeServiceInput().ReadFromPipe);
-        task.Start();
+        Task inputTask = new Task(new NamedPipeServiceInput().ReadFromPipe);
+        inputTask.Start();
 
-        Task task1 = new Task(new NamedPipeServiceOutput().start);
-        task1.Start();
+        Task outputTask = new Task(new NamedPipeServiceOutput().start);
+        outputTask.Start();
        
         // The pipe tasks never return; this loop only keeps the process alive.
         while (true)
