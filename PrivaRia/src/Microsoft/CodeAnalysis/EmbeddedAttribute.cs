@@ -5,7 +5,7 @@ namespace Microsoft.CodeAnalysis
     /// <summary>
     /// Marks the types declared here for the compiler's nullable metadata.
     /// </summary>
-    sealed class EmbeddedAttribute : System.Attribute
+    sealed class EmbeddedAttribute : Attribute
     {
 
     }
