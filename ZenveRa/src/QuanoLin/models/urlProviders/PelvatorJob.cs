@@ -37,10 +37,10 @@ public class PelvatorDynamic {
   /// <summary>
   /// Getter hands out the stored list itself, so callers can change its contents.
   /// </summary>
-  private List<string> _PelvatorConditionFindSpecificElement;
+  private List<string> _pelvatorConditionFindSpecificElement;
   public List<string> PelvatorConditionFindSpecificElement {
-    get => _PelvatorConditionFindSpecificElement;
-    set => _PelvatorConditionFindSpecificElement = value ?? throw new ArgumentNullException(nameof(value));
+    get => _pelvatorConditionFindSpecificElement;
+    set => _pelvatorConditionFindSpecificElement = value ?? throw new ArgumentNullException(nameof(value));
   }
   
   private PelvatorCondition _pelvatorConditionForAll;
