@@ -173,24 +173,20 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Configurations
                 }
             }
 
-            var result = new BusinessAttributesEvent
+            return new BusinessAttributesEvent
             {
                 action = action,
                 businessElements = businessElements
             };
-
-            return result;
         }
 
-        private static string ConvertDataString(string dataFormat)
+        private static string ConvertDataString(string timestamp)
         {
             // Expects a timestamp such as "05 Mar 2024, 14:07:09.123" and rewrites it as
             // "2024-03-05T14:07:09.123". Any other format throws FormatException.
-            DateTime dateTime = DateTime.ParseExact(dataFormat, "dd MMM yyyy, HH:mm:ss.fff", CultureInfo.InvariantCulture);
+            DateTime dateTime = DateTime.ParseExact(timestamp, "dd MMM yyyy, HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
-            string timestamp = dateTime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
-
-            return timestamp;
+            return dateTime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
         }
 
         private static Dictionary<string, List<(string XPathValue, string BusinessId)>> ConvertToXPathMap(ConcurrentDictionary<string, List<TaskLevelData>> data)
