@@ -156,10 +156,10 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
 
                     // The element is read on every tick, not only on click, because the same
                     // object drives the live highlight.
-                    var TaskLevelObject =
+                    var recordedElement =
                         TaskMining.RecordElementFromPoint(null, point.X, point.Y);
 
-                    PrintRectangleForRecordedElement(TaskLevelObject);
+                    PrintRectangleForRecordedElement(recordedElement);
 
                     if (System.Windows.Forms.Control.MouseButtons == System.Windows.Forms.MouseButtons.Left)
                     {
@@ -167,7 +167,7 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
                         {
                             // The process name is read when the callback runs on the UI thread,
                             // which can be later than the click itself.
-                            _viewModel.AddAttribute(GetActiveWindowProcessName(), TaskLevelObject);
+                            _viewModel.AddAttribute(GetActiveWindowProcessName(), recordedElement);
                         });
 
                         IsRunningChooseBusinessApp = false;
@@ -182,11 +182,11 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
 
                     // Repaints only when the element's origin changes, so hovering over one
                     // element does not flood every window with broadcasts each 50 ms.
-                    if (lastX != TaskLevelObject.x || lastY != TaskLevelObject.y)
+                    if (lastX != recordedElement.x || lastY != recordedElement.y)
                     {
                         PostMessage((IntPtr)HWND_BROADCAST, WM_DISPLAYCHANGE, IntPtr.Zero, IntPtr.Zero);
-                        lastX = TaskLevelObject.x;
-                        lastY = TaskLevelObject.y;
+                        lastX = recordedElement.x;
+                        lastY = recordedElement.y;
                     }
                 }
             }, _cancellStartRecording.Token);
