@@ -140,30 +140,30 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Configurations
             foreach (var app in data)
             {
                 var osProcessName = app.Key;
-                foreach (var e in app.Value)
+                foreach (var taskLevelData in app.Value)
                 {
                     // Items without a business ID are skipped, because the ID becomes the
                     // attribute key and the inner text.
-                    if (string.IsNullOrWhiteSpace(e.BusinessId)) continue;
-                    var uuid = e.uuid;
+                    if (string.IsNullOrWhiteSpace(taskLevelData.BusinessId)) continue;
+                    var uuid = taskLevelData.uuid;
 
                     var attribute = new attributeData
                     {
                         enabled = true,
-                        value = e.xpath
+                        value = taskLevelData.xpath
                     };
 
                     var element = new MonitoredElement
                     {
                         attributes = new Dictionary<string, attributeData>
                             {
-                                { e.BusinessId, attribute }
+                                { taskLevelData.BusinessId, attribute }
                             },
                         url = "",
-                        user = e.username,
-                        innerText = e.BusinessId,
-                        timestamp = ConvertDataString(e.timestamp),
-                        deleted = e.deleted,
+                        user = taskLevelData.username,
+                        innerText = taskLevelData.BusinessId,
+                        timestamp = ConvertDataString(taskLevelData.timestamp),
+                        deleted = taskLevelData.deleted,
                         applicationUuid = "",
                         osProcessName = osProcessName
                     };
