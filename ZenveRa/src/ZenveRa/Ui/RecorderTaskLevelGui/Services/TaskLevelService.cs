@@ -354,11 +354,11 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Services
         private void PrintRectangleForRecordedElement(TaskLevelData data)
         {
             var hdc = GetDC(IntPtr.Zero);
-            var g = System.Drawing.Graphics.FromHdc(hdc);
-            System.Drawing.Pen p = new System.Drawing.Pen(System.Drawing.Color.Yellow, 3);
-            g.DrawRectangle(p, new System.Drawing.Rectangle(data.x, data.y, data.width, data.height));
-            g.Dispose();
-            p.Dispose();
+            var graphics = System.Drawing.Graphics.FromHdc(hdc);
+            System.Drawing.Pen pen = new System.Drawing.Pen(System.Drawing.Color.Yellow, 3);
+            graphics.DrawRectangle(pen, new System.Drawing.Rectangle(data.x, data.y, data.width, data.height));
+            graphics.Dispose();
+            pen.Dispose();
             ReleaseDC(IntPtr.Zero, hdc);
         }
 
