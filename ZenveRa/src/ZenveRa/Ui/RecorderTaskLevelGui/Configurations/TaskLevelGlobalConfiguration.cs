@@ -140,30 +140,30 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Configurations
             foreach (var app in data)
             {
                 var osProcessName = app.Key;
-                foreach (var e in app.Value)
+                foreach (var taskLevelData in app.Value)
                 {
                     // Items without a business ID are skipped, because the ID becomes the
                     // attribute key and the inner text.
-                    if (string.IsNullOrWhiteSpace(e.BusinessId)) continue;
-                    var uuid = e.uuid;
+                    if (string.IsNullOrWhiteSpace(taskLevelData.BusinessId)) continue;
+                    var uuid = taskLevelData.uuid;
 
                     var attribute = new attributeData
                     {
                         enabled = true,
-                        value = e.xpath
+                        value = taskLevelData.xpath
                     };
 
                     var element = new MonitoredElement
                     {
                         attributes = new Dictionary<string, attributeData>
                             {
-                                { e.BusinessId, attribute }
+                                { taskLevelData.BusinessId, attribute }
                             },
                         url = "",
-                        user = e.username,
-                        innerText = e.BusinessId,
-                        timestamp = ConvertDataString(e.timestamp),
-                        deleted = e.deleted,
+                        user = taskLevelData.username,
+                        innerText = taskLevelData.BusinessId,
+                        timestamp = ConvertDataString(taskLevelData.timestamp),
+                        deleted = taskLevelData.deleted,
                         applicationUuid = "",
                         osProcessName = osProcessName
                     };
@@ -173,24 +173,20 @@ namespace ZenveRa.Ui.RecorderTaskLevelGui.Configurations
                 }
             }
 
-            var result = new BusinessAttributesEvent
+            return new BusinessAttributesEvent
             {
                 action = action,
                 businessElements = businessElements
             };
-
-            return result;
         }
 
-        private static string ConvertDataString(string dataFormat)
+        private static string ConvertDataString(string timestamp)
         {
             // Expects a timestamp such as "05 Mar 2024, 14:07:09.123" and rewrites it as
             // "2024-03-05T14:07:09.123". Any other format throws FormatException.
-            DateTime dateTime = DateTime.ParseExact(dataFormat, "dd MMM yyyy, HH:mm:ss.fff", CultureInfo.InvariantCulture);
+            DateTime dateTime = DateTime.ParseExact(timestamp, "dd MMM yyyy, HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
-            string timestamp = dateTime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
-
-            return timestamp;
+            return dateTime.ToString("yyyy-MM-ddTHH:mm:ss.fff");
         }
 
         private static Dictionary<string, List<(string XPathValue, string BusinessId)>> ConvertToXPathMap(ConcurrentDictionary<string, List<TaskLevelData>> data)
