@@ -45,7 +45,7 @@ public class DriveMetrics : VictoriaBaseMetrics
             {
                 MetricName = MetricName.agent,
                 MetricType = MetricType.drive,
-                ApplicationName = (string)label!,
+                ApplicationName = label,
                 ResourceMetric = ResourceMetric.Total,
                 Value = value,
                 Timestamp = timestamp

@@ -54,7 +54,7 @@ public class ProcessMetricsMemoryTop : VictoriaBaseMetrics
             if (memoryUsage <= _threshold)
                 continue;
             
-            allTopUsage += (decimal)memoryUsage;
+            allTopUsage += memoryUsage;
 
             PusherSingleton.Save(new PelvatorMetricDB()
             {

@@ -230,7 +230,7 @@ public static class ProcStatistics
             catch (Exception e)
             {
                 // A failure affects only this process; the loop carries on with the rest.
-                logger.Info((string) $"for process name :{process.NameProcess} print exception in list {e} ");
+                logger.Info($"for process name :{process.NameProcess} print exception in list {e} ");
                 continue;
             }
         }
