@@ -47,7 +47,7 @@ public class ProcessMetricsCpuTop : VictoriaBaseMetrics
         }
 
         // Reads fixed indexes 0 to 14; null slots, with fewer processes, are skipped.
-        for (var i = 0; i < 15; i++)
+        for (var i = 0; i < ProcessMonitor.TopProcessCountCpu; i++)
         {
             var topProcess = _monitor.TopCpu[i];
             if (topProcess == null)

@@ -26,7 +26,7 @@ public class ProcessMetricsForks : VictoriaBaseMetrics
 
     public override void Publish(double timestamp)
     {
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < ProcessMonitor.TopProcessCount; i++)
         {
             var topProcess = _monitor.TopForks[i];
             if (topProcess == null)

@@ -41,7 +41,7 @@ public class ProcessMetricsIOOperationsTop : VictoriaBaseMetrics
         }
 
         // Reads indexes 0 to 4; null slots are skipped.
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < ProcessMonitor.TopProcessCount; i++)
         {
             var topProcess = _monitor.TopIO[i];
             if (topProcess == null)

@@ -41,7 +41,7 @@ public class ProcessMetricsMemoryTop : VictoriaBaseMetrics
         }
 
         // Reads indexes 0 to 4 of TopMemory; null slots are skipped.
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < ProcessMonitor.TopProcessCount; i++)
         {
             var topProcess = _monitor.TopMemory[i];
             if (topProcess == null)

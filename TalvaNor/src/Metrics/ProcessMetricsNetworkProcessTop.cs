@@ -46,7 +46,7 @@ public class ProcessMetricsNetworkProcessTop : VictoriaBaseMetrics
         
         var netUsage = 0.0;
 
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < ProcessMonitor.TopProcessCount; i++)
         {
             var topProcess = _monitor.TopNetwork[i];
 
