@@ -90,8 +90,7 @@ public class HMInterval
                 ConfigurationProvider.ConfigurationGetter(activeUser).IntervalShipping * 1000;
             AgentStatusInterval.samplingIntervalStatic =
                 ConfigurationProvider.ConfigurationGetter(activeUser).HmMetricsAgentDataSamplingIntervalSeconds * 1000;
-            var intervals = new AgentStatusInterval(newInterval, hm_newInterval);
-            return intervals;
+            return new AgentStatusInterval(newInterval, hm_newInterval);
         }
     }
 
@@ -99,9 +98,8 @@ public class HMInterval
     {
         try
         {
-            var executingAssembly = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            string agentVersion = executingAssembly.Remove(executingAssembly.LastIndexOf('.'));
-            return agentVersion;
+            var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            return version.Remove(version.LastIndexOf('.'));
         }
         catch (Exception e)
         {

@@ -70,8 +70,7 @@ public static class JavaPidUtil
         _pidFile = _pidFile.Replace("recorder\\ZenveRa.exe", "");
         if (string.IsNullOrEmpty(_pidFile) is false)
         {
-            var pid = "pid.txt";
-            _pidFile += pid;
+            _pidFile += "pid.txt";
         }
     }
 

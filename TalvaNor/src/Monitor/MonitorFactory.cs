@@ -13,7 +13,7 @@ public static class MonitorFactory
     /// </summary>
     public static Monitor BuildMonitor(CollectorType type, string currentUser, ILogger logger = null)
     {
-        Monitor monitor = type switch
+        return type switch
         {
             CollectorType.HwDrive => new DriveMonitor(),
             CollectorType.UserProcess => new ProcessMonitor(logger, currentUser),
@@ -21,7 +21,5 @@ public static class MonitorFactory
 
             _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
         };
-
-        return monitor;
     }
 }

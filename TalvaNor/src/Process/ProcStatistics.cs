@@ -77,9 +77,7 @@ public static class ProcStatistics
             listOfProcessFromDLL.CopyTo(listForFork, 0);
         }
 
-        var setOfProcess = SetOfProcesses(listOfProcessFromDLL, currentUser, logger);
-
-        return setOfProcess;
+        return SetOfProcesses(listOfProcessFromDLL, currentUser, logger);
     }
 
     /// <summary>
@@ -92,31 +90,30 @@ public static class ProcStatistics
 
         foreach (var process in listOfProcessFromDLL)
         {
-            var proc = process;
-            if (dictionaryWithUniqueProcess.ContainsKey(proc.PID))
+            if (dictionaryWithUniqueProcess.ContainsKey(process.PID))
             {
                 continue;
             }
 
-            if (proc.NameProcess.ToLower().Contains("java"))
+            if (process.NameProcess.ToLower().Contains("java"))
             {
                 string pathToJARFile;
                 try
                 {
-                    pathToJARFile = ProcessUtil.GetJarLocation(proc.commandLineProcess, proc.PID);
+                    pathToJARFile = ProcessUtil.GetJarLocation(process.commandLineProcess, process.PID);
                 }
                 catch
                 {
                     // When the JAR path cannot be resolved, the name and PID keep the entry
                     // unique, e.g. "java.exe 4120".
-                    pathToJARFile = proc.NameProcess + " " + proc.PID;
+                    pathToJARFile = process.NameProcess + " " + process.PID;
                 }
 
-                dictionaryWithUniqueProcess.Add(proc.PID, new ProcessData(pathToJARFile));
+                dictionaryWithUniqueProcess.Add(process.PID, new ProcessData(pathToJARFile));
             }
             else
             {
-                dictionaryWithUniqueProcess.Add(proc.PID, new ProcessData(proc.NameProcess));
+                dictionaryWithUniqueProcess.Add(process.PID, new ProcessData(process.NameProcess));
             }
         }
 

@@ -140,7 +140,7 @@ public class NetworkLatencyMonitor : Monitor
                 stopwatch.Start();
                 var connectResult = client.BeginConnect(parts[0].Trim(), int.Parse(parts[1]), null, null);
                 // Gives up waiting after 5 s; Connected stays false and no result is stored.
-                bool success = connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
+                connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
                 if (client.Connected)
                 {
                     var retur = new NetworkLatencyModel();

@@ -356,10 +356,8 @@ public class ProcessMonitor : Monitor
 
     private void UpdateTopForks()
     {
-        List<ProcessFork> allAccountingStatistics = forkProcess;
-
         int count = 0;
-        foreach (var statistics in allAccountingStatistics.OrderByDescending(x => x.numberOfForks))
+        foreach (var statistics in forkProcess.OrderByDescending(x => x.numberOfForks))
         {
             _topProcessesForks[count] = statistics;
 
@@ -374,10 +372,8 @@ public class ProcessMonitor : Monitor
 
     private void UpdateTopIOOperations()
     {
-        var allAccountingStatistics = _processes;
-
         var count = 0;
-        foreach (var statistics in allAccountingStatistics.OrderByDescending(x => x.IOUsage))
+        foreach (var statistics in _processes.OrderByDescending(x => x.IOUsage))
         {
             _topProcessesIO[count] = statistics;
 
@@ -392,10 +388,8 @@ public class ProcessMonitor : Monitor
 
     private void UpdateTopCpu()
     {
-        HashSet<ProcessData> allAccountingStatistics = _processes;
-
         int count = 0;
-        foreach (var statistics in allAccountingStatistics.OrderByDescending(x => x.CPUUsage))
+        foreach (var statistics in _processes.OrderByDescending(x => x.CPUUsage))
         {
             // The CPU list keeps 15 entries; the other lists keep 5.
             _topProcessesCpu[count] = statistics;
@@ -411,10 +405,8 @@ public class ProcessMonitor : Monitor
 
     private void UpdateTopMemory()
     {
-        var allAccountingStatistics = _processes;
-
         var count = 0;
-        foreach (var statistics in allAccountingStatistics.OrderByDescending(x => x.MemoryUsage))
+        foreach (var statistics in _processes.OrderByDescending(x => x.MemoryUsage))
         {
             _topProcessesMemory[count] = statistics;
 
