@@ -48,32 +48,32 @@ public class HMInterval
     /// </summary>
     public AgentStatusInterval GetIntervals()
     {
-        var url1 = "/api/agent/parameters";
-        var userName = "host-name";
-        var activeUserKey = "user-name";
-        var agentVersion = "agent-version";
-        var rest_url = url + url1;
+        var parametersPath = "/api/agent/parameters";
+        var hostNameKey = "host-name";
+        var userNameKey = "user-name";
+        var agentVersionKey = "agent-version";
+        var parametersUrl = url + parametersPath;
         Dictionary<string, string> headers = new()
         {
-            { userName, Environment.MachineName },
-            { activeUserKey, activeUser },
-            { agentVersion, GetAgentVersion() }
+            { hostNameKey, Environment.MachineName },
+            { userNameKey, activeUser },
+            { agentVersionKey, GetAgentVersion() }
         };
 
         // The active user goes in both the path and a header, e.g.
         // "<admin>/api/agent/parameters/alice".
-        var requestParams = rest_url + "/" + activeUser;
+        var userParametersUrl = parametersUrl + "/" + activeUser;
         try
         {
-            RestCaller.Call<AgentStatus>(requestParams, out var agent, headers);
+            RestCaller.Call<AgentStatus>(userParametersUrl, out var agent, headers);
             // The shipping interval comes from combining the CPU and HM shipping values; sampling
             // takes the HM value alone.
-            var s = IntervalUtil.ResolverInterval(agent.CpuMetricsAgentDataShippingIntervalSeconds,
+            var shippingSeconds = IntervalUtil.ResolverInterval(agent.CpuMetricsAgentDataShippingIntervalSeconds,
                 agent.HmMetricsAgentDataShippingIntervalSeconds);
 
-            var intervals = new AgentStatusInterval(s * 1000,
+            var intervals = new AgentStatusInterval(shippingSeconds * 1000,
                 agent.HmMetricsAgentDataSamplingIntervalSeconds * 1000);
-            AgentStatusInterval.shippingIntervalStatic = s * 1000;
+            AgentStatusInterval.shippingIntervalStatic = shippingSeconds * 1000;
             AgentStatusInterval.samplingIntervalStatic = agent.HmMetricsAgentDataSamplingIntervalSeconds * 1000;
 
             return intervals;
@@ -82,15 +82,15 @@ public class HMInterval
         {
             // Any failure, network or parsing, falls back to the local configuration for this
             // user.
-            int newInterval =
+            int shippingInterval =
                 ConfigurationProvider.ConfigurationGetter(activeUser).IntervalShipping * 1000;
-            int hm_newInterval =
+            int samplingInterval =
                 ConfigurationProvider.ConfigurationGetter(activeUser).HmMetricsAgentDataSamplingIntervalSeconds * 1000;
             AgentStatusInterval.shippingIntervalStatic =
                 ConfigurationProvider.ConfigurationGetter(activeUser).IntervalShipping * 1000;
             AgentStatusInterval.samplingIntervalStatic =
                 ConfigurationProvider.ConfigurationGetter(activeUser).HmMetricsAgentDataSamplingIntervalSeconds * 1000;
-            return new AgentStatusInterval(newInterval, hm_newInterval);
+            return new AgentStatusInterval(shippingInterval, samplingInterval);
         }
     }
 
