@@ -100,21 +100,21 @@ public class NetworkLatencyMonitor : Monitor
                     await client.GetAsync(cleanString.Trim(), HttpCompletionOption.ResponseHeadersRead);
 
                     stopwatch.Stop();
-                    var retur = new NetworkLatencyModel();
-                    retur.name = url;
-                    retur.resultRoundTrip = stopwatch.ElapsedMilliseconds;
-                    retur.resultNetworkLatency = stopwatch.ElapsedMilliseconds;
-                    retur.protocol = "http/https";
+                    var measurement = new NetworkLatencyModel();
+                    measurement.name = url;
+                    measurement.resultRoundTrip = stopwatch.ElapsedMilliseconds;
+                    measurement.resultNetworkLatency = stopwatch.ElapsedMilliseconds;
+                    measurement.protocol = "http/https";
 
                     if(!resultMap.ContainsKey(url)) {
-                        resultMap.TryAdd(url, retur);
+                        resultMap.TryAdd(url, measurement);
                     }
                     else {
-                        resultMap[url] = retur;
+                        resultMap[url] = measurement;
                     }
 
                     // result only grows; getResult reads resultMap instead.
-                    result.Add(retur);
+                    result.Add(measurement);
                     client.Dispose();
                 }
             }
@@ -143,22 +143,22 @@ public class NetworkLatencyMonitor : Monitor
                 connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
                 if (client.Connected)
                 {
-                    var retur = new NetworkLatencyModel();
-                    retur.name = url;
-                    retur.resultRoundTrip = stopwatch.ElapsedMilliseconds;
-                    retur.resultNetworkLatency = stopwatch.ElapsedMilliseconds;
+                    var measurement = new NetworkLatencyModel();
+                    measurement.name = url;
+                    measurement.resultRoundTrip = stopwatch.ElapsedMilliseconds;
+                    measurement.resultNetworkLatency = stopwatch.ElapsedMilliseconds;
                     client.EndConnect(connectResult);
                     stopwatch.Stop();
-                    retur.protocol = "tcp";
+                    measurement.protocol = "tcp";
 
                     if(!resultMap.ContainsKey(url)) {
-                        resultMap.TryAdd(url, retur);
+                        resultMap.TryAdd(url, measurement);
                     }
                     else {
-                        resultMap[url] = retur;
+                        resultMap[url] = measurement;
                     }
 
-                    result.Add(retur);
+                    result.Add(measurement);
                 }
                 else
                 {
@@ -179,8 +179,8 @@ public class NetworkLatencyMonitor : Monitor
         String address = uri.Host;
         
 
-        var retur = new NetworkLatencyModel();
-        retur.name = url;
+        var measurement = new NetworkLatencyModel();
+        measurement.name = url;
         AutoResetEvent waiter = new AutoResetEvent(false);
         Ping pingSender = new Ping();
 
@@ -207,19 +207,19 @@ public class NetworkLatencyMonitor : Monitor
         // Blocks until the callback signals; the round-trip time arrives through the shared static
         // value.
         waiter.WaitOne();
-        retur.resultRoundTrip =  value;
-        retur.resultNetworkLatency = value;
-        retur.protocol = "icmp";
+        measurement.resultRoundTrip =  value;
+        measurement.resultNetworkLatency = value;
+        measurement.protocol = "icmp";
 
         // Zero marks a failed ping, and failed pings keep the previous map entry.
         if(value != 0) {
             if(!resultMap.ContainsKey(url)) {
-                resultMap.TryAdd(url, retur);
+                resultMap.TryAdd(url, measurement);
             }
             else {
-                resultMap[url] = retur;
+                resultMap[url] = measurement;
             }
-            result.Add(retur);
+            result.Add(measurement);
         }
     }
 
