@@ -32,7 +32,7 @@ public class ProcessMonitor : Monitor
     private ProcessData[] _topProcessesMemory;
     private ProcessData[] _topProcessesIO;
     private ProcessData[] _topProcessesNetwork;
-    private List<ProcessData>? _PelvatorProcessesNetwork;
+    private List<ProcessData>? _pelvatorProcessesNetwork;
     private ProcessFork[] _topProcessesForks;
     public List<ProcessFork> forkProcess;
     private Dictionary<string, ProcessData> avgMapOfProcess;
@@ -44,7 +44,7 @@ public class ProcessMonitor : Monitor
     public ProcessData[] TopMemory => _topProcessesMemory;
     public ProcessData[] TopIO => _topProcessesIO;
     public ProcessData[] TopNetwork => _topProcessesNetwork;
-    public List<ProcessData>? PelvatorNetwork => _PelvatorProcessesNetwork;
+    public List<ProcessData>? PelvatorNetwork => _pelvatorProcessesNetwork;
     public ProcessFork[] TopForks => _topProcessesForks;
 
     private HashSet<ProcessData> _processes;
@@ -74,7 +74,7 @@ public class ProcessMonitor : Monitor
         _topProcessesIO = new ProcessData[TopProcessCount];
         _topProcessesForks = new ProcessFork[TopProcessCount];
         _topProcessesNetwork = new ProcessData[TopProcessCount];
-        _PelvatorProcessesNetwork = new List<ProcessData>();
+        _pelvatorProcessesNetwork = new List<ProcessData>();
         avgMapOfProcess = new Dictionary<string, ProcessData>();
         avgMapOfNetworkProcesses = new Dictionary<string, ProcessData>();
         avgMapOfSentNetworkProcesses = new Dictionary<string, ProcessData>();
@@ -215,30 +215,30 @@ public class ProcessMonitor : Monitor
     /// </summary>
     private void UpdateForkProcessList()
     {
-        PELVATOR_PROCESS[] listforfork = ProcStatistics.listForFork;
-        Dictionary<int, ProcessFork> mapofforks = new Dictionary<int, ProcessFork>();
-        foreach (PELVATOR_PROCESS x in listforfork)
+        PELVATOR_PROCESS[] processes = ProcStatistics.listForFork;
+        Dictionary<int, ProcessFork> forksByParent = new Dictionary<int, ProcessFork>();
+        foreach (PELVATOR_PROCESS process in processes)
         {
-            if (mapofforks.ContainsKey(x.parentPID))
-                mapofforks[x.parentPID].numberOfForks++;
+            if (forksByParent.ContainsKey(process.parentPID))
+                forksByParent[process.parentPID].numberOfForks++;
             else
             {
                 try
                 {
-                    if (ProcStatistics.DictionaryWithUniqueProcess.ContainsKey(x.parentPID))
+                    if (ProcStatistics.DictionaryWithUniqueProcess.ContainsKey(process.parentPID))
                     {
-                        ProcessData ld = ProcStatistics.DictionaryWithUniqueProcess[x.parentPID];
-                        mapofforks.Add(x.parentPID, new ProcessFork(x.parentPID, ld.name));
+                        ProcessData parent = ProcStatistics.DictionaryWithUniqueProcess[process.parentPID];
+                        forksByParent.Add(process.parentPID, new ProcessFork(process.parentPID, parent.name));
                     }
                 }
                 catch
                 {
                     // A failed lookup is recorded under the parent PID as "System" with PID 0.
-                    mapofforks.Add(x.parentPID, new ProcessFork(0, "System"));
+                    forksByParent.Add(process.parentPID, new ProcessFork(0, "System"));
                 }
             }
         }
-        forkProcess = mapofforks.Values.ToList<ProcessFork>();
+        forkProcess = forksByParent.Values.ToList<ProcessFork>();
         // Sorted ascending here; UpdateTopForks sorts it descending again.
         forkProcess = forkProcess.OrderBy(pf => pf.numberOfForks).ToList();
     }
@@ -248,9 +248,9 @@ public class ProcessMonitor : Monitor
         Console.WriteLine("Top Processes:");
 
         var count = 1;
-        foreach (var accountingStatistics in _topProcessesCpu)
+        foreach (var process in _topProcessesCpu)
         {
-            Console.WriteLine($"Top {count}: {accountingStatistics?.ToString()}");
+            Console.WriteLine($"Top {count}: {process?.ToString()}");
             count = count + 1;
         }
     }
@@ -286,15 +286,15 @@ public class ProcessMonitor : Monitor
         Dictionary<int, long> mapOfProcess)
     {
         HashSet<ProcessData> cache = new HashSet<ProcessData>();
-        foreach (KeyValuePair<int, long> couple in mapOfProcess)
+        foreach (KeyValuePair<int, long> entry in mapOfProcess)
         {
             try
             {
-                if (ProcStatistics.DictionaryWithUniqueProcess.ContainsKey(couple.Key))
+                if (ProcStatistics.DictionaryWithUniqueProcess.ContainsKey(entry.Key))
                 {
                     cache.Add(new ProcessData(
-                        ProcStatistics.DictionaryWithUniqueProcess[couple.Key]
-                            .name, couple.Value));
+                        ProcStatistics.DictionaryWithUniqueProcess[entry.Key]
+                            .name, entry.Value));
                 }
             }
             catch
@@ -310,7 +310,7 @@ public class ProcessMonitor : Monitor
         // Ranks the accumulated sums of received traffic, not the latest sample.
         List<ProcessData> allprocesses = avgMapOfNetworkProcesses.Values.ToHashSet().ToList();
 
-        _PelvatorProcessesNetwork = allprocesses.FindAll(data => data.IsPelvator);
+        _pelvatorProcessesNetwork = allprocesses.FindAll(data => data.IsPelvator);
         GetSentBytesExceptPelvator();
 
         int count = 0;
@@ -335,9 +335,9 @@ public class ProcessMonitor : Monitor
             {
                 // Sums the accumulated sent bytes of every non-agent process in the current
                 // window.
-                List<ProcessData> noPelvatorProcceses = avgMapOfSentNetworkProcesses.Values.ToHashSet().ToList().FindAll(data => data.IsPelvator == false).ToList();
+                List<ProcessData> otherProcesses = avgMapOfSentNetworkProcesses.Values.ToHashSet().ToList().FindAll(data => data.IsPelvator == false).ToList();
                 decimal sentBytes = 0;
-                foreach (var process in noPelvatorProcceses)
+                foreach (var process in otherProcesses)
                 {
                     sentBytes += process.IOUsage;
                 }
