@@ -44,8 +44,8 @@ public static class ProcStatistics
 
             // InitProcess runs on its own thread; the sleep gives the native side time to fill its
             // buffer before the first GetProcesses call.
-            var threadForegroundApplicationCollector = new Thread(() => { InitProcess(); });
-            threadForegroundApplicationCollector.Start();
+            var collectorThread = new Thread(() => { InitProcess(); });
+            collectorThread.Start();
             Thread.Sleep(7000);
         }
         catch (Exception)
@@ -143,7 +143,7 @@ public static class ProcStatistics
         // The PID map is built from all processes, not only the kept ones, so a webview's parent
         // is found even under another account.
         var mapOfProcesses = MapOfProcesses(listOfProcesses);
-        var dictionaryOfSummerizesProcesses = new Dictionary<string, List<PELVATOR_PROCESS>>();
+        var processesByKey = new Dictionary<string, List<PELVATOR_PROCESS>>();
         var pidOfJavaProcessForMonitoringOfCurrentUser = JavaPidUtil.ReadPid(currentUser);
         foreach (var process in processesWithCurrentUser)
         {
@@ -151,9 +151,9 @@ public static class ProcStatistics
             {
                 // Only the first process of a name goes through the special cases below; later
                 // ones with the same name are appended to that name's list at the else branch.
-                if (dictionaryOfSummerizesProcesses.ContainsKey(process.NameProcess) == false)
+                if (processesByKey.ContainsKey(process.NameProcess) == false)
                 {
-                    List<PELVATOR_PROCESS> currentToAdded = new List<PELVATOR_PROCESS>()
+                    List<PELVATOR_PROCESS> group = new List<PELVATOR_PROCESS>()
                     {
                         process
                     };
@@ -161,9 +161,9 @@ public static class ProcStatistics
                     // records that it was seen.
                     if (process.NameProcess.Contains("java") && process.PID == pidOfJavaProcessForMonitoringOfCurrentUser)
                     {
-                        if (dictionaryOfSummerizesProcesses.ContainsKey("PelvatorJava") == false)
+                        if (processesByKey.ContainsKey("PelvatorJava") == false)
                         {
-                            dictionaryOfSummerizesProcesses.Add("PelvatorJava", currentToAdded);
+                            processesByKey.Add("PelvatorJava", group);
                             _javaProcessFound = true;
                         }
                         continue;
@@ -171,9 +171,9 @@ public static class ProcStatistics
 
                     if (process.NameProcess.Contains("promtail"))
                     {
-                        if (dictionaryOfSummerizesProcesses.ContainsKey("PelvatorPromtail") == false)
+                        if (processesByKey.ContainsKey("PelvatorPromtail") == false)
                         {
-                            dictionaryOfSummerizesProcesses.Add("PelvatorPromtail", currentToAdded);
+                            processesByKey.Add("PelvatorPromtail", group);
                         }
                         continue;
                     }
@@ -187,13 +187,13 @@ public static class ProcStatistics
                             var parentProcessName = FindParentProcessName(process.parentPID, mapOfProcesses);
                             if (parentProcessName != null)
                             {
-                                if (dictionaryOfSummerizesProcesses.ContainsKey(parentProcessName) == false)
+                                if (processesByKey.ContainsKey(parentProcessName) == false)
                                 {
-                                    dictionaryOfSummerizesProcesses.Add(parentProcessName, currentToAdded);
+                                    processesByKey.Add(parentProcessName, group);
                                 }
                                 else
                                 {
-                                    dictionaryOfSummerizesProcesses[parentProcessName].Add(process);
+                                    processesByKey[parentProcessName].Add(process);
                                 }
                             }
                         }
@@ -207,20 +207,20 @@ public static class ProcStatistics
                     {
                         string pathToJARFile = ProcessUtil.GetJarLocation(process.commandLineProcess, process.PID);
                         {
-                            if (dictionaryOfSummerizesProcesses.ContainsKey(pathToJARFile) == false)
+                            if (processesByKey.ContainsKey(pathToJARFile) == false)
                             {
-                                dictionaryOfSummerizesProcesses.Add(pathToJARFile, currentToAdded);
+                                processesByKey.Add(pathToJARFile, group);
                             }
                         }
                         continue;
                     }
 
-                    dictionaryOfSummerizesProcesses.Add(process.NameProcess, currentToAdded);
+                    processesByKey.Add(process.NameProcess, group);
                 }
                 else
                 {
                     {
-                        dictionaryOfSummerizesProcesses[process.NameProcess].Add(process);
+                        processesByKey[process.NameProcess].Add(process);
                     }
                 }
             }
@@ -240,22 +240,22 @@ public static class ProcStatistics
         }
 
         var setOfProcesses = new HashSet<ProcessData>();
-        foreach (var currentProcess in dictionaryOfSummerizesProcesses)
+        foreach (var currentProcess in processesByKey)
         {
             float cpuUsage = 0;
             float ioUsage = 0;
             float memoryUsageWork = 0;
             float memoryUsagePrivate = 0;
-            var list = dictionaryOfSummerizesProcesses[currentProcess.Key];
+            var list = processesByKey[currentProcess.Key];
             // The group takes the user of its last member.
             var user = "";
-            foreach (var tempProcess in list)
+            foreach (var member in list)
             {
-                cpuUsage += tempProcess.CPUUsage;
-                ioUsage += tempProcess.IOUsage;
-                memoryUsageWork += tempProcess.MemoryUsage;
-                memoryUsagePrivate += tempProcess.MemoryUsagePrivate;
-                user = tempProcess.userNameProcess;
+                cpuUsage += member.CPUUsage;
+                ioUsage += member.IOUsage;
+                memoryUsageWork += member.MemoryUsage;
+                memoryUsagePrivate += member.MemoryUsagePrivate;
+                user = member.userNameProcess;
             }
             decimal memoryUsageWorkRound = Convert.ToDecimal(Math.Round(memoryUsageWork, 2));
 
