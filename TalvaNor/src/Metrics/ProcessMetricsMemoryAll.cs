@@ -95,16 +95,16 @@ public class ProcessMetricsMemoryAll : VictoriaBaseMetrics
     /// </summary>
     private static double getRAMsize()
     {
-        using ManagementClass mcOs = new ManagementClass("Win32_ComputerSystem");
-        using ManagementObjectCollection moc = mcOs.GetInstances();
+        using ManagementClass computerSystem = new ManagementClass("Win32_ComputerSystem");
+        using ManagementObjectCollection instances = computerSystem.GetInstances();
 
-        double outerValue = 0;
-        foreach (ManagementObject item in moc)
+        double totalPhysicalMemory = 0;
+        foreach (ManagementObject item in instances)
         {
-            outerValue =
+            totalPhysicalMemory =
                 Math.Round(Convert.ToDouble(item.Properties["TotalPhysicalMemory"].Value) / MB, 0);
         }
 
-        return outerValue;
+        return totalPhysicalMemory;
     }
 }
