@@ -42,10 +42,10 @@ public static class JavaPidUtil
                 return pid;
             }
 
-            var readAllText = File.ReadAllText(_pidFile);
-            if (string.IsNullOrEmpty(readAllText) is false)
+            var text = File.ReadAllText(_pidFile);
+            if (string.IsNullOrEmpty(text) is false)
             {
-                mapOfUserJavaPid[username] = int.Parse(readAllText);
+                mapOfUserJavaPid[username] = int.Parse(text);
                 pid = mapOfUserJavaPid[username];
             }
 

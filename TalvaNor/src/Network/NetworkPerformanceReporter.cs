@@ -38,16 +38,16 @@ public sealed class NetworkPerformanceReporter : IDisposable
         }
 
         _userName = userName;
-        var networkCounter = new NetworkPerformanceReporter();
+        var reporter = new NetworkPerformanceReporter();
         // The trace session is started only when network process monitoring is enabled in the
         // user's configuration; otherwise the maps stay empty.
-        var isImportantProcess = ConfigurationProvider.ConfigurationGetter(_userName).NetworkProcessesMonitorEnabled;
-        if (isImportantProcess)
+        var networkProcessesMonitorEnabled = ConfigurationProvider.ConfigurationGetter(_userName).NetworkProcessesMonitorEnabled;
+        if (networkProcessesMonitorEnabled)
         {
-            networkCounter.Initialise();
+            reporter.Initialise();
         }
 
-        _singletonNetwork = networkCounter;
+        _singletonNetwork = reporter;
         return _singletonNetwork;
     }
 
