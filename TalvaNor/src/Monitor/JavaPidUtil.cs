@@ -42,10 +42,10 @@ public static class JavaPidUtil
                 return pid;
             }
 
-            var readAllText = File.ReadAllText(_pidFile);
-            if (string.IsNullOrEmpty(readAllText) is false)
+            var text = File.ReadAllText(_pidFile);
+            if (string.IsNullOrEmpty(text) is false)
             {
-                mapOfUserJavaPid[username] = int.Parse(readAllText);
+                mapOfUserJavaPid[username] = int.Parse(text);
                 pid = mapOfUserJavaPid[username];
             }
 
@@ -70,8 +70,7 @@ public static class JavaPidUtil
         _pidFile = _pidFile.Replace("recorder\\ZenveRa.exe", "");
         if (string.IsNullOrEmpty(_pidFile) is false)
         {
-            var pid = "pid.txt";
-            _pidFile += pid;
+            _pidFile += "pid.txt";
         }
     }
 
