@@ -30,19 +30,19 @@ namespace ZenveRa.Ui.Dialog.Tray
             errorDescription.ReadOnly = true;
         }
 
-        private void richTextBox1_TextChanged(object sender, EventArgs e)
+        private void errorDescription_TextChanged(object sender, EventArgs e)
         {
 
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void close_Click(object sender, EventArgs e)
         {
             Close();
         }
 
         private void copy_Click(object sender, EventArgs e)
         {
-            System.Windows.Forms.Clipboard.SetText(errorDescription.Text);
+            Clipboard.SetText(errorDescription.Text);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace ZenveRa.Ui.Dialog.Tray
             this.errorDescription.Size = new System.Drawing.Size(453, 183);
             this.errorDescription.TabIndex = 0;
             this.errorDescription.Text = "";
-            this.errorDescription.TextChanged += new System.EventHandler(this.richTextBox1_TextChanged);
+            this.errorDescription.TextChanged += new System.EventHandler(this.errorDescription_TextChanged);
             // 
             // close
             // 
@@ -51,7 +51,7 @@ namespace ZenveRa.Ui.Dialog.Tray
             this.close.TabIndex = 1;
             this.close.Text = "Close";
             this.close.UseVisualStyleBackColor = true;
-            this.close.Click += new System.EventHandler(this.button1_Click);
+            this.close.Click += new System.EventHandler(this.close_Click);
             // 
             // copy
             // 
