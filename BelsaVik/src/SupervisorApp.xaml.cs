@@ -69,7 +69,6 @@ public partial class SupervisorApp
         builder.RegisterAssemblyTypes(Assembly.GetExecutingAssembly()).AsSelf().AsImplementedInterfaces()
             .InstancePerLifetimeScope();
 
-        var args = e.Args;
         // The default path is relative, so it resolves against the process working directory, as
         // does the log path below.
         var configPathOption = new Option<string>("--config", () => "../config.json", "Configuration file path");
@@ -86,14 +85,14 @@ public partial class SupervisorApp
         // so the invocation must finish before builder.Build().
         rootCommand.SetHandler(context =>
         {
-            var params1 = new SupervisorCmdArgs
+            var cmdArgs = new SupervisorCmdArgs
             {
                 ConfigPath = context.ParseResult.GetValueForOption(configPathOption),
                 OverwriteConfigItems = context.ParseResult.GetValueForOption(overwriteConfigOption)
             };
-            builder.RegisterInstance(params1);
+            builder.RegisterInstance(cmdArgs);
         });
-        _ = await rootCommand.InvokeAsync(args);
+        _ = await rootCommand.InvokeAsync(e.Args);
 
         PelvatorMainLogger.ConfigureLogger(@"..\logs\supervisor.log");
 
@@ -118,7 +117,7 @@ public partial class SupervisorApp
         using (container.BeginLifetimeScope())
         {
             SetupException(container.Resolve<ILogger>());
-            appContext(container.Resolve<SupervisorConfiguration>(), container.Resolve<ILogger>(),
+            StartServices(container.Resolve<SupervisorConfiguration>(), container.Resolve<ILogger>(),
                 container.Resolve<MessageFilter>());
         }
     }
@@ -138,7 +137,7 @@ public partial class SupervisorApp
     /// Handlers are attached before _listener.GetConfiguration() so that events raised by the first
     /// fetch can reach the tray and the control centre.
     /// </summary>
-    private void appContext(SupervisorConfiguration cfg, ILogger logger, MessageFilter messageFilter)
+    private void StartServices(SupervisorConfiguration cfg, ILogger logger, MessageFilter messageFilter)
     {
         _logger = logger;
         cfg.SetLogger(logger);
