@@ -17,15 +17,13 @@ using BelsaVik.Status;
 
 namespace BelsaVik.Package;
 
-using CancellationTokenSource = global::System.Threading.CancellationTokenSource;
-
 public partial class PackageManager
 {
     private const int RestartDelayMs = 1000;
     /// <summary>
     /// This is computed once per type, from the volume that holds the users catalog.
     /// </summary>
-    private static string publicFolderPath = Path.Combine(GarleVik.Utils.PathUtil.GetVolumenDriveForUsersCatalog(), "Public");
+    private static string publicFolderPath = Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), "Public");
     private GuiQueueManager _guiQueueManager;
     private const string JstackExe = "jstack.exe";
 
@@ -35,15 +33,15 @@ public partial class PackageManager
     private readonly Powershell _powershell;
 
     private Dictionary<AppType, Process> pelvatorAppsDictionary = new Dictionary<AppType, Process>();
-    private bool AgentEnabled;
+    private bool _agentEnabled;
 
     private HearbeatProvider processorHeartbeat;
     private HearbeatProvider recorderHeartbeat;
 
     private ProcessorStatusProvider processorStatusProvider;
 
-    private const string javaPackage = "com.pelvator.ai.client.ZenveRa";
-    private global::System.Threading.Thread _thread;
+    private const string JavaMainClass = "com.pelvator.ai.client.ZenveRa";
+    private Thread _thread;
 
     /// <summary>
     /// The trailing space matters because the component arguments are concatenated directly after
@@ -88,12 +86,12 @@ public partial class PackageManager
 
     public void SetAgentEnabled(bool agentEnabled)
     {
-        AgentEnabled = agentEnabled;
+        _agentEnabled = agentEnabled;
     }
 
     public bool GetAgentEnabled()
     {
-        return AgentEnabled;
+        return _agentEnabled;
     }
 
     public void Start()
@@ -101,7 +99,7 @@ public partial class PackageManager
         WorkingMode mode = _listener.GetGenericConfiguration().Mode;
         // Nothing is started while the agent is disabled or in PROD or RDP mode. RestartProcess
         // and StartPackages check the same condition.
-        if (!AgentEnabled || mode == WorkingMode.PROD || mode == WorkingMode.RDP)
+        if (!_agentEnabled || mode == WorkingMode.PROD || mode == WorkingMode.RDP)
         {
             return;
         }
@@ -124,8 +122,8 @@ public partial class PackageManager
             _logger.Info("Execute thread dump on " + pid);
             // The file name carries the pid and a second-resolution timestamp, so repeated dumps
             // of the same pid get separate files.
-            string logsDir = $@"Public\PelvatorCache\logs\ThreadDump_{pid}_{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.log";
-            string dumpPath = Path.Combine(GarleVik.Utils.PathUtil.GetVolumenDriveForUsersCatalog(), logsDir);
+            string dumpFile = $@"Public\PelvatorCache\logs\ThreadDump_{pid}_{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.log";
+            string dumpPath = Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), dumpFile);
             Process process = new Process
             {
                 StartInfo =
@@ -162,7 +160,7 @@ public partial class PackageManager
     {
         try
         {
-            DirectoryInfo logs = new DirectoryInfo(Path.Combine(GarleVik.Utils.PathUtil.GetVolumenDriveForUsersCatalog(), "Public\\PelvatorCache\\logs"));
+            DirectoryInfo logs = new DirectoryInfo(Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), "Public\\PelvatorCache\\logs"));
             // Only files with "ThreadDump" in the name are considered, newest first by creation
             // time. The first numberOfFilesToLeave are kept and the rest deleted. For example,
             // with 5 dumps and a value of 3, the two oldest go.
@@ -189,7 +187,7 @@ public partial class PackageManager
     public bool CheckComponentsRunning()
     {
         // A disabled agent is always reported healthy, so callers never restart anything for it.
-        if (!AgentEnabled)
+        if (!_agentEnabled)
         {
             return true;
         }
@@ -434,7 +432,7 @@ public partial class PackageManager
     private void StartPackages()
     {
         WorkingMode mode = _listener.GetGenericConfiguration().Mode;
-        if (!AgentEnabled || mode == WorkingMode.PROD || mode == WorkingMode.RDP)
+        if (!_agentEnabled || mode == WorkingMode.PROD || mode == WorkingMode.RDP)
         {
             return;
         }
@@ -518,12 +516,11 @@ public partial class PackageManager
         // The @JAR_PATH@ placeholder is replaced with the quoted, semicolon-joined classpath.
         // Building that classpath also deletes outdated jars and classes on each Java start.
         parameters = parameters.Replace("@JAR_PATH@", BuildClasspathParameters());
-        string appClass = " ";
         // The main class is appended only if the configured arguments don't already name it, so it
         // never appears twice.
-        if (!parameters.Contains(javaPackage))
+        if (!parameters.Contains(JavaMainClass))
         {
-            parameters = parameters + appClass + javaPackage;
+            parameters = parameters + " " + JavaMainClass;
         }
 
         var process = new Process()
@@ -842,7 +839,7 @@ public partial class PackageManager
         WorkingMode mode = _listener.GetGenericConfiguration().Mode;
         // Checking this again at restart time means that disabling the agent, or switching to PROD
         // or RDP, stops the restart loop after the next termination.
-        if (!AgentEnabled || mode == WorkingMode.PROD || mode == WorkingMode.RDP)
+        if (!_agentEnabled || mode == WorkingMode.PROD || mode == WorkingMode.RDP)
         {
             return;
         }
@@ -931,13 +928,13 @@ public partial class PackageManager
     private void KillOrphanLowLevelProcess(string processName)
     {
         _logger.Info("Check if there is orphan " + processName + " proces");
-        var recorderProcess = Process.GetProcessesByName(processName);
+        var processes = Process.GetProcessesByName(processName);
         // Only the first process found with this name is killed on each call, and the method does
         // not wait for it to exit.
-        if (recorderProcess.Length >= 1)
+        if (processes.Length >= 1)
         {
-            _logger.Info($"killing Orphan {processName} process {recorderProcess[0].Id}");
-            recorderProcess[0].Kill();
+            _logger.Info($"killing Orphan {processName} process {processes[0].Id}");
+            processes[0].Kill();
         }
     }
 
