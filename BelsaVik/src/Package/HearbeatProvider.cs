@@ -9,7 +9,7 @@ public class HearbeatProvider
     private readonly int _initialHeartbeatMinutes = 55;
     private readonly string _processName;
     private bool _alive = true;
-    private DateTime LastTimeStamp;
+    private DateTime _lastTimeStamp;
 
     public HearbeatProvider(string processName)
     {
@@ -21,12 +21,12 @@ public class HearbeatProvider
 
     public void Set(DateTime timeStamp)
     {
-        LastTimeStamp = timeStamp;
+        _lastTimeStamp = timeStamp;
     }
 
     public string GetKillInfo()
     {
-        return $"No Hearbeat from ProcessName: {_processName}, last heartbeat TimeStamp: {LastTimeStamp}, Time now: {DateTime.UtcNow}";
+        return $"No Hearbeat from ProcessName: {_processName}, last heartbeat TimeStamp: {_lastTimeStamp}, Time now: {DateTime.UtcNow}";
     }
 
     /// <summary>
@@ -35,7 +35,7 @@ public class HearbeatProvider
     /// </summary>
     public bool IsProcessAlive()
     {
-        var aliveCheck = LastTimeStamp > DateTime.UtcNow.AddMinutes(-5);
+        var aliveCheck = _lastTimeStamp > DateTime.UtcNow.AddMinutes(-5);
         if (!aliveCheck && !_alive)
         {
             _alive = true;
@@ -51,6 +51,6 @@ public class HearbeatProvider
     /// </summary>
     public void Started()
     {
-        LastTimeStamp = DateTime.UtcNow.AddMinutes(_initialHeartbeatMinutes);
+        _lastTimeStamp = DateTime.UtcNow.AddMinutes(_initialHeartbeatMinutes);
     }
 }

@@ -23,7 +23,7 @@ public class HeartbeatServer : IDisposable
     private NamedPipeServerStream _pipe;
     private string _processName;
     private bool _recordingOn;
-    private DateTime LastTimeStamp;
+    private DateTime _lastTimeStamp;
     private Thread _readingThread;
     private event EventHandler<StatusNotification> StatusNotify;
 
@@ -35,7 +35,7 @@ public class HeartbeatServer : IDisposable
         _pipeName = "heartbeat" + processName + "_" + sid;
         // Starts 55 minutes ahead, giving the helper a grace period before the 5-minute staleness
         // check can fail.
-        LastTimeStamp = DateTime.UtcNow.AddMinutes(_initialHeartbeatMinutes);
+        _lastTimeStamp = DateTime.UtcNow.AddMinutes(_initialHeartbeatMinutes);
         _processName = processName;
         _logger.Info("Starting heartbeat" + processName);
         StartReading();
@@ -51,10 +51,7 @@ public class HeartbeatServer : IDisposable
 
     public string GetKillInfo()
     {
-        var msg =
-            $"No Hearbeat from ProcessName: {_processName}, last heartbeat TimeStamp: {LastTimeStamp}, Time now: {DateTime.UtcNow}";
-
-        return msg;
+        return $"No Hearbeat from ProcessName: {_processName}, last heartbeat TimeStamp: {_lastTimeStamp}, Time now: {DateTime.UtcNow}";
     }
 
     private void Read()
@@ -89,8 +86,8 @@ public class HeartbeatServer : IDisposable
                     {
                         // Fractional seconds are truncated. For example, "1700000000.7" is read as
                         // 1700000000 seconds.
-                        LastTimeStamp = EpochToDateTime((long)Convert.ToDouble(input, CultureInfo.InvariantCulture));
-                        _logger.Debug($"Got heartbeat from {_processName}, timestamp: {LastTimeStamp}, message: {input}");
+                        _lastTimeStamp = EpochToDateTime((long)Convert.ToDouble(input, CultureInfo.InvariantCulture));
+                        _logger.Debug($"Got heartbeat from {_processName}, timestamp: {_lastTimeStamp}, message: {input}");
                     }
                 }
             }
@@ -124,7 +121,7 @@ public class HeartbeatServer : IDisposable
     /// </summary>
     public bool IsProcessAlive()
     {
-        var aliveCheck = LastTimeStamp > DateTime.UtcNow.AddMinutes(-5);
+        var aliveCheck = _lastTimeStamp > DateTime.UtcNow.AddMinutes(-5);
         if (!aliveCheck && !_alive)
         {
             _alive = true;
@@ -141,7 +138,7 @@ public class HeartbeatServer : IDisposable
 
     private DateTime GetLastHeartbeat()
     {
-        return LastTimeStamp;
+        return _lastTimeStamp;
     }
 
     /// <summary>
@@ -149,7 +146,7 @@ public class HeartbeatServer : IDisposable
     /// </summary>
     public void Started()
     {
-        LastTimeStamp = DateTime.UtcNow.AddMinutes(_initialHeartbeatMinutes);
+        _lastTimeStamp = DateTime.UtcNow.AddMinutes(_initialHeartbeatMinutes);
     }
 
     private bool Connect()
