@@ -161,21 +161,16 @@ public class RemoteConfigurationListener : ComponentStatusProvider
             if ((HttpStatusCode.OK.Equals(status) && !_currentConfiguration.Equals(configuration)) ||
                 !_currentConfiguration.dynamicSettings.GetHashCode().Equals(configuration.dynamicSettings.GetHashCode()))
             {
-                var currentLogLevel = configuration.LogLevel;
                 if (configuration.LogLevel != _currentConfiguration.LogLevel)
                     PelvatorMainLogger.SetLogLevel(configuration.LogLevel);
-                var individualDashboardVisibility = configuration.IndividualDashboardEnabled;
                 if (configuration.IndividualDashboardEnabled != _currentConfiguration.IndividualDashboardEnabled)
                     IndividualDashboardVisibility?.Invoke(this, configuration.IndividualDashboardEnabled);
-                var recorderVisibility = configuration.manageBusinessAttributesInNativeApps;
                 if (configuration.manageBusinessAttributesInNativeApps !=
                     _currentConfiguration.manageBusinessAttributesInNativeApps)
                     RecorderVisibility?.Invoke(this, configuration.manageBusinessAttributesInNativeApps);
-                var iconVisibility = configuration.HideTrayIcon;
                 if (configuration.HideTrayIcon != _currentConfiguration.HideTrayIcon)
                     IconVisibilityChanged?.Invoke(this, configuration.HideTrayIcon);
         
-                var StopAgent = configuration.StopAgent;
                 // Exit is raised only when StopAgent changes to true, and subscribers receive the
                 // configuration first.
                 if ((configuration.StopAgent != _currentConfiguration.StopAgent)&& configuration.StopAgent==true)
@@ -270,10 +265,8 @@ public class RemoteConfigurationListener : ComponentStatusProvider
     /// </summary>
     private static bool ValidateUri(string uri)
     {
-        var valid = Uri.TryCreate(uri, UriKind.Absolute, out var uriRes)
-                    && (uriRes.Scheme == Uri.UriSchemeHttp || uriRes.Scheme == Uri.UriSchemeHttps);
-
-        return valid;
+        return Uri.TryCreate(uri, UriKind.Absolute, out var uriRes)
+               && (uriRes.Scheme == Uri.UriSchemeHttp || uriRes.Scheme == Uri.UriSchemeHttps);
     }
 
     private void Serve()
