@@ -46,12 +46,12 @@ namespace BelsaVik.Notifications.Service
         private readonly ILogger _logger;
 
         private int _displayTime = 15;
-        private DateTime _LastConciergeTipDate = DateTime.MinValue;
+        private DateTime _lastConciergeTipDate = DateTime.MinValue;
         private DispatcherTimer configTimer = null!;
         private DispatcherTimer notificationsTimer = null!;
         private NotificationWindow? notificationWindow;
 
-        private SourceCache<Notification, string> NotificationSourceList = new(x => x.Id);
+        private SourceCache<Notification, string> _notificationCache = new(x => x.Id);
         public IObservableCollection<Notification> Notifications { get; }
         private IDisposable notificationsDisposable = null!;
         private Action? _openPelvatorCenterAction;
@@ -76,14 +76,14 @@ namespace BelsaVik.Notifications.Service
         {
             _logger = logger;
 
-            NotificationSourceList = new SourceCache<Notification, string>(x => x.Id);
+            _notificationCache = new SourceCache<Notification, string>(x => x.Id);
 
             Notifications = new ObservableCollectionExtended<Notification>();
 
             // Notifications is the bound view: only items newer than 24 hours, newest first. The
             // cutoff is taken when each change is evaluated, so an item does not leave the view
             // until the cache changes again.
-            notificationsDisposable = NotificationSourceList.Connect()
+            notificationsDisposable = _notificationCache.Connect()
                 .Filter(notification => notification.EventDateUtc >= DateTime.UtcNow.AddHours(-24))
                 .Sort(SortExpressionComparer<Notification>.Descending(notification => notification.EventDateUtc))
                 .Bind(Notifications)
@@ -155,13 +155,13 @@ namespace BelsaVik.Notifications.Service
             // includes the update and concierge items.
             if (!NotificationsEnabled) return;
 
-            NotificationSourceList.AddOrUpdate(notification);
+            _notificationCache.AddOrUpdate(notification);
 
             // The cache is capped at 1000 entries by dropping one key per add. The key taken is
             // the first one the cache enumerates, which may not be the oldest notification.
-            if (NotificationSourceList.Count > 1000)
+            if (_notificationCache.Count > 1000)
             {
-                NotificationSourceList.RemoveKey(NotificationSourceList.Keys.First());
+                _notificationCache.RemoveKey(_notificationCache.Keys.First());
             }
             if (save)
             {
@@ -173,7 +173,7 @@ namespace BelsaVik.Notifications.Service
 
         private void NotificationWindowCallback(string id, NotificationCloseOption option, bool enableSnooze)
         {
-            var notification = NotificationSourceList.Items.FirstOrDefault(x => x.Id == id);
+            var notification = _notificationCache.Items.FirstOrDefault(x => x.Id == id);
             // The item is marked as shown before the next one is chosen, so ShowNotification does
             // not pick the same item again.
             if (notification != null) notification.WasShown = true;
@@ -200,7 +200,7 @@ namespace BelsaVik.Notifications.Service
 
         private void ShowNotification()
         {
-            var notification = NotificationSourceList.Items
+            var notification = _notificationCache.Items
                 .Where(n => n.WasShown == false)
                 .OrderBy(n => n.EventDateUtc)
                 .FirstOrDefault();
@@ -287,11 +287,11 @@ namespace BelsaVik.Notifications.Service
 
                 notificationLogger.Information($"Concierge snapshot result snapshot = {conciergeSnapshotResponse.date}, {conciergeSnapshotResponse.notificationSnapshot}");
 
-                // _LastConciergeTipDate starts at DateTime.MinValue and is not persisted, so after
+                // _lastConciergeTipDate starts at DateTime.MinValue and is not persisted, so after
                 // a restart the first non-empty snapshot is shown again.
-                if (_LastConciergeTipDate < conciergeSnapshotResponse.date)
+                if (_lastConciergeTipDate < conciergeSnapshotResponse.date)
                 {
-                    _LastConciergeTipDate = conciergeSnapshotResponse.date;
+                    _lastConciergeTipDate = conciergeSnapshotResponse.date;
                     // The fixed id "-2" means a newer tip replaces the earlier one in the cache
                     // instead of adding another. The tip is only added when the snapshot date is
                     // later than the last one accepted in this process.
@@ -427,8 +427,8 @@ namespace BelsaVik.Notifications.Service
             try
             {
                 var serializerSettings = new JsonSerializerSettings();
-                serializerSettings.Converters.Add(new Newtonsoft.Json.Converters.StringEnumConverter());
-                serializerSettings.Formatting = Newtonsoft.Json.Formatting.Indented;
+                serializerSettings.Converters.Add(new StringEnumConverter());
+                serializerSettings.Formatting = Formatting.Indented;
                 var json = JsonConvert.SerializeObject(AgentMessages, serializerSettings);
                 File.WriteAllText("AgentMessages.json", json);
             }
@@ -462,11 +462,11 @@ namespace BelsaVik.Notifications.Service
 
             try
             {
-                var url = apiUrl + "/api/agent/message";
+                var url = $"{apiUrl}/{EndpointAgentMessages}";
 
                 var serializerSettings = new JsonSerializerSettings();
                 serializerSettings.Converters.Add(new StringEnumConverter());
-                serializerSettings.Formatting = Newtonsoft.Json.Formatting.Indented;
+                serializerSettings.Formatting = Formatting.Indented;
 
                 var serializedAgentMessage = JsonConvert.SerializeObject(agentMessage, serializerSettings);
 
@@ -567,8 +567,7 @@ namespace BelsaVik.Notifications.Service
         {
             try
             {
-                var agentVersion = VersionProvider.VersionWithDots;
-                return agentVersion;
+                return VersionProvider.VersionWithDots;
             }
             catch (Exception ex)
             {
@@ -650,20 +649,20 @@ namespace BelsaVik.Notifications.Service
 
         public void RemoveNotification(string uuid)
         {
-            NotificationSourceList.RemoveKey(uuid);
+            _notificationCache.RemoveKey(uuid);
             SaveNotifications();
         }
 
         public void ClearNotifications()
         {
-            NotificationSourceList.Clear();
+            _notificationCache.Clear();
             SaveNotifications();
         }
 
         private void CheckNotificationsDate()
         {
             List<string> ids = [];
-            foreach (var keyValue in NotificationSourceList.KeyValues)
+            foreach (var keyValue in _notificationCache.KeyValues)
             {
                 if (keyValue.Value.EventDateUtc < DateTime.UtcNow.AddHours(-24))
                 {
@@ -671,7 +670,7 @@ namespace BelsaVik.Notifications.Service
                 }
             }
 
-            NotificationSourceList.RemoveKeys(ids);
+            _notificationCache.RemoveKeys(ids);
 
             SaveNotifications();
         }
@@ -709,7 +708,7 @@ namespace BelsaVik.Notifications.Service
                     // notifications the user has already seen.
                     Notification notification = notificationResponse;
                     notification.WasShown = true;
-                    NotificationSourceList.AddOrUpdate(notification);
+                    _notificationCache.AddOrUpdate(notification);
                 }
                 notificationUserActionLogger.Information($"Reading Notifications.json succeeded [SnoozedTo={SnoozedTo.ToLocalTime()},SnoozePermanentEnabled={SnoozePermanentEnabled}]");
             }
