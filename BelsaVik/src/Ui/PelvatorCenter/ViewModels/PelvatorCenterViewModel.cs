@@ -35,7 +35,7 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
         public ReactiveCommand<Unit, Unit> SnoozeEndOfDayCommand { get; }
         public ReactiveCommand<Unit, Unit> OpenDashboardCommand { get; }
         public ReactiveCommand<Unit, Unit> OpenDownloadLogCommand { get; }
-        public ReactiveCommand<Unit, Unit> OpenOpenRecorderGUICommand { get; }
+        public ReactiveCommand<Unit, Unit> OpenRecorderGUICommand { get; }
         public ReactiveCommand<Unit, Unit> RestartCommand { get; }
         public ReactiveCommand<Unit, Unit> AgentPowerChangeCommand { get; }
 
@@ -83,7 +83,7 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
             RemoveNotificationCommand = ReactiveCommand.CreateFromTask<string>(RemoveNotification);
             OpenDashboardCommand = ReactiveCommand.CreateFromTask(OpenDashboard);
             OpenDownloadLogCommand = ReactiveCommand.CreateFromTask(OpenDownloadLog);
-            OpenOpenRecorderGUICommand = ReactiveCommand.CreateFromTask(OpenRecorderGUI);
+            OpenRecorderGUICommand = ReactiveCommand.CreateFromTask(OpenRecorderGUI);
             RestartCommand = ReactiveCommand.CreateFromTask(Restart);
             AgentPowerChangeCommand = ReactiveCommand.CreateFromTask(AgentPowerChange);
             ErrorsText = string.Empty;
@@ -110,8 +110,8 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
                 {
                     // SnoozedTo is compared in UTC but shown in local 24-hour time without a
                     // leading zero, e.g. 09:05 local shows as "9:05".
-                    string parsedDateTimeString = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
-                    UnSnoozeText = $"Notifications snoozed until {parsedDateTimeString}";
+                    string snoozedToText = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
+                    UnSnoozeText = $"Notifications snoozed until {snoozedToText}";
                 }
                 else
                 {
@@ -125,8 +125,8 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
             {
                 if (_notificationService.SnoozedTo > DateTime.UtcNow)
                 {
-                    string parsedDateTimeString = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
-                    UnSnoozeText = $"Notifications snoozed until {parsedDateTimeString}";
+                    string snoozedToText = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
+                    UnSnoozeText = $"Notifications snoozed until {snoozedToText}";
                 }
                 else
                 {
@@ -151,15 +151,15 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
             _notificationService.SnoozeNotifications(TimeSpan.FromHours(1));
             // SnoozedTo is read back from the service after snoozing, so the shown time is
             // whatever the service set, not this call's one hour.
-            string parsedDateTimeString = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
-            UnSnoozeText = $"Notifications snoozed until {parsedDateTimeString}";
+            string snoozedToText = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
+            UnSnoozeText = $"Notifications snoozed until {snoozedToText}";
         }
 
         private void SnoozeEndOfDay()
         {
             _notificationService.SnoozeNotificationsEOD();
-            string parsedDateTimeString = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
-            UnSnoozeText = $"Notifications snoozed until {parsedDateTimeString}";
+            string snoozedToText = _notificationService.SnoozedTo.ToLocalTime().ToString("H:mm");
+            UnSnoozeText = $"Notifications snoozed until {snoozedToText}";
         }
 
         private async Task RemoveNotification(string uuid)
@@ -330,9 +330,9 @@ namespace BelsaVik.Ui.PelvatorCenter.ViewModels
             ErrorsText = errors;
             // Counts non-blank lines, so a trailing "\n" does not add an item: "a\nb\n" counts 2.
             int countLines = 0;
-            foreach (var lines in errors.Split('\n').ToList<String>())
+            foreach (var line in errors.Split('\n'))
             {
-                if (!string.IsNullOrWhiteSpace(lines))
+                if (!string.IsNullOrWhiteSpace(line))
                 {
                     ++countLines;
                 }

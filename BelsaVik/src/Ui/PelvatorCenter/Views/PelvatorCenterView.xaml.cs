@@ -39,7 +39,7 @@ namespace BelsaVik.Ui.PelvatorCenter.Views
                     .DisposeWith(disposables);
                 this.BindCommand(ViewModel, vm => vm.OpenDownloadLogCommand, v => v.DownloadLogButton)
                     .DisposeWith(disposables);
-                this.BindCommand(ViewModel, vm => vm.OpenOpenRecorderGUICommand, v => v.ClientGuiButton)
+                this.BindCommand(ViewModel, vm => vm.OpenRecorderGUICommand, v => v.ClientGuiButton)
                     .DisposeWith(disposables);
                 this.BindCommand(ViewModel, vm => vm.RestartCommand, v => v.RestartButton)
                     .DisposeWith(disposables);
