@@ -54,8 +54,8 @@ namespace BelsaVik.Ui.PelvatorCenter
             "Please restart your PC to start using the PELVATOR.ai browser extension";
 
         public bool IsPelvatorCenterVisible { get; }
-        private PelvatorCenterView PelvatorCenterWindow;
-        private PelvatorCenterViewModel PelvatorCenterViewModel;
+        private PelvatorCenterView _pelvatorCenterWindow;
+        private PelvatorCenterViewModel _pelvatorCenterViewModel;
         private string _status;
         private ILogger _logger;
         private string _serverUrl;
@@ -69,21 +69,21 @@ namespace BelsaVik.Ui.PelvatorCenter
         /// </summary>
         public event EventHandler<bool> RestartCalled
         {
-            add => PelvatorCenterViewModel.RestartCalled += value;
-            remove => PelvatorCenterViewModel.RestartCalled -= value;
+            add => _pelvatorCenterViewModel.RestartCalled += value;
+            remove => _pelvatorCenterViewModel.RestartCalled -= value;
         }
 
         public event EventHandler<bool> AgentStartStopCalled
         {
-            add => PelvatorCenterViewModel.AgentStartStopCalled += value;
-            remove => PelvatorCenterViewModel.AgentStartStopCalled -= value;
+            add => _pelvatorCenterViewModel.AgentStartStopCalled += value;
+            remove => _pelvatorCenterViewModel.AgentStartStopCalled -= value;
         }
 
         public PelvatorCenterService(INotificationService notificationService)
         {
             _notificationService = notificationService;
-            PelvatorCenterViewModel = new PelvatorCenterViewModel(notificationService);
-            PelvatorCenterWindow = new PelvatorCenterView(PelvatorCenterViewModel);
+            _pelvatorCenterViewModel = new PelvatorCenterViewModel(notificationService);
+            _pelvatorCenterWindow = new PelvatorCenterView(_pelvatorCenterViewModel);
             // The notification service receives the open-window action before Initialize runs, so
             // opening can happen before a logger or listener is set.
             _notificationService.SetOpenPelvatorCenterAction(OpenPelvatorCenter);
@@ -91,8 +91,8 @@ namespace BelsaVik.Ui.PelvatorCenter
 
         public void OpenPelvatorCenter()
         {
-            PelvatorCenterWindow.Show();
-            PelvatorCenterWindow.Activate();
+            _pelvatorCenterWindow.Show();
+            _pelvatorCenterWindow.Activate();
         }
 
         public void OnStatusChanged(object sender, string status)
@@ -101,12 +101,12 @@ namespace BelsaVik.Ui.PelvatorCenter
             string statusMessage;
 
             //When the agent is disabled.
-            if (!PelvatorCenterViewModel.AgentEnabled)
+            if (!_pelvatorCenterViewModel.AgentEnabled)
             {
                 statusColor = CustomColors.FlatRed;
                 statusMessage = _agentDisabledText;
                 status = string.Empty;
-                PelvatorCenterViewModel.SetStatus(statusMessage, statusColor, status);
+                _pelvatorCenterViewModel.SetStatus(statusMessage, statusColor, status);
                 RegistryUtil.RemoveNativeHostFromRegistry(_logger);
                 return;
             }
@@ -122,7 +122,7 @@ namespace BelsaVik.Ui.PelvatorCenter
 
             // An empty status or the snooze window shows green with no detail lines. Version and
             // date are refreshed at the end of the method.
-            if (string.IsNullOrEmpty(status) || DateTime.UtcNow < PelvatorCenterViewModel.SnoozeStatusUntil)
+            if (string.IsNullOrEmpty(status) || DateTime.UtcNow < _pelvatorCenterViewModel.SnoozeStatusUntil)
             {
                 statusColor = CustomColors.FlatGreen;
                 status = string.Empty;
@@ -135,9 +135,9 @@ namespace BelsaVik.Ui.PelvatorCenter
                 {
                     statusColor = CustomColors.FlatGreen;
                     status = string.Empty;
-                    PelvatorCenterViewModel.SetStatus(statusMessage, statusColor, status);
-                    PelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
-                    PelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
+                    _pelvatorCenterViewModel.SetStatus(statusMessage, statusColor, status);
+                    _pelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
+                    _pelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
                     return;
                 }
 
@@ -176,12 +176,12 @@ namespace BelsaVik.Ui.PelvatorCenter
                 else if (status.Equals(_agentRecordingText + "\n"))
                 {
                     statusColor = CustomColors.FlatGreen;
-                    statusMessage = $"{_agentRecordingText}";
+                    statusMessage = _agentRecordingText;
                 }
                 else if (status.Contains(_browserDesync + "\n"))
                 {
                     statusColor = CustomColors.FlatOrange;
-                    statusMessage = $"{_desyncText}";
+                    statusMessage = _desyncText;
                 }
                 else
                 {
@@ -195,9 +195,9 @@ namespace BelsaVik.Ui.PelvatorCenter
             // already shown as the main message.
             status = status.Replace(_agentRecordingText + "\n", "");
 
-            PelvatorCenterViewModel.SetStatus(statusMessage, statusColor, status);
-            PelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
-            PelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
+            _pelvatorCenterViewModel.SetStatus(statusMessage, statusColor, status);
+            _pelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
+            _pelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
         }
 
         public void OnIndividualDashboardVisibilityChange(object sender, bool dashboardEnabled)
@@ -205,9 +205,9 @@ namespace BelsaVik.Ui.PelvatorCenter
             _logger?.Info("IndividualDashboardVisibility signal received!");
 
             _dashboardEnabled = dashboardEnabled;
-            PelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
-            PelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
-            PelvatorCenterViewModel.SetDashboard(_dashboardEnabled);
+            _pelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
+            _pelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
+            _pelvatorCenterViewModel.SetDashboard(_dashboardEnabled);
         }
 
         public void OnRecorderVisibilityChange(object sender, bool recorderGuiEnabled)
@@ -215,9 +215,9 @@ namespace BelsaVik.Ui.PelvatorCenter
             _logger?.Info("RecorderVisibility signal received!");
 
             _recorderGuiEnabled = recorderGuiEnabled;
-            PelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
-            PelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
-            PelvatorCenterViewModel.SetRecorderGuiEnabled(_recorderGuiEnabled);
+            _pelvatorCenterViewModel.SetVersion(GarleVik.Version.VersionProvider.VersionWithDots);
+            _pelvatorCenterViewModel.SetUpdateDate(ReadUpdateDate());
+            _pelvatorCenterViewModel.SetRecorderGuiEnabled(_recorderGuiEnabled);
         }
 
         public void Initialize(
@@ -232,16 +232,16 @@ namespace BelsaVik.Ui.PelvatorCenter
             // changes arrive through the visibility handlers.
             _dashboardEnabled = _listener.GetGenericConfiguration().IndividualDashboardEnabled;
             _recorderGuiEnabled = _listener.GetGenericConfiguration().manageBusinessAttributesInNativeApps;
-            PelvatorCenterViewModel.SetDashboard(_dashboardEnabled);
-            PelvatorCenterViewModel.SetRecorderGuiEnabled(_recorderGuiEnabled);
-            PelvatorCenterViewModel.SetServerUrl(serverUrl);
-            PelvatorCenterViewModel.SetLogger(logger);
-            PelvatorCenterViewModel.SetConfigListener(listener);
+            _pelvatorCenterViewModel.SetDashboard(_dashboardEnabled);
+            _pelvatorCenterViewModel.SetRecorderGuiEnabled(_recorderGuiEnabled);
+            _pelvatorCenterViewModel.SetServerUrl(serverUrl);
+            _pelvatorCenterViewModel.SetLogger(logger);
+            _pelvatorCenterViewModel.SetConfigListener(listener);
         }
 
         public void AgentStartStopMessageOnStart()
         {
-            PelvatorCenterViewModel.InvokeAgentPowerEvent();
+            _pelvatorCenterViewModel.InvokeAgentPowerEvent();
         }
 
         public void DisposeService()
@@ -250,7 +250,7 @@ namespace BelsaVik.Ui.PelvatorCenter
             // rethrown.
             try
             {
-                PelvatorCenterWindow.Dispose();
+                _pelvatorCenterWindow.Dispose();
             }
             catch (Exception e)
             {
