@@ -58,7 +58,7 @@ namespace BelsaVik.Ui.Tray
         /// <summary>
         /// Set later through SetOpenPelvatorCenterAction. Any mouse click before then does nothing.
         /// </summary>
-        private Action OpenPelvatorCenter;
+        private Action _openPelvatorCenter;
 
         public TrayController(
             ILogger logger,
@@ -176,7 +176,7 @@ namespace BelsaVik.Ui.Tray
 
         private void OnMouseEvent(object sender, MouseEventArgs e)
         {
-            OpenPelvatorCenter?.Invoke();
+            _openPelvatorCenter?.Invoke();
         }
 
         private void HideIcon()
@@ -224,25 +224,24 @@ namespace BelsaVik.Ui.Tray
 
         private void UpdateTooltipText(Icon state)
         {
-            // Each arm also assigns Text itself, so Text is set twice with the same value.
             _notifyIcon.Text = state switch
             {
-                Icon.Normal => (_notifyIcon.Text = _normalText),
-                Icon.Error => (_notifyIcon.Text = _errorText),
-                Icon.ChromeSynch => (_notifyIcon.Text = _chromeSynchText),
-                Icon.Unsync => (_notifyIcon.Text = _unsyncTooltipText),
-                Icon.NotReady => (_notifyIcon.Text = _notReadyText),
-                Icon.Disabled => (_notifyIcon.Text = _agentDisabledText),
-                Icon.Recording => (_notifyIcon.Text = _agentRecordingTooltipText),
-                Icon.ServerError => (_notifyIcon.Text = _serverErrorText),
-                Icon.BrowserRestart => (_notifyIcon.Text = _browserRestartNeeded),
-                _ => (_notifyIcon.Text = _notReadyText),
+                Icon.Normal => _normalText,
+                Icon.Error => _errorText,
+                Icon.ChromeSynch => _chromeSynchText,
+                Icon.Unsync => _unsyncTooltipText,
+                Icon.NotReady => _notReadyText,
+                Icon.Disabled => _agentDisabledText,
+                Icon.Recording => _agentRecordingTooltipText,
+                Icon.ServerError => _serverErrorText,
+                Icon.BrowserRestart => _browserRestartNeeded,
+                _ => _notReadyText,
             };
         }
 
         public void SetOpenPelvatorCenterAction(Action action)
         {
-            OpenPelvatorCenter = action;
+            _openPelvatorCenter = action;
         }
 
         public void AgentStartStopCalled(object sender, bool enabled)
