@@ -142,7 +142,7 @@ public partial class SupervisorApp
         _logger = logger;
         cfg.SetLogger(logger);
 
-        _notificationService.SetUrls(cfg.network.AdminUrl, cfg.network.ServerUrl, cfg.network.BaseUrl);
+        _notificationService.SetUrls(cfg.Network.AdminUrl, cfg.Network.ServerUrl, cfg.Network.BaseUrl);
         Thread.Sleep(200);
 
         _messageFilter = messageFilter;
@@ -160,9 +160,9 @@ public partial class SupervisorApp
 
         _listener.Listen(OnConfigurationChange);
 
-        _pelvatorCenterService.Initialize(logger, _listener, cfg.network.BaseUrl);
+        _pelvatorCenterService.Initialize(logger, _listener, cfg.Network.BaseUrl);
 
-        _tray = new TrayController(logger, cfg.network.ServerUrl, _listener, _notificationService);
+        _tray = new TrayController(logger, cfg.Network.ServerUrl, _listener, _notificationService);
 
         _systemStatusProvider.SystemStatusChanged += _tray.OnStatusChanged;
         _listener.IndividualDashboardVisibility += _pelvatorCenterService.OnIndividualDashboardVisibilityChange;
@@ -207,7 +207,7 @@ public partial class SupervisorApp
 
         _packageManager = new PackageManager(logger, cfg, _listener, _notificationService);
 
-        _serverErrorMonitor = new ServerErrorMonitor(_systemStatusProvider.OnStatusNotification, cfg.network.BaseUrl,
+        _serverErrorMonitor = new ServerErrorMonitor(_systemStatusProvider.OnStatusNotification, cfg.Network.BaseUrl,
             logger);
 
         // Fires at once and then every 60 minutes on a thread-pool thread; the field keeps the

@@ -12,7 +12,7 @@ public class SupervisorConfiguration : AssemblyLogConfiguration, IListenerPublis
 {
     private readonly RuntimeConfigurationProvider _configuration;
 
-    public SupervisorConfiguration(SupervisorCmdArgs args) : base()
+    public SupervisorConfiguration(SupervisorCmdArgs args)
     {
         _configuration = new RuntimeConfigurationProvider(args.ConfigPath, args.OverwriteConfigItems, logger: null,
             AppSpace.User);
@@ -23,7 +23,7 @@ public class SupervisorConfiguration : AssemblyLogConfiguration, IListenerPublis
     /// <summary>
     /// A new network configuration is requested on every access.
     /// </summary>
-    public Network network => _configuration.StaticNetworkConfiguration(AppSpace.User);
+    public Network Network => _configuration.StaticNetworkConfiguration(AppSpace.User);
 
     /// <summary>
     ///     This method is needed to keep share single RuntimeConfigurationProvider instance between extractors.

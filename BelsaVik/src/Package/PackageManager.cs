@@ -861,7 +861,7 @@ public partial class PackageManager
     private PelvatorComponentArg PreparePelvatorPackage(RemoteConfigurationListener listener, SupervisorConfiguration configuration, AppType appType)
     {
         var cfg = listener.GetGenericConfiguration();
-        var net = configuration.network;
+        var net = configuration.Network;
         var offlineMode = "False";
         var deepTrace = "False";
         var recordingToJSON = "False";

@@ -91,7 +91,7 @@ namespace Program.Tests.BelsaVik
                     Notifications = new NotificationService(Logger);
                     _ = new GuiQueueManager(Logger);
                     Config = new SupervisorConfiguration(new SupervisorCmdArgs { ConfigPath = "../config.json" });
-                    Notifications.SetUrls(Config.network.AdminUrl, Config.network.ServerUrl, Config.network.BaseUrl);
+                    Notifications.SetUrls(Config.Network.AdminUrl, Config.Network.ServerUrl, Config.Network.BaseUrl);
                     Status = new SystemStatusProvider(Logger);
                     Status.SystemStatusChanged += (_, status) => Statuses.Add(status);
                     Listener = new RemoteConfigurationListener(Logger, Config, Status.OnStatusNotification);
@@ -360,7 +360,7 @@ namespace Program.Tests.BelsaVik
         public void TrayFollowsTheStatusAndHidesWhenConfigured()
         {
             XDisplay.Ensure();
-            var tray = new TrayController(s.Logger, s.Config.network.ServerUrl, s.Listener, s.Notifications);
+            var tray = new TrayController(s.Logger, s.Config.Network.ServerUrl, s.Listener, s.Notifications);
             s.Status.SystemStatusChanged += tray.OnStatusChanged;
             s.Listener.IconVisibilityChanged += tray.OnIconChangeVisibility;
             var icon = typeof(TrayController).GetField("_notifyIcon", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tray);

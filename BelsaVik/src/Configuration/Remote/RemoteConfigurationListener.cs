@@ -66,8 +66,8 @@ public class RemoteConfigurationListener : ComponentStatusProvider
         ValidateConfig(configuration);
         _currentConfiguration = configuration.Config.GenericConfiguration;
         _config=configuration.Config;
-        _network = configuration.network;
-        _endpoint = configuration.network.AdminUrl + "/api/agent/parameters/";
+        _network = configuration.Network;
+        _endpoint = configuration.Network.AdminUrl + "/api/agent/parameters/";
         _inError = false;
     }
 
@@ -248,11 +248,11 @@ public class RemoteConfigurationListener : ComponentStatusProvider
             if (!ValidateUri(config.Runtime.GetAdminUrl()))
                 _logger.Error("Error parsing Runtime.AdminUrl " + config.Runtime.GetAdminUrl());
 
-            if (!ValidateUri(config.network.ServerUrl))
-                _logger.Error("Error parsing Network.ServerUrl " + config.network.ServerUrl);
+            if (!ValidateUri(config.Network.ServerUrl))
+                _logger.Error("Error parsing Network.ServerUrl " + config.Network.ServerUrl);
 
-            if (!ValidateUri(config.network.AdminUrl))
-                _logger.Error("Error parsing Network.AdminUrl " + config.network.AdminUrl);
+            if (!ValidateUri(config.Network.AdminUrl))
+                _logger.Error("Error parsing Network.AdminUrl " + config.Network.AdminUrl);
         }
         catch (Exception e)
         {
