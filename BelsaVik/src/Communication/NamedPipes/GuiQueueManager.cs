@@ -11,7 +11,7 @@ namespace BelsaVik.Communication.NamedPipes;
 /// </summary>
 public class GuiQueueManager
 {
-    private System.Threading.Timer _timer;
+    private Timer _timer;
     /// <summary>
     /// Static, so EnqueueMsg can add messages without an instance, and every instance drains the
     /// same queue.
@@ -22,7 +22,7 @@ public class GuiQueueManager
     private readonly object _processQueueLock = new object();
 
     private GuiPublisher _publisher;
-    private bool Init = false;
+    private bool _initialized = false;
 
     public GuiQueueManager(ILogger logger)
     {
@@ -36,23 +36,21 @@ public class GuiQueueManager
 
     public void StartProcessing()
     {
-        _timer = new System.Threading.Timer(ProcessQueue, null, 0, 500);
-        Init = true;
+        _timer = new Timer(ProcessQueue, null, 0, 500);
+        _initialized = true;
     }
 
     private void ProcessQueue(object state)
     {
         // Skips the tick if the previous one is still publishing, so messages are never published
         // concurrently or out of order.
-        if(!System.Threading.Monitor.TryEnter(_processQueueLock)) return;
+        if(!Monitor.TryEnter(_processQueueLock)) return;
         
         try
         {
             while (!_eventQueue.IsEmpty)
             {
-                string msg = null;
-                var dequeue = _eventQueue.TryDequeue(out msg);
-                if (dequeue)
+                if (_eventQueue.TryDequeue(out var msg))
                 {
                     _log.Debug("Gui publish: Msg");
                     _publisher.Publish(msg);
@@ -63,12 +61,12 @@ public class GuiQueueManager
         {
             // One failed publish ends this tick's drain; the remaining messages stay queued for
             // the next tick.
-            Init = false;
+            _initialized = false;
             _log.Error("event publish exception : " + e.Message + " and stack " + e.StackTrace);
         }
         finally
         {
-            System.Threading.Monitor.Exit(_processQueueLock);
+            Monitor.Exit(_processQueueLock);
         }
     }
 
