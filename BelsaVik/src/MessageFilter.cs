@@ -25,7 +25,7 @@ namespace BelsaVik
 
         const int WM_CLOSE = 0x0010;
         public event EventHandler WmCloseEvent; 
-        public void PreFilterMessage(ref System.Windows.Interop.MSG m, ref bool handled)
+        public void PreFilterMessage(ref MSG m, ref bool handled)
         {
             if (m.message == WM_CLOSE)
             {

@@ -54,7 +54,7 @@ namespace BelsaVik.Status
 
         #region Methods
 
-        protected void setBrowserState()
+        protected void SetBrowserState()
         {
             StatusNotify?.Invoke(this, new StatusNotification { ErrorMessage = BrowserSynchErrorMsg(), Id = _id });
         }

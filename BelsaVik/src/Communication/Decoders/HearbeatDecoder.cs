@@ -21,9 +21,9 @@ public class HearbeatDecoder : IMessageDecoder
     {
         // Expects epoch seconds as text; fractional seconds are truncated, for example
         // "1700000000.9" becomes 1700000000. Non-numeric text throws FormatException.
-        var epochToDateTime = EpochToDateTime((long)Convert.ToDouble(message, CultureInfo.InvariantCulture));
-        _hearbeatProvider.Set(epochToDateTime);
-        _logger.Debug($"Got heartbeat from {_processName}, timestamp: {epochToDateTime}, message: {message}");
+        var timestamp = EpochToDateTime((long)Convert.ToDouble(message, CultureInfo.InvariantCulture));
+        _hearbeatProvider.Set(timestamp);
+        _logger.Debug($"Got heartbeat from {_processName}, timestamp: {timestamp}, message: {message}");
     }
 
     private DateTime EpochToDateTime(long epoch)
