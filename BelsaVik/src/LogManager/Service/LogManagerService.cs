@@ -57,21 +57,21 @@ public class LogManagerService : ILogManagerService, IDisposable
     /// Order matters: delete anything 10 days old, gzip every ".log" at least 1 day old, then
     /// delete those ".log" files. Their ".gz" copies are spared until they are 10 days old.
     /// </summary>
-    private void RunManager(string filePath)
+    private void RunManager(string directory)
     {
-        _logger.Info("Log cleaning started for" + filePath);
-        LogCleaner(filePath, "*", 10, true);
-        LogZipper(filePath, "*.log", 1);
+        _logger.Info("Log cleaning started for" + directory);
+        LogCleaner(directory, "*", 10, true);
+        LogZipper(directory, "*.log", 1);
         // A ".log" that failed to compress is still deleted here if it is a day old, because this
         // pass does not check for its ".gz".
-        LogCleaner(filePath, "*.log", 1, false);
+        LogCleaner(directory, "*.log", 1, false);
     }
 
-    private void LogCleaner(string filePath, string searchPattern, int retentionPeriod, bool log)
+    private void LogCleaner(string directory, string searchPattern, int retentionPeriod, bool log)
     {
         try
         {
-            var files = Directory.GetFiles(filePath, searchPattern).ToList();
+            var files = Directory.GetFiles(directory, searchPattern).ToList();
             if (log) _logger.Info(string.Format("LogManager found {0} files", files.Count));
             CheckAndDeleteFiles(files, retentionPeriod, log);
         }
@@ -81,11 +81,11 @@ public class LogManagerService : ILogManagerService, IDisposable
         }
     }
 
-    private void LogZipper(string filePath, string searchPattern, int retentionPeriod)
+    private void LogZipper(string directory, string searchPattern, int retentionPeriod)
     {
         try
         {
-            var files = Directory.GetFiles(filePath, searchPattern).ToList();
+            var files = Directory.GetFiles(directory, searchPattern).ToList();
             CheckAndZipFiles(files, retentionPeriod);
         }
         catch (Exception e)
