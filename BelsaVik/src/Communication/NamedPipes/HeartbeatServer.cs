@@ -31,8 +31,8 @@ public class HeartbeatServer : IDisposable
     {
         _logger = logger;
         // The user identity is hashed into the pipe name, so each user gets their own pipe.
-        var sid = StringUtils.Sha256Hash(Environment.UserDomainName + "\\" + Environment.UserName);
-        _pipeName = "heartbeat" + processName + "_" + sid;
+        var userHash = StringUtils.Sha256Hash(Environment.UserDomainName + "\\" + Environment.UserName);
+        _pipeName = "heartbeat" + processName + "_" + userHash;
         // Starts 55 minutes ahead, giving the helper a grace period before the 5-minute staleness
         // check can fail.
         _lastTimeStamp = DateTime.UtcNow.AddMinutes(_initialHeartbeatMinutes);

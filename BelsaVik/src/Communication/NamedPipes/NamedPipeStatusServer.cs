@@ -23,9 +23,9 @@ public class NamedPipeStatusServer : IDisposable
     public NamedPipeStatusServer(ILogger logger, string pipeName, IMessageDecoder decoder)
     {
         _logger = logger;
-        var sid = StringUtils.Sha256Hash(Environment.UserDomainName + "\\" + Environment.UserName);
+        var userHash = StringUtils.Sha256Hash(Environment.UserDomainName + "\\" + Environment.UserName);
         // The hash of the domain and user name keeps the pipes of different users apart.
-        _pipeName = pipeName+"_"+sid;
+        _pipeName = pipeName+"_"+userHash;
         _decoder = decoder;
         _logger.Info("Starting " + _pipeName);
         StartReading();
