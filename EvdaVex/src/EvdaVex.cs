@@ -374,8 +374,8 @@ namespace EvdaVex
             {
                 logger.Info($"Execute {nameof(shellArgs.PelvatorStartNoPerfGuard)}\\{nameof(shellArgs.PelvatorUserStartNoPerfGuard)} command");
 
-                var agentStop = new PelvatorStartNoPerfGuard(logger);
-                if (!agentStop.Execute(null))
+                var agentStart = new PelvatorStartNoPerfGuard(logger);
+                if (!agentStart.Execute(null))
                 {
                     Environment.ExitCode = -1;
                 }
@@ -402,8 +402,8 @@ namespace EvdaVex
             {
                 logger.Info($"Execute {nameof(shellArgs.UpdaterStop)} command");
 
-                var updaterStopUser = new UpdaterStop(logger);
-                if (!updaterStopUser.Execute(null))
+                var updaterStop = new UpdaterStop(logger);
+                if (!updaterStop.Execute(null))
                 {
                     Environment.ExitCode = -1;
                 }
@@ -416,8 +416,8 @@ namespace EvdaVex
             { 
                 logger.Info($"Execute {nameof(shellArgs.BootstrapperStop)} command"); 
  
-                var bootstrapperStopUser = new PelvatorStop(logger, true, false, false, false); 
-                if (!bootstrapperStopUser.Execute(null)) 
+                var bootstrapperStop = new PelvatorStop(logger, true, false, false, false); 
+                if (!bootstrapperStop.Execute(null)) 
                 { 
                     Environment.ExitCode = -1; 
                 } 
@@ -527,9 +527,9 @@ namespace EvdaVex
                     logger.Info("Check proxy setting");
                     if (ProxyHelper.connectingThroughProxy())
                     {
-                        PelvatorWebProxy proxyHelper = ProxyHelper.GetProxy();
-                        logger.Info($"Print proxy configuration : {proxyHelper.Ip}, {proxyHelper.Port}");
-                        var model = new PelvatorProxy(proxyHelper.Ip, proxyHelper.Port);
+                        PelvatorWebProxy proxy = ProxyHelper.GetProxy();
+                        logger.Info($"Print proxy configuration : {proxy.Ip}, {proxy.Port}");
+                        var model = new PelvatorProxy(proxy.Ip, proxy.Port);
                         JsonUtils.SimpleWrite(model);
                     }
                     else
