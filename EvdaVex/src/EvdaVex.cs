@@ -22,7 +22,7 @@ namespace EvdaVex
         /// This id names the Chrome registry key both when the plugin is added and when it is
         /// removed, so both must use the same value.
         /// </summary>
-        private static string ExtensionId = "mfjhecbpfpgaamljbngeepkpalfddabc";
+        private static string ChromeExtensionId = "mfjhecbpfpgaamljbngeepkpalfddabc";
         private static string EdgeExtensionId = "manadnkdekhhfjhdkgmhnpeknbanccgn";
         private static string FirefoxExtensionId = "pelvator@pelvator.ai";
         
@@ -441,7 +441,7 @@ namespace EvdaVex
                 // Browser registry entries are removed before the agent is stopped. Each removal
                 // catches its own failure, including a key that does not exist, so uninstall
                 // continues either way.
-                RemovePluginFromRegistry(ExtensionId, logger);
+                RemoveChromePluginFromRegistry(ChromeExtensionId, logger);
                 RemoveEdgePluginFromRegistry(EdgeExtensionId, logger);
                 RemoveFirefoxPluginFromRegistry(FirefoxExtensionId, logger);
                 
@@ -589,7 +589,7 @@ namespace EvdaVex
 
                         logger.Info($"Wordir path : {workDir}");
 
-                        AddPluginToRegistry(workDir, logger);
+                        AddChromePluginToRegistry(workDir, logger);
                     }
                 }
                 catch (Exception ex)
@@ -652,15 +652,14 @@ namespace EvdaVex
         /// packaged .crx file in the work directory together with a fixed version string. Writing
         /// under HKLM needs administrative rights.
         /// </summary>
-        private static void AddPluginToRegistry(string workdir, ILogger logger)
+        private static void AddChromePluginToRegistry(string workdir, ILogger logger)
         {
             try
             {
-                var extensionId = ExtensionId;
                 var pathToFetchFrom = workdir + "\\Plugins\\PELVATOR-ai.crx";
                 var version = "2025.3.101";
                 var subkey =
-                    $"SOFTWARE\\Wow6432Node\\Google\\Chrome\\Extensions\\{extensionId}";
+                    $"SOFTWARE\\Wow6432Node\\Google\\Chrome\\Extensions\\{ChromeExtensionId}";
                 // CreateSubKey opens the key if it already exists, so running this again
                 // overwrites path and version instead of failing.
                 using (var newKey = Registry.LocalMachine.CreateSubKey(subkey))
@@ -678,7 +677,7 @@ namespace EvdaVex
         }
         
         /// <summary>
-        /// This is the Edge counterpart of AddPluginToRegistry. It uses the Edge extension id and
+        /// This is the Edge counterpart of AddChromePluginToRegistry. It uses the Edge extension id and
         /// its own .crx file.
         /// </summary>
         private static void AddEdgePluginToRegistry(string workdir, ILogger logger)
@@ -732,7 +731,7 @@ namespace EvdaVex
         /// DeleteSubKey throws when the key is missing or has subkeys. Both cases end up as a
         /// logged error here.
         /// </summary>
-        private static void RemovePluginFromRegistry(string extensionId, ILogger logger)
+        private static void RemoveChromePluginFromRegistry(string extensionId, ILogger logger)
         {
             try
             {
