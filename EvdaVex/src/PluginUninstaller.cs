@@ -55,26 +55,26 @@ public class PluginUninstaller
     {
         // Only loaded hives appear under HKEY_USERS, so a user who is not logged on is not found
         // and nothing changes.
-        RegistryKey regKeysmth = Registry.Users;
-        foreach (string subKeyName in regKeysmth.GetSubKeyNames())
+        RegistryKey usersKey = Registry.Users;
+        foreach (string subKeyName in usersKey.GetSubKeyNames())
         {
             if (userSID.Equals(subKeyName))
             {
                 // The key is opened writable so a value can be deleted. A missing policy key
                 // returns null and is skipped.
-                using RegistryKey key = regKeysmth.OpenSubKey(subKeyName + "\\" + registryKeyPath, true);
+                using RegistryKey key = usersKey.OpenSubKey(subKeyName + "\\" + registryKeyPath, true);
                 if (key != null)
                 {
                     Dictionary<int, string> entries = new Dictionary<int, string>();
 
                     foreach (string valueName in key.GetValueNames())
                     {
-                        string valueValue = key.GetValue(valueName).ToString();
+                        string value = key.GetValue(valueName).ToString();
 
                         // Force-list values are named by numbers; non-numeric names are ignored.
                         if (int.TryParse(valueName, out int numKey))
                         {
-                            entries[numKey] = valueValue;
+                            entries[numKey] = value;
                         }
                     }
 

@@ -18,7 +18,7 @@ namespace EvdaVex
         /// The leading backslash lets the constant be appended straight after a SID to form a path
         /// under HKEY_USERS.
         /// </summary>
-        private const string RegistryKey = "\\Software\\Google\\chrome\\NativeMessagingHosts\\ai.pelvator.agent";
+        private const string ChromeNativeHostKey = "\\Software\\Google\\chrome\\NativeMessagingHosts\\ai.pelvator.agent";
         private readonly ILogger _logger;
         private FileUtils _fileUtils;
 
@@ -99,7 +99,7 @@ namespace EvdaVex
         private void ModifyRegistryForSID(SecurityIdentifier sid)
         {
             RegistryKey rootKey = Registry.Users;
-            string userKeyPath = sid.Value + RegistryKey;
+            string userKeyPath = sid.Value + ChromeNativeHostKey;
 
             // The key is opened before deleting it because DeleteSubKey throws when the key is
             // absent. This deletes only a leaf key; the call fails if the key has subkeys.
