@@ -47,12 +47,12 @@ public class PelvatorStart: PelvatorAction
         try
         {
 
-            var agentDisabled = PathUtil.GetVolumenDriveForUsersCatalog() + AgentEnabledFilePath;
-            _logger.Info("Deleting file: " + agentDisabled);
+            var agentEnabledFile = PathUtil.GetVolumenDriveForUsersCatalog() + AgentEnabledFilePath;
+            _logger.Info("Deleting file: " + agentEnabledFile);
             // A missing file counts as success.
-            if (File.Exists(agentDisabled))
+            if (File.Exists(agentEnabledFile))
             {
-                File.Delete(agentDisabled);
+                File.Delete(agentEnabledFile);
             }
 
             return true;
