@@ -110,7 +110,7 @@ public class PelvatorStop : PelvatorAction
             (_skipPerfGuard || UpdateScheduledTask("/change /tn SolreRo /Disable"));
     }
 
-    private bool RemoveTasks(string[] userTasks)
+    private bool RemoveTasks(string[] taskNames)
     {
         try
         {
@@ -118,7 +118,7 @@ public class PelvatorStop : PelvatorAction
             {
                 // ToList snapshots the task list before tasks are deleted, because deleting
                 // changes the set.
-                foreach (var task in service.AllTasks.Where(task => userTasks.Any(s => task.Name.Contains(s))).ToList())
+                foreach (var task in service.AllTasks.Where(task => taskNames.Any(s => task.Name.Contains(s))).ToList())
                 {
                     // The second argument tolerates a task that is already gone.
                     task.Folder.DeleteTask(task.Name, true);
