@@ -18,10 +18,9 @@ namespace EvdaVex
                 using (
                     var ts = new TaskService()
                 ) {
-                    var allTasks = ts.AllTasks;
                     // Matching is a case-sensitive substring test, so any task whose name contains
                     // "PelvatorPromtail" anywhere, in any folder, is included.
-                    var tasks = allTasks.Where(task => task.Name.Contains("PelvatorPromtail"));
+                    var tasks = ts.AllTasks.Where(task => task.Name.Contains("PelvatorPromtail"));
 
                     // The matches are copied with ToList before the loop, so they are all read
                     // while the TaskService is still open.

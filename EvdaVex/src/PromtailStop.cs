@@ -19,8 +19,7 @@ namespace EvdaVex
                     var ts = new TaskService()
                 )
                 {
-                    var allTasks = ts.AllTasks;
-                    var tasks = allTasks.Where(task => task.Name.Contains("PelvatorPromtail"));
+                    var tasks = ts.AllTasks.Where(task => task.Name.Contains("PelvatorPromtail"));
 
                     foreach (var task in tasks.ToList())
                     {

@@ -51,7 +51,7 @@ namespace EvdaVex {
                 File.WriteAllText(filePath, DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
                 return true;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 _logger.Error($"Cannot WriteLogin: {e.Message}");
                 return false;
