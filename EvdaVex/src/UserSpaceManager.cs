@@ -114,7 +114,7 @@ namespace EvdaVex
         {
             try
             {
-                String promtailConfigPath = Path.Combine(new String[] { dir, "AppData", "Roaming", "ZenveRa", "logger", "promtail_config.yaml" });
+                string promtailConfigPath = Path.Combine(dir, "AppData", "Roaming", "ZenveRa", "logger", "promtail_config.yaml");
                 _logger.Info($"Update promtail config {promtailConfigPath}");
                 IDictionary<string, string> keyValue = new Dictionary<string, string>();
                 keyValue.Add("@ServerUrl@", network.ServerUrl);
@@ -135,7 +135,7 @@ namespace EvdaVex
             var dirs = Directory.GetDirectories(PathUtil.GetVolumenDriveForUsersCatalog(), "*", SearchOption.TopDirectoryOnly);
             foreach (string dir in dirs)
             {
-                String path = Path.Combine(new String[] { dir, "AppData", "Roaming", "ZenveRa" });
+                string path = Path.Combine(dir, "AppData", "Roaming", "ZenveRa");
                 _logger.Info($"Try to remove {path}");
                 _fileUtils.DeleteFilesInDirectory(path);
             }
