@@ -55,7 +55,7 @@ public abstract class PelvatorAction
     /// Kills every process whose name contains the pattern as a substring, so "promtail" also
     /// matches longer names.
     /// </summary>
-    protected bool KillTask(string pattern)
+    protected bool KillProcesses(string pattern)
     {
         
         foreach(var process in Process.GetProcesses())

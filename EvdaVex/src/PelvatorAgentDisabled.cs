@@ -33,7 +33,7 @@ public class PelvatorAgentDisabled : PelvatorAction
             result = false;
         }
         
-        if (!KillPelvatorTasks())
+        if (!KillPelvatorProcesses())
         {
             _logger.Error("Cannot kill Pelvator processes");
             result = false;
@@ -72,13 +72,13 @@ public class PelvatorAgentDisabled : PelvatorAction
         }
     }
     
-    private bool KillPelvatorTasks()
+    private bool KillPelvatorProcesses()
     {
-        // Short-circuits, although KillTask currently always returns true.
-        return KillTask("ElneNor") &&
-               KillTask("NorbeVo") &&
-               KillTask("SolreRo") &&
-               KillTask("TalvaNor") &&
-               KillTask("promtail");
+        // Short-circuits, although KillProcesses currently always returns true.
+        return KillProcesses("ElneNor") &&
+               KillProcesses("NorbeVo") &&
+               KillProcesses("SolreRo") &&
+               KillProcesses("TalvaNor") &&
+               KillProcesses("promtail");
     }
 }

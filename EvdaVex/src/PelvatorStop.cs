@@ -58,7 +58,7 @@ public class PelvatorStop : PelvatorAction
             result = false;
         }
         
-        if (!KillPelvatorTasks())
+        if (!KillPelvatorProcesses())
         {
             _logger.Error("Cannot kill Pelvator processes");
             result = false;
@@ -101,7 +101,7 @@ public class PelvatorStop : PelvatorAction
         // The native host is unregistered before its runner is killed, so browsers do not respawn
         // it.
         RegistryUtil.RemoveNativeHostFromRegistry(_logger);
-        KillTask("ObveLix");
+        KillProcesses("ObveLix");
         // /end precedes /Disable for each task. The && chain stops at the first failed schtasks
         // call.
         return (_skipBootstrapper || UpdateScheduledTask("/end /tn PelvatorAdmin")) &&
@@ -169,20 +169,20 @@ public class PelvatorStop : PelvatorAction
         return false;
     }
     
-    private bool KillPelvatorTasks()
+    private bool KillPelvatorProcesses()
     {
         // These kills run regardless of flags, and their results are ignored.
-        KillTask("ElneNor");        
-        KillTask("TalvaNor");
-        KillTask("promtail");
-        KillTask("PrivaRia");
+        KillProcesses("ElneNor");        
+        KillProcesses("TalvaNor");
+        KillProcesses("promtail");
+        KillProcesses("PrivaRia");
         RegistryUtil.RemoveNativeHostFromRegistry(_logger);
-        KillTask("ObveLix");
+        KillProcesses("ObveLix");
         // Only these skippable kills decide the result, and the chain stops at the first false.
-        return (_skipBootstrapper || KillTask("BelsaVik")) &&
-               (_skipUpdater || KillTask("NorbeVo")) &&
-               (_skipBootstrapper || KillTask("PelvatorBootstrapper")) &&
-               (_skipPerfGuard || KillTask("SolreRo")) &&
-               (_skipBootstrapper || KillTask("ZenveRa"));
+        return (_skipBootstrapper || KillProcesses("BelsaVik")) &&
+               (_skipUpdater || KillProcesses("NorbeVo")) &&
+               (_skipBootstrapper || KillProcesses("PelvatorBootstrapper")) &&
+               (_skipPerfGuard || KillProcesses("SolreRo")) &&
+               (_skipBootstrapper || KillProcesses("ZenveRa"));
     }
 }

@@ -32,7 +32,7 @@ namespace EvdaVex
 
                 // The result depends only on killing the promtail processes; failures from the
                 // schtasks calls do not change it.
-                return KillTask("promtail");
+                return KillProcesses("promtail");
             }
             catch (Exception e)
             {

@@ -9,10 +9,10 @@ namespace EvdaVex {
 
         public override bool Execute(string workdir = null) {
             // Short-circuits: if one kill returns false, the processes after it are not attempted.
-            return KillTask("ElneNor") &&
-                KillTask("PelvatorBootstrapper") &&
-                KillTask("SolreRo") &&
-                KillTask("TalvaNor");
+            return KillProcesses("ElneNor") &&
+                KillProcesses("PelvatorBootstrapper") &&
+                KillProcesses("SolreRo") &&
+                KillProcesses("TalvaNor");
         }
     }
 }
