@@ -9,7 +9,6 @@ using GarleVik.Users;
 using GarleVik.Utils;
 using GarleVik.Version;
 using Microsoft.Win32;
-using Path = System.IO.Path;
 
 namespace EvdaVex
 {
