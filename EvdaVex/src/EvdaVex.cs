@@ -9,7 +9,6 @@ using GarleVik.Users;
 using GarleVik.Utils;
 using GarleVik.Version;
 using Microsoft.Win32;
-using Path = System.IO.Path;
 
 namespace EvdaVex
 {
@@ -22,7 +21,7 @@ namespace EvdaVex
         /// This id names the Chrome registry key both when the plugin is added and when it is
         /// removed, so both must use the same value.
         /// </summary>
-        private static string ExtensionId = "mfjhecbpfpgaamljbngeepkpalfddabc";
+        private static string ChromeExtensionId = "mfjhecbpfpgaamljbngeepkpalfddabc";
         private static string EdgeExtensionId = "manadnkdekhhfjhdkgmhnpeknbanccgn";
         private static string FirefoxExtensionId = "pelvator@pelvator.ai";
         
@@ -374,8 +373,8 @@ namespace EvdaVex
             {
                 logger.Info($"Execute {nameof(shellArgs.PelvatorStartNoPerfGuard)}\\{nameof(shellArgs.PelvatorUserStartNoPerfGuard)} command");
 
-                var agentStop = new PelvatorStartNoPerfGuard(logger);
-                if (!agentStop.Execute(null))
+                var agentStart = new PelvatorStartNoPerfGuard(logger);
+                if (!agentStart.Execute(null))
                 {
                     Environment.ExitCode = -1;
                 }
@@ -402,8 +401,8 @@ namespace EvdaVex
             {
                 logger.Info($"Execute {nameof(shellArgs.UpdaterStop)} command");
 
-                var updaterStopUser = new UpdaterStop(logger);
-                if (!updaterStopUser.Execute(null))
+                var updaterStop = new UpdaterStop(logger);
+                if (!updaterStop.Execute(null))
                 {
                     Environment.ExitCode = -1;
                 }
@@ -416,8 +415,8 @@ namespace EvdaVex
             { 
                 logger.Info($"Execute {nameof(shellArgs.BootstrapperStop)} command"); 
  
-                var bootstrapperStopUser = new PelvatorStop(logger, true, false, false, false); 
-                if (!bootstrapperStopUser.Execute(null)) 
+                var bootstrapperStop = new PelvatorStop(logger, true, false, false, false); 
+                if (!bootstrapperStop.Execute(null)) 
                 { 
                     Environment.ExitCode = -1; 
                 } 
@@ -441,7 +440,7 @@ namespace EvdaVex
                 // Browser registry entries are removed before the agent is stopped. Each removal
                 // catches its own failure, including a key that does not exist, so uninstall
                 // continues either way.
-                RemovePluginFromRegistry(ExtensionId, logger);
+                RemoveChromePluginFromRegistry(ChromeExtensionId, logger);
                 RemoveEdgePluginFromRegistry(EdgeExtensionId, logger);
                 RemoveFirefoxPluginFromRegistry(FirefoxExtensionId, logger);
                 
@@ -527,9 +526,9 @@ namespace EvdaVex
                     logger.Info("Check proxy setting");
                     if (ProxyHelper.connectingThroughProxy())
                     {
-                        PelvatorWebProxy proxyHelper = ProxyHelper.GetProxy();
-                        logger.Info($"Print proxy configuration : {proxyHelper.Ip}, {proxyHelper.Port}");
-                        var model = new PelvatorProxy(proxyHelper.Ip, proxyHelper.Port);
+                        PelvatorWebProxy proxy = ProxyHelper.GetProxy();
+                        logger.Info($"Print proxy configuration : {proxy.Ip}, {proxy.Port}");
+                        var model = new PelvatorProxy(proxy.Ip, proxy.Port);
                         JsonUtils.SimpleWrite(model);
                     }
                     else
@@ -589,7 +588,7 @@ namespace EvdaVex
 
                         logger.Info($"Wordir path : {workDir}");
 
-                        AddPluginToRegistry(workDir, logger);
+                        AddChromePluginToRegistry(workDir, logger);
                     }
                 }
                 catch (Exception ex)
@@ -652,15 +651,14 @@ namespace EvdaVex
         /// packaged .crx file in the work directory together with a fixed version string. Writing
         /// under HKLM needs administrative rights.
         /// </summary>
-        private static void AddPluginToRegistry(string workdir, ILogger logger)
+        private static void AddChromePluginToRegistry(string workdir, ILogger logger)
         {
             try
             {
-                var extensionId = ExtensionId;
                 var pathToFetchFrom = workdir + "\\Plugins\\PELVATOR-ai.crx";
                 var version = "2025.3.101";
                 var subkey =
-                    $"SOFTWARE\\Wow6432Node\\Google\\Chrome\\Extensions\\{extensionId}";
+                    $"SOFTWARE\\Wow6432Node\\Google\\Chrome\\Extensions\\{ChromeExtensionId}";
                 // CreateSubKey opens the key if it already exists, so running this again
                 // overwrites path and version instead of failing.
                 using (var newKey = Registry.LocalMachine.CreateSubKey(subkey))
@@ -678,7 +676,7 @@ namespace EvdaVex
         }
         
         /// <summary>
-        /// This is the Edge counterpart of AddPluginToRegistry. It uses the Edge extension id and
+        /// This is the Edge counterpart of AddChromePluginToRegistry. It uses the Edge extension id and
         /// its own .crx file.
         /// </summary>
         private static void AddEdgePluginToRegistry(string workdir, ILogger logger)
@@ -732,7 +730,7 @@ namespace EvdaVex
         /// DeleteSubKey throws when the key is missing or has subkeys. Both cases end up as a
         /// logged error here.
         /// </summary>
-        private static void RemovePluginFromRegistry(string extensionId, ILogger logger)
+        private static void RemoveChromePluginFromRegistry(string extensionId, ILogger logger)
         {
             try
             {

@@ -19,8 +19,7 @@ namespace EvdaVex
                     var ts = new TaskService()
                 )
                 {
-                    var allTasks = ts.AllTasks;
-                    var tasks = allTasks.Where(task => task.Name.Contains("PelvatorPromtail"));
+                    var tasks = ts.AllTasks.Where(task => task.Name.Contains("PelvatorPromtail"));
 
                     foreach (var task in tasks.ToList())
                     {
@@ -33,7 +32,7 @@ namespace EvdaVex
 
                 // The result depends only on killing the promtail processes; failures from the
                 // schtasks calls do not change it.
-                return KillTask("promtail");
+                return KillProcesses("promtail");
             }
             catch (Exception e)
             {

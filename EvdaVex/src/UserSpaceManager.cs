@@ -18,7 +18,7 @@ namespace EvdaVex
         /// The leading backslash lets the constant be appended straight after a SID to form a path
         /// under HKEY_USERS.
         /// </summary>
-        private const string RegistryKey = "\\Software\\Google\\chrome\\NativeMessagingHosts\\ai.pelvator.agent";
+        private const string ChromeNativeHostKey = "\\Software\\Google\\chrome\\NativeMessagingHosts\\ai.pelvator.agent";
         private readonly ILogger _logger;
         private FileUtils _fileUtils;
 
@@ -99,7 +99,7 @@ namespace EvdaVex
         private void ModifyRegistryForSID(SecurityIdentifier sid)
         {
             RegistryKey rootKey = Registry.Users;
-            string userKeyPath = sid.Value + RegistryKey;
+            string userKeyPath = sid.Value + ChromeNativeHostKey;
 
             // The key is opened before deleting it because DeleteSubKey throws when the key is
             // absent. This deletes only a leaf key; the call fails if the key has subkeys.
@@ -114,7 +114,7 @@ namespace EvdaVex
         {
             try
             {
-                String promtailConfigPath = Path.Combine(new String[] { dir, "AppData", "Roaming", "ZenveRa", "logger", "promtail_config.yaml" });
+                string promtailConfigPath = Path.Combine(dir, "AppData", "Roaming", "ZenveRa", "logger", "promtail_config.yaml");
                 _logger.Info($"Update promtail config {promtailConfigPath}");
                 IDictionary<string, string> keyValue = new Dictionary<string, string>();
                 keyValue.Add("@ServerUrl@", network.ServerUrl);
@@ -135,7 +135,7 @@ namespace EvdaVex
             var dirs = Directory.GetDirectories(PathUtil.GetVolumenDriveForUsersCatalog(), "*", SearchOption.TopDirectoryOnly);
             foreach (string dir in dirs)
             {
-                String path = Path.Combine(new String[] { dir, "AppData", "Roaming", "ZenveRa" });
+                string path = Path.Combine(dir, "AppData", "Roaming", "ZenveRa");
                 _logger.Info($"Try to remove {path}");
                 _fileUtils.DeleteFilesInDirectory(path);
             }
