@@ -15,7 +15,7 @@ namespace NorbeVo.Update
     private const String UserName = "user-name";
     private const String AgentVersion = "agent-version";
 
-    private String _endpoint;
+    private String _installersEndpoint;
     private String _promtailSettingsEndpoint;
     private readonly ILogger _logger;
 
@@ -23,22 +23,22 @@ namespace NorbeVo.Update
     {
       _logger = logger;
       // Per-user requests append "/" plus the user name to these base endpoints.
-      _endpoint = admin + "/api/agent/installers";
+      _installersEndpoint = admin + "/api/agent/installers";
       _promtailSettingsEndpoint = admin + "/api/agent/promtail-settings";
     }
 
     public String? Download(String dest, String url)
     {
-      String? localPath = null;
+      String? fileName = null;
 
       try
       {
         using (WebClient client = new WebClient())
         {
           // Returns only the file name, not the full path; null on failure.
-          localPath = Path.GetFileName(url);
+          fileName = Path.GetFileName(url);
           // Plain concatenation, so dest must already end with a path separator.
-          var destination = dest + localPath;
+          var destination = dest + fileName;
           
           _logger.Info($"Download [URL={url}, Dest={destination}]");
 
@@ -48,16 +48,15 @@ namespace NorbeVo.Update
       catch (Exception e)
       {
         _logger.Error("Unable to download from remote: " + e.Message);
-        localPath = null;
+        fileName = null;
       }
-      return localPath;
+      return fileName;
     }
     
     public InstallerInfo? FetchClientInfo(String userName)
     {
-      var installerEndpoint = _endpoint + "/" + userName;
-      var result = CreateAndSendRequest(installerEndpoint, userName);
-      return result;
+      var installerEndpoint = _installersEndpoint + "/" + userName;
+      return CreateAndSendRequest(installerEndpoint, userName);
     }
 
     
@@ -70,8 +69,7 @@ namespace NorbeVo.Update
         // change".
         promtailSettingEndpoint += "?hashCode=" + hashCode;
       }
-      var result = CreateAndSendSettingsRequest(promtailSettingEndpoint, userName);
-      return result;
+      return CreateAndSendSettingsRequest(promtailSettingEndpoint, userName);
     }
    
     private InstallerInfo? CreateAndSendRequest(String endpoint, String userName)
@@ -104,7 +102,7 @@ namespace NorbeVo.Update
         installer.Version = installer.Version.Replace(".","");
         if (splitedVersion.Length==1)
         {
-          installer.Version += $"0";
+          installer.Version += "0";
         }
 
         var version = installer.Version;
