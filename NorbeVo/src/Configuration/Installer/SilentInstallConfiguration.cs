@@ -48,7 +48,7 @@ public static class SilentInstallConfigurationBuilder
 {
     public static SilentInstallConfiguration Construct(InstallerConfiguration configuration)
     {
-        SilentInstallConfiguration configurationInstall = new SilentInstallConfiguration
+        return new SilentInstallConfiguration
         {
             Path = configuration.Path, 
             ServerUrl = configuration.ServerUrl, 
@@ -57,8 +57,6 @@ public static class SilentInstallConfigurationBuilder
             InstallationType = configuration.InstallationType,
             Sections = ConstructSections(configuration.Components),
         };
-
-        return configurationInstall;
     }
 
     /// <summary>
