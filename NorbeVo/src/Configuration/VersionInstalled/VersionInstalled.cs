@@ -38,8 +38,7 @@ public class VersionInstalled
 		// Disposing the handle at once lets the following WriteAllText open the same file.
 		using (File.Create(path + AgentUpdatedDateFile)){}
 
-		string message = DateTime.Now.ToString("yyyy.MM.dd HH:mm");
-		File.WriteAllText(path + AgentUpdatedDateFile, message);
+		File.WriteAllText(path + AgentUpdatedDateFile, DateTime.Now.ToString("yyyy.MM.dd HH:mm"));
 	}
 
 	/// <summary>
@@ -119,15 +118,15 @@ public class VersionInstalled
 	{
 		try
 		{
-			string? currSvcVersion =  FileVersionInfo.GetVersionInfo(exePath).ProductVersion;
-			currSvcVersion = RemoveDotsFromVersionInfo(currSvcVersion);
+			string? exeVersion =  FileVersionInfo.GetVersionInfo(exePath).ProductVersion;
+			exeVersion = RemoveDotsFromVersionInfo(exeVersion);
 			
-			if (!currSvcVersion.Contains(version))
+			if (!exeVersion.Contains(version))
 			{
-				logger.Info($"{exePath} version mismatch, parsed: {currSvcVersion}, provided {version}");
+				logger.Info($"{exePath} version mismatch, parsed: {exeVersion}, provided {version}");
 			}
 
-			return currSvcVersion.Contains(version);
+			return exeVersion.Contains(version);
 		}
 		catch (Exception e)
 		{
