@@ -30,14 +30,14 @@ namespace NorbeVo.Update
         //prepare old version agent folder
         string name = Path.GetFileNameWithoutExtension(_installerName);
         // Previous release folder is named after the installer file without its extension.
-        string _oldReleaseDir = Path.Combine(_parentDir, name);
+        string oldReleaseDir = Path.Combine(_parentDir, name);
 
-        if (!string.IsNullOrEmpty(_oldReleaseDir)&&Directory.Exists(_oldReleaseDir))
+        if (!string.IsNullOrEmpty(oldReleaseDir)&&Directory.Exists(oldReleaseDir))
         {
           // Clears processor before copying, so that folder never keeps files from the old
           // release.
           DeleteProcessor();
-          string[] contentOldRelease = Directory.GetDirectories(_oldReleaseDir);
+          string[] contentOldRelease = Directory.GetDirectories(oldReleaseDir);
           foreach (string folder in contentOldRelease)
           {
             // Only the first folder whose name contains "user_" (case-insensitive) is copied; the
