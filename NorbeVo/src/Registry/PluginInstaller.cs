@@ -134,11 +134,10 @@ public class PluginInstaller
     private static void RemoveFirefoxExtensionFromUser(List<User> users)
     {
 
-        foreach (var userPath in users)
+        foreach (var user in users)
         {
-            var profilesIni = Path.Combine(userPath.AppDataPath, "Roaming\\Mozilla\\Firefox\\profiles.ini");
-            var profilesBase = Path.Combine(userPath.AppDataPath, "Roaming\\Mozilla\\Firefox");
-            var extensionId = "pelvator@pelvator.ai";
+            var profilesIni = Path.Combine(user.AppDataPath, "Roaming\\Mozilla\\Firefox\\profiles.ini");
+            var profilesBase = Path.Combine(user.AppDataPath, "Roaming\\Mozilla\\Firefox");
             if (!File.Exists(profilesIni))
             {
                 logger.Debug($"profiles.ini not found. Unable to locate Firefox profiles.");
@@ -149,7 +148,7 @@ public class PluginInstaller
 
             foreach (var profilePath in profilePaths)
             {
-                RemoveExtensionFromProfile(profilePath, extensionId);
+                RemoveExtensionFromProfile(profilePath, FirefoxExtensionId);
             }
 
             logger.Debug("Extension removal process completed.");
@@ -276,14 +275,14 @@ public class PluginInstaller
     {
         var registry = Microsoft.Win32.Registry.Users;
         var userKeys = registry.GetSubKeyNames();
-        foreach (var i in userKeys)
+        foreach (var userKey in userKeys)
         {
-            if (userSID.Equals(i, StringComparison.OrdinalIgnoreCase))
+            if (userSID.Equals(userKey, StringComparison.OrdinalIgnoreCase))
             {
-                var extensionKey = registry.OpenSubKey(i + "\\" + registryKeyPath, true);
+                var extensionKey = registry.OpenSubKey(userKey + "\\" + registryKeyPath, true);
                 if (extensionKey == null)
                 {
-                    extensionKey = registry.CreateSubKey(i + "\\" + registryKeyPath, true);
+                    extensionKey = registry.CreateSubKey(userKey + "\\" + registryKeyPath, true);
                 }
                 using (extensionKey)
                 if (extensionKey != null)
@@ -294,11 +293,11 @@ public class PluginInstaller
                     foreach (var subValueName in extensionKey.GetValueNames())
                     {
                         // A null value here would throw, and there is no catch in this method.
-                        var valueDataA = extensionKey.GetValue(subValueName).ToString();
+                        var existingData = extensionKey.GetValue(subValueName).ToString();
 
                         if (int.TryParse(subValueName, out int valueNumber))
                         {
-                            currentValues[valueNumber] = valueDataA;
+                            currentValues[valueNumber] = existingData;
                         }
                     }
 
@@ -335,21 +334,21 @@ public class PluginInstaller
         var userKeys = registry.GetSubKeyNames();
 
 
-        foreach (var i in userKeys)
+        foreach (var userKey in userKeys)
         {
-            if (userSID.Equals(i, StringComparison.OrdinalIgnoreCase))
+            if (userSID.Equals(userKey, StringComparison.OrdinalIgnoreCase))
             {
-                using var extensionKey = registry.OpenSubKey(i + "\\" + registryKeyPath, true);
+                using var extensionKey = registry.OpenSubKey(userKey + "\\" + registryKeyPath, true);
                 if (extensionKey != null)
                 {
                     var currentValues = new Dictionary<int, string>();
                     foreach (var subValueName in extensionKey.GetValueNames())
                     {
-                        var valueDataA = extensionKey.GetValue(subValueName).ToString();
+                        var existingData = extensionKey.GetValue(subValueName).ToString();
 
                         if (int.TryParse(subValueName, out int valueNumber))
                         {
-                            currentValues[valueNumber] = valueDataA;
+                            currentValues[valueNumber] = existingData;
                         }
                     }
                     foreach (var item in currentValues)
@@ -403,10 +402,9 @@ public class PluginInstaller
     {
         try
         {
-            var expId = ExtensionId;
             var extensionPath = workdir + "\\Plugins\\PELVATOR-ai.crx";
             var extensionVersion = "2025.3.101";
-            var chromeSubKeyPath = $@"SOFTWARE\Wow6432Node\Google\Chrome\Extensions\{expId}";
+            var chromeSubKeyPath = $@"SOFTWARE\Wow6432Node\Google\Chrome\Extensions\{ExtensionId}";
 
             using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(chromeSubKeyPath))
             {
@@ -430,9 +428,9 @@ public class PluginInstaller
         {
             var extensionPath = workdir + "\\Plugins\\PELVATOR-ai-edge.crx";
             var extensionVersion = "2025.3.101";
-            var chromeSubKeyPath = $@"SOFTWARE\Wow6432Node\Microsoft\Edge\Extensions\{EdgeExtensionId}";
+            var edgeSubKeyPath = $@"SOFTWARE\Wow6432Node\Microsoft\Edge\Extensions\{EdgeExtensionId}";
 
-            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(chromeSubKeyPath))
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(edgeSubKeyPath))
             {
                 if (key != null)
                 {
@@ -452,11 +450,11 @@ public class PluginInstaller
     {
         // Firefox policy keeps a numbered list of install sources. The match is by full .xpi path,
         // case-insensitive.
-        var chromeSubKeyPath = $@"SOFTWARE\Policies\Mozilla\Firefox\Extensions\Install";
+        var policyKeyPath = $@"SOFTWARE\Policies\Mozilla\Firefox\Extensions\Install";
         var extensionPath = workdir + @"Plugins\PELVATOR-ai-firefox.xpi";
         try
         {
-            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(chromeSubKeyPath, true))
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(policyKeyPath, true))
             {
                 if (key == null)
                 {
@@ -476,14 +474,14 @@ public class PluginInstaller
 
                 // Uses the first unused number from 1 upward. For example, with 1 and 2 taken, it
                 // writes 3.
-                var highestNumber = 1;
-                while (key.GetValue(highestNumber.ToString()) != null)
+                var freeNumber = 1;
+                while (key.GetValue(freeNumber.ToString()) != null)
                 {
-                    highestNumber++;
+                    freeNumber++;
                 }
 
-                key.SetValue(highestNumber.ToString(), extensionPath, RegistryValueKind.String);
-                logger.Info($"Added registry value: {highestNumber} -> {extensionPath}");
+                key.SetValue(freeNumber.ToString(), extensionPath, RegistryValueKind.String);
+                logger.Info($"Added registry value: {freeNumber} -> {extensionPath}");
             }
         }
         catch (Exception e)
@@ -528,12 +526,12 @@ public class PluginInstaller
 
     private static void RemoveFirefoxPluginFromRegistry(string workdir, string extensionId, ILogger logger)
     {
-        var chromeSubKeyPath = $@"SOFTWARE\Policies\Mozilla\Firefox\Extensions\Install";
+        var policyKeyPath = $@"SOFTWARE\Policies\Mozilla\Firefox\Extensions\Install";
         var extensionPath = workdir + @"Plugins\PELVATOR-ai-firefox.xpi";
 
         try
         {
-            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(chromeSubKeyPath, true))
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(policyKeyPath, true))
             {
                 if (key == null)
                 {
