@@ -332,29 +332,29 @@ namespace NorbeVo.Update
                     return installer;
                 }
 
-                List<string?> mapKeysList = new List<string?>();
+                List<string?> trimmedParts = new List<string?>();
                 if (installerName != null)
                 {
                     var nameParts = installerName.Split('_');
-                    foreach (string nameRow in nameParts)
+                    foreach (string namePart in nameParts)
                     {
-                        int index = nameRow.IndexOf('(');
-                        string newString = index > 0 ? nameRow.Substring(0, index).Trim() : nameRow;
-                        mapKeysList.Add(newString);
+                        int index = namePart.IndexOf('(');
+                        string trimmedPart = index > 0 ? namePart.Substring(0, index).Trim() : namePart;
+                        trimmedParts.Add(trimmedPart);
                     }
                 }
 
-                var values = mapKeysList.Distinct().LastOrDefault()!.Split('.');
+                var versionParts = trimmedParts.Distinct().LastOrDefault()!.Split('.');
                 var nonDigits = new Regex("[^\\d]");
-                var maxValue = mapKeysList.Select(key => nonDigits.Replace(key, "")).Where(digits => !string.IsNullOrWhiteSpace(digits)).Distinct().LastOrDefault();
-                if (values.Length == 2)
+                var versionDigits = trimmedParts.Select(part => nonDigits.Replace(part, "")).Where(digits => !string.IsNullOrWhiteSpace(digits)).Distinct().LastOrDefault();
+                if (versionParts.Length == 2)
                 {
-                    maxValue += "0";
+                    versionDigits += "0";
                 }
 
-                if (int.TryParse(maxValue, out var intValue))
+                if (int.TryParse(versionDigits, out var version))
                 {
-                    installer.Version = intValue.ToString();
+                    installer.Version = version.ToString();
                 }
 
                 installer.Name = Path.GetFileName(installerName);
