@@ -62,7 +62,7 @@ namespace NorbeVo.Update
 
         private readonly string _cacheDir = "\\PelvatorCache\\";
 
-        private readonly string _endpoint;
+        private readonly string _parametersEndpoint;
         private readonly string _adminUrl;
         private readonly string _serverUrl;
         private readonly string _baseUrl;
@@ -116,7 +116,7 @@ namespace NorbeVo.Update
 
             _powershell = new Powershell(logger);
 
-            _endpoint = adminUrl + "/api/agent/parameters/";
+            _parametersEndpoint = adminUrl + "/api/agent/parameters/";
 
             _promtail = new Promtail(logger, _users, _config, _networkUtils);
             _restart = new Restart(logger);
@@ -1212,18 +1212,18 @@ namespace NorbeVo.Update
             var exitCode = 0;
             try
             {
-                var componentsParam = CreateConfigurationAndInstallers(configuration, out var components);
+                var serializedConfiguration = CreateConfigurationAndInstallers(configuration, out var components);
 
                 UpdateBase update = null;
                 switch (mode)
                 {
                     case UpdateMode.SelfUpdate:
-                        _logger.Debug("Self update mode " + componentsParam);
+                        _logger.Debug("Self update mode " + serializedConfiguration);
                         update = new SelfUpdate(_logger, configuration.GetInstallerName()!, ParentDir, _cacheDir);
 
                         break;
                     case UpdateMode.ComponentUpdate:
-                        _logger.Debug("Component update mode:[configuration=" + componentsParam + "]");
+                        _logger.Debug("Component update mode:[configuration=" + serializedConfiguration + "]");
                         if (components != null)
                         {
                             update = new ComponentUpdate(_logger, user.AppDataPath + _pelvatorAppDataDir,
@@ -1231,7 +1231,7 @@ namespace NorbeVo.Update
                         }
                         break;
                     case UpdateMode.FullInstall:
-                        _logger.Debug("Full install mode:[configuration=" + componentsParam + "]");
+                        _logger.Debug("Full install mode:[configuration=" + serializedConfiguration + "]");
                         if (components != null)
                         {
                             update = new ComponentUpdate(_logger, user.AppDataPath + _pelvatorAppDataDir,
@@ -1253,19 +1253,19 @@ namespace NorbeVo.Update
                     return exitCode;
                 }
 
-                var v = new VersionInstalled();
+                var versionInstalled = new VersionInstalled();
                 _userAppDataPath = user.AppDataPath + _pelvatorAppDataDir;
 
                 _logger.Info("Verify HL version");
                 if (
-                    v.VerifyProcessorVersion(_userAppDataPath, int.Parse(user.InstallerInfo.Version)) &&
+                    versionInstalled.VerifyProcessorVersion(_userAppDataPath, int.Parse(user.InstallerInfo.Version)) &&
                     VersionInstalled.VerifyExeVersion(_logger, _userAppDataPath + RecorderZenveRaExe, user.InstallerInfo.Version) &&
                     VersionInstalled.VerifyExeVersion(_logger, _userAppDataPath + SupervisorPelvatorExe, user.InstallerInfo.Version) &&
                     VersionInstalled.VerifyExeVersion(_logger, _userAppDataPath + PrivaRiaExe, user.InstallerInfo.Version))
                 {
                     _logger.Info("Version correct after update");
-                    v.Version = user.InstallerInfo.Version;
-                    v.Store(versionPath, mode.Equals(UpdateMode.ComponentUpdate));
+                    versionInstalled.Version = user.InstallerInfo.Version;
+                    versionInstalled.Store(versionPath, mode.Equals(UpdateMode.ComponentUpdate));
 
                     deleteOldConfigFiles(_userAppDataPath);
                 }
@@ -1322,7 +1322,7 @@ namespace NorbeVo.Update
                     { AgentVersion, GetAgentVersion() }
                 };
 
-                HttpStatusCode statusCode = RestCaller.Call(_endpoint  + userName, out GenericConfiguration? value, parameters, null);
+                HttpStatusCode statusCode = RestCaller.Call(_parametersEndpoint  + userName, out GenericConfiguration? value, parameters, null);
                 TalvaNor.Configuration.ConfigurationProvider.UpdateConfiguration(userName, value);
                 if (HttpStatusCode.OK.Equals(statusCode) && value != null)
                 {
@@ -1350,7 +1350,7 @@ namespace NorbeVo.Update
                     { AgentVersion, GetAgentVersion() }
                 };
                 HttpStatusCode statusCode =
-                    RestCaller.Call(_endpoint + userName, out GenericConfiguration? value, parameters, null);
+                    RestCaller.Call(_parametersEndpoint + userName, out GenericConfiguration? value, parameters, null);
                 if (HttpStatusCode.OK.Equals(statusCode) && value != null)
                 {
                     _agentParameters = value;
