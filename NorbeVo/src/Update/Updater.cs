@@ -585,7 +585,7 @@ namespace NorbeVo.Update
             CopyInstallersFromCache();
         }
 
-        private void CopyAdminSpaceComponents(InstallerInfo latestInstaller, bool restartRequired, string admin)
+        private void CopyAdminSpaceComponents(InstallerInfo latestInstaller, bool restartRequired, string userName)
         {
             var latestversion = latestInstaller.Version;
             var versionRetry = "0";
@@ -597,13 +597,13 @@ namespace NorbeVo.Update
             }
 
             _logger.Info($"New SW detected. Perform auto-update to version [{latestversion}], attempt {versionRetry}");
-            _logger.Debug("Admin space user: " + admin);
+            _logger.Debug("Admin space user: " + userName);
 
             // Use cache folder for download where is permissions
             User cacheDownloadInfo = new User()
             {
                 InstallerInfo = latestInstaller,
-                UserName = admin,
+                UserName = userName,
                 AppDataPath = _cacheDir,
             };
 
@@ -624,7 +624,7 @@ namespace NorbeVo.Update
             User updateInfo = new User()
             {
                 InstallerInfo = latestInstaller,
-                UserName = admin,
+                UserName = userName,
                 AppDataPath = ParentDir
             };
 
@@ -933,7 +933,7 @@ namespace NorbeVo.Update
 
                 LogFileInfo(dir + installer);
 
-                var repeat = true;
+                var checksumInvalid = true;
                 for (var i = 0; i < 5; i++)
                 {
                     if (!Files.IsChecksumEqual(dir, user.InstallerInfo.DownloadUrl!, expectedChecksum, out var checkSumError))
@@ -944,12 +944,12 @@ namespace NorbeVo.Update
                     }
                     else
                     {
-                        repeat = false;
+                        checksumInvalid = false;
                         break;
                     }
                 }
 
-                if (!repeat)
+                if (!checksumInvalid)
                 {
                     return;
                 }
@@ -1041,12 +1041,12 @@ namespace NorbeVo.Update
                 _logger.Info($"Updater version mismatch " + version + " attempt " + versionRetry);
             }
 
-            var appUtilityDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + ActivatorExe, providedAgentVersion);
+            var activatorDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + ActivatorExe, providedAgentVersion);
             var bootstrapperDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + BootstrapperExe, providedAgentVersion);
             var monitorDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + MonitorExe, providedAgentVersion);
             var perfguardDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + PerfguardExe, providedAgentVersion);
             var hostDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + HostExe, providedAgentVersion);
-            return updaterExeDetected || !appUtilityDetected || !bootstrapperDetected || !monitorDetected || !perfguardDetected || !hostDetected;
+            return updaterExeDetected || !activatorDetected || !bootstrapperDetected || !monitorDetected || !perfguardDetected || !hostDetected;
         }
 
         private bool SelfUpdate(User user)
