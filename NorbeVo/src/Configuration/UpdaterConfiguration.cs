@@ -17,17 +17,17 @@ public class UpdaterConfiguration : AssemblyLogConfiguration, IListenerPublisher
 {
   private readonly string _installerName;
   private readonly UpdateMode _updateMode;
-  private readonly InstallerConfiguration _configurationJson;
+  private readonly InstallerConfiguration _installerConfiguration;
   private uint _pubPort;
   private string _queueHost;
   private readonly bool _registerTask;
   private readonly bool _registerTasksIfNeeded;
 
-  public UpdaterConfiguration(string installerName, UpdateMode updateMode, InstallerConfiguration configurationJson, uint pubPort, string queueHost, bool registerTask, bool registerTasksIfNeeded)
+  public UpdaterConfiguration(string installerName, UpdateMode updateMode, InstallerConfiguration installerConfiguration, uint pubPort, string queueHost, bool registerTask, bool registerTasksIfNeeded)
   {
     _installerName = installerName;
     _updateMode = updateMode;
-    _configurationJson = configurationJson;
+    _installerConfiguration = installerConfiguration;
     _pubPort = pubPort;
     _queueHost = queueHost;
     _registerTask = registerTask;
@@ -38,11 +38,11 @@ public class UpdaterConfiguration : AssemblyLogConfiguration, IListenerPublisher
   /// Without queue arguments, the publishing port is 0, the queue host is null and both
   /// registration flags are false.
   /// </summary>
-  public UpdaterConfiguration(string installerName, UpdateMode updateMode, InstallerConfiguration configurationJson)
+  public UpdaterConfiguration(string installerName, UpdateMode updateMode, InstallerConfiguration installerConfiguration)
   {
     _installerName = installerName;
     _updateMode = updateMode;
-    _configurationJson = configurationJson;
+    _installerConfiguration = installerConfiguration;
   }
 
   public UpdateMode GetUpdateMode()
@@ -52,7 +52,7 @@ public class UpdaterConfiguration : AssemblyLogConfiguration, IListenerPublisher
 
   public InstallerConfiguration GetConfiguration()
   {
-    return _configurationJson;
+    return _installerConfiguration;
   }
 
   public string GetInstallerName()
