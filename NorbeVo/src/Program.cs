@@ -110,7 +110,7 @@ namespace NorbeVo
         (_, _, _, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
       var usersMonitor = new UsersMonitor(_logger); 
       var staticNetworkConfig = PathUtil.ParseAdminStaticNetwork();
-      Update.Updater updater = new Update.Updater (runtimeConfig, staticNetworkConfig.AdminUrl, staticNetworkConfig.ServerUrl, 
+      Updater updater = new Updater(runtimeConfig, staticNetworkConfig.AdminUrl, staticNetworkConfig.ServerUrl, 
         staticNetworkConfig.BaseUrl, _logger, usersMonitor.Users, staticNetworkConfig.Storage, usersMonitor);
       
       // Runs until task registration asks to stop or the process is killed.
