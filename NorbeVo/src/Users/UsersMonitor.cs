@@ -52,7 +52,7 @@ public class UsersMonitor
       // Users without an existing AppData folder are skipped and get no update on this pass.
       if (string.IsNullOrEmpty(appDataPath) || !Directory.Exists(appDataPath))
       {
-        _logger.Info(($"AppData not found for {appDataPath}! {loginWithDomain} will not be updated"));
+        _logger.Info($"AppData not found for {appDataPath}! {loginWithDomain} will not be updated");
         continue;
       }
       // An unresolved login becomes an empty name rather than null.
