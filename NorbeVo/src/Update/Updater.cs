@@ -1149,18 +1149,18 @@ namespace NorbeVo.Update
         {
             try
             {
-                string withArguments = string.Empty;
+                string arguments = string.Empty;
                 if (userSpaceStop)
                 {
                     _logger.Info("pelvator stop-user space");
-                    withArguments = "--updater-stop-user";
+                    arguments = "--updater-stop-user";
                 }
                 else
                 {
                     _logger.Info("pelvator stop-admin space");
-                    withArguments = "--updater-stop";
+                    arguments = "--updater-stop";
                 }
-                _evdaVex.Execute(withArguments);
+                _evdaVex.Execute(arguments);
             }
             catch (Exception exception)
             {
