@@ -62,7 +62,7 @@ namespace NorbeVo.Update
 
         private readonly string _cacheDir = "\\PelvatorCache\\";
 
-        private readonly string _endpoint;
+        private readonly string _parametersEndpoint;
         private readonly string _adminUrl;
         private readonly string _serverUrl;
         private readonly string _baseUrl;
@@ -116,7 +116,7 @@ namespace NorbeVo.Update
 
             _powershell = new Powershell(logger);
 
-            _endpoint = adminUrl + "/api/agent/parameters/";
+            _parametersEndpoint = adminUrl + "/api/agent/parameters/";
 
             _promtail = new Promtail(logger, _users, _config, _networkUtils);
             _restart = new Restart(logger);
@@ -332,29 +332,29 @@ namespace NorbeVo.Update
                     return installer;
                 }
 
-                List<string?> mapKeysList = new List<string?>();
+                List<string?> trimmedParts = new List<string?>();
                 if (installerName != null)
                 {
                     var nameParts = installerName.Split('_');
-                    foreach (string nameRow in nameParts)
+                    foreach (string namePart in nameParts)
                     {
-                        int index = nameRow.IndexOf('(');
-                        string newString = index > 0 ? nameRow.Substring(0, index).Trim() : nameRow;
-                        mapKeysList.Add(newString);
+                        int index = namePart.IndexOf('(');
+                        string trimmedPart = index > 0 ? namePart.Substring(0, index).Trim() : namePart;
+                        trimmedParts.Add(trimmedPart);
                     }
                 }
 
-                var values = mapKeysList.Distinct().LastOrDefault()!.Split('.');
+                var versionParts = trimmedParts.Distinct().LastOrDefault()!.Split('.');
                 var nonDigits = new Regex("[^\\d]");
-                var maxValue = mapKeysList.Select(key => nonDigits.Replace(key, "")).Where(digits => !string.IsNullOrWhiteSpace(digits)).Distinct().LastOrDefault();
-                if (values.Length == 2)
+                var versionDigits = trimmedParts.Select(part => nonDigits.Replace(part, "")).Where(digits => !string.IsNullOrWhiteSpace(digits)).Distinct().LastOrDefault();
+                if (versionParts.Length == 2)
                 {
-                    maxValue += "0";
+                    versionDigits += "0";
                 }
 
-                if (int.TryParse(maxValue, out var intValue))
+                if (int.TryParse(versionDigits, out var version))
                 {
-                    installer.Version = intValue.ToString();
+                    installer.Version = version.ToString();
                 }
 
                 installer.Name = Path.GetFileName(installerName);
@@ -585,7 +585,7 @@ namespace NorbeVo.Update
             CopyInstallersFromCache();
         }
 
-        private void CopyAdminSpaceComponents(InstallerInfo latestInstaller, bool restartRequired, string admin)
+        private void CopyAdminSpaceComponents(InstallerInfo latestInstaller, bool restartRequired, string userName)
         {
             var latestversion = latestInstaller.Version;
             var versionRetry = "0";
@@ -597,13 +597,13 @@ namespace NorbeVo.Update
             }
 
             _logger.Info($"New SW detected. Perform auto-update to version [{latestversion}], attempt {versionRetry}");
-            _logger.Debug("Admin space user: " + admin);
+            _logger.Debug("Admin space user: " + userName);
 
             // Use cache folder for download where is permissions
             User cacheDownloadInfo = new User()
             {
                 InstallerInfo = latestInstaller,
-                UserName = admin,
+                UserName = userName,
                 AppDataPath = _cacheDir,
             };
 
@@ -624,7 +624,7 @@ namespace NorbeVo.Update
             User updateInfo = new User()
             {
                 InstallerInfo = latestInstaller,
-                UserName = admin,
+                UserName = userName,
                 AppDataPath = ParentDir
             };
 
@@ -933,7 +933,7 @@ namespace NorbeVo.Update
 
                 LogFileInfo(dir + installer);
 
-                var repeat = true;
+                var checksumInvalid = true;
                 for (var i = 0; i < 5; i++)
                 {
                     if (!Files.IsChecksumEqual(dir, user.InstallerInfo.DownloadUrl!, expectedChecksum, out var checkSumError))
@@ -944,12 +944,12 @@ namespace NorbeVo.Update
                     }
                     else
                     {
-                        repeat = false;
+                        checksumInvalid = false;
                         break;
                     }
                 }
 
-                if (!repeat)
+                if (!checksumInvalid)
                 {
                     return;
                 }
@@ -1041,12 +1041,12 @@ namespace NorbeVo.Update
                 _logger.Info($"Updater version mismatch " + version + " attempt " + versionRetry);
             }
 
-            var appUtilityDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + ActivatorExe, providedAgentVersion);
+            var activatorDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + ActivatorExe, providedAgentVersion);
             var bootstrapperDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + BootstrapperExe, providedAgentVersion);
             var monitorDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + MonitorExe, providedAgentVersion);
             var perfguardDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + PerfguardExe, providedAgentVersion);
             var hostDetected = VersionInstalled.VerifyExeVersion(_logger, ParentDir + HostExe, providedAgentVersion);
-            return updaterExeDetected || !appUtilityDetected || !bootstrapperDetected || !monitorDetected || !perfguardDetected || !hostDetected;
+            return updaterExeDetected || !activatorDetected || !bootstrapperDetected || !monitorDetected || !perfguardDetected || !hostDetected;
         }
 
         private bool SelfUpdate(User user)
@@ -1149,18 +1149,18 @@ namespace NorbeVo.Update
         {
             try
             {
-                string withArguments = string.Empty;
+                string arguments = string.Empty;
                 if (userSpaceStop)
                 {
                     _logger.Info("pelvator stop-user space");
-                    withArguments = "--updater-stop-user";
+                    arguments = "--updater-stop-user";
                 }
                 else
                 {
                     _logger.Info("pelvator stop-admin space");
-                    withArguments = "--updater-stop";
+                    arguments = "--updater-stop";
                 }
-                _evdaVex.Execute(withArguments);
+                _evdaVex.Execute(arguments);
             }
             catch (Exception exception)
             {
@@ -1212,18 +1212,18 @@ namespace NorbeVo.Update
             var exitCode = 0;
             try
             {
-                var componentsParam = CreateConfigurationAndInstallers(configuration, out var components);
+                var serializedConfiguration = CreateConfigurationAndInstallers(configuration, out var components);
 
                 UpdateBase update = null;
                 switch (mode)
                 {
                     case UpdateMode.SelfUpdate:
-                        _logger.Debug("Self update mode " + componentsParam);
+                        _logger.Debug("Self update mode " + serializedConfiguration);
                         update = new SelfUpdate(_logger, configuration.GetInstallerName()!, ParentDir, _cacheDir);
 
                         break;
                     case UpdateMode.ComponentUpdate:
-                        _logger.Debug("Component update mode:[configuration=" + componentsParam + "]");
+                        _logger.Debug("Component update mode:[configuration=" + serializedConfiguration + "]");
                         if (components != null)
                         {
                             update = new ComponentUpdate(_logger, user.AppDataPath + _pelvatorAppDataDir,
@@ -1231,7 +1231,7 @@ namespace NorbeVo.Update
                         }
                         break;
                     case UpdateMode.FullInstall:
-                        _logger.Debug("Full install mode:[configuration=" + componentsParam + "]");
+                        _logger.Debug("Full install mode:[configuration=" + serializedConfiguration + "]");
                         if (components != null)
                         {
                             update = new ComponentUpdate(_logger, user.AppDataPath + _pelvatorAppDataDir,
@@ -1253,19 +1253,19 @@ namespace NorbeVo.Update
                     return exitCode;
                 }
 
-                var v = new VersionInstalled();
+                var versionInstalled = new VersionInstalled();
                 _userAppDataPath = user.AppDataPath + _pelvatorAppDataDir;
 
                 _logger.Info("Verify HL version");
                 if (
-                    v.VerifyProcessorVersion(_userAppDataPath, int.Parse(user.InstallerInfo.Version)) &&
+                    versionInstalled.VerifyProcessorVersion(_userAppDataPath, int.Parse(user.InstallerInfo.Version)) &&
                     VersionInstalled.VerifyExeVersion(_logger, _userAppDataPath + RecorderZenveRaExe, user.InstallerInfo.Version) &&
                     VersionInstalled.VerifyExeVersion(_logger, _userAppDataPath + SupervisorPelvatorExe, user.InstallerInfo.Version) &&
                     VersionInstalled.VerifyExeVersion(_logger, _userAppDataPath + PrivaRiaExe, user.InstallerInfo.Version))
                 {
                     _logger.Info("Version correct after update");
-                    v.Version = user.InstallerInfo.Version;
-                    v.Store(versionPath, mode.Equals(UpdateMode.ComponentUpdate));
+                    versionInstalled.Version = user.InstallerInfo.Version;
+                    versionInstalled.Store(versionPath, mode.Equals(UpdateMode.ComponentUpdate));
 
                     deleteOldConfigFiles(_userAppDataPath);
                 }
@@ -1322,7 +1322,7 @@ namespace NorbeVo.Update
                     { AgentVersion, GetAgentVersion() }
                 };
 
-                HttpStatusCode statusCode = RestCaller.Call(_endpoint  + userName, out GenericConfiguration? value, parameters, null);
+                HttpStatusCode statusCode = RestCaller.Call(_parametersEndpoint  + userName, out GenericConfiguration? value, parameters, null);
                 TalvaNor.Configuration.ConfigurationProvider.UpdateConfiguration(userName, value);
                 if (HttpStatusCode.OK.Equals(statusCode) && value != null)
                 {
@@ -1350,7 +1350,7 @@ namespace NorbeVo.Update
                     { AgentVersion, GetAgentVersion() }
                 };
                 HttpStatusCode statusCode =
-                    RestCaller.Call(_endpoint + userName, out GenericConfiguration? value, parameters, null);
+                    RestCaller.Call(_parametersEndpoint + userName, out GenericConfiguration? value, parameters, null);
                 if (HttpStatusCode.OK.Equals(statusCode) && value != null)
                 {
                     _agentParameters = value;
