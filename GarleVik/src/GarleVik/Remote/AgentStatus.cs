@@ -28,7 +28,7 @@ namespace GarleVik.Remote
         public bool EnableNetworkLatencyTest { get; set; }
 
         [JsonProperty("networkLatencyTestToolsAddresses")]
-        public string NetowrkLatencyTestToolsAddresses { get; set; }
+        public string NetworkLatencyTestToolsAddresses { get; set; }
 
         public int NetworkLatencyTestToolsIntervalMin { get; set; }
         public int CpuMetricsAgentDataShippingIntervalSeconds { get; set; }

@@ -130,7 +130,7 @@ namespace TalvaNor.Remote
                 NetworkLatency = result.EnableNetworkLatencyTest;
                 // A null address string from the server throws here, which sends the whole call
                 // into the offline fallback.
-                NetworkAddresses = result.NetowrkLatencyTestToolsAddresses.Split(';');
+                NetworkAddresses = result.NetworkLatencyTestToolsAddresses.Split(';');
                 //timer interval is in miliseconds so I need to multiply NetworkLatencyTestToolsIntervalMin by 60 and 1000 
                 NetworkInterval = result.NetworkLatencyTestToolsIntervalMin * 60 * 1000;
 
@@ -180,11 +180,11 @@ namespace TalvaNor.Remote
                 _logger.Info($"Network Latency - set {result.EnableNetworkLatencyTest}");
                 if (result.EnableNetworkLatencyTest)
                 {
-                    _logger.Info($"Network Latency is enable - addresses: {result.NetowrkLatencyTestToolsAddresses}, network interval: {result.NetworkLatencyTestToolsIntervalMin}");
+                    _logger.Info($"Network Latency is enable - addresses: {result.NetworkLatencyTestToolsAddresses}, network interval: {result.NetworkLatencyTestToolsIntervalMin}");
                 }
                 if (result.EnableNetworkLatencyTest)
                 {
-                    _logger.Info($"Network Latency is enable - addresses: {result.NetowrkLatencyTestToolsAddresses}, network interval: {result.NetworkLatencyTestToolsIntervalMin}");
+                    _logger.Info($"Network Latency is enable - addresses: {result.NetworkLatencyTestToolsAddresses}, network interval: {result.NetworkLatencyTestToolsIntervalMin}");
                 }
 
                 // Stored in ms, e.g. a resolved 30 s gives 30000.

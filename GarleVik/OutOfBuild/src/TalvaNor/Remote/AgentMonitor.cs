@@ -148,9 +148,9 @@ namespace TalvaNor.Remote
 
                 _logger.Info($"Network Latency - set {status.EnableNetworkLatencyTest}");
 
-                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetowrkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
+                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetworkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
 
-                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetowrkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
+                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetworkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
 
                 // Seconds are turned into milliseconds. For example, a resolved 15 s interval
                 // becomes 15000.

@@ -68,7 +68,7 @@ namespace TalvaNor.Database.Models
                 EnableHmMemoryUsageTop = status.EnableHmMemoryUsageTop,
                 EnableHmDiskUsageTopPelvatorProcess = status.EnableHmDiskUsageTopPelvatorProcess,
                 NetworkLatencyTestToolsIntervalMin = status.NetworkLatencyTestToolsIntervalMin*60*1000,
-                NetworkLatencyTestToolsAddresses = status.NetowrkLatencyTestToolsAddresses,
+                NetworkLatencyTestToolsAddresses = status.NetworkLatencyTestToolsAddresses,
                 NetworkProcessesMonitorEnabled = status.NetworkProcessesMonitorEnabled,
                 EnableHmDiskUsagePercent = status.EnableHmDiskUsagePercent,
                 EnableHmDiskUsageTop = status.EnableHmDiskUsageTop,
