@@ -35,8 +35,8 @@ namespace TalvaNor.Remote
         private readonly ILogger _logger;
 
 
-        private static bool _networkPorcessesMonitorEnabled { get; set; } = false;
-        private static bool _networkPorcessesMonitorFlagChecked { get; set; } = false;
+        private static bool _networkProcessesMonitorEnabled { get; set; } = false;
+        private static bool _networkProcessesMonitorFlagChecked { get; set; } = false;
         public static HmPelvatorMetricOptions HmOptions { get; set; }
 
         /// <summary>
@@ -61,23 +61,23 @@ namespace TalvaNor.Remote
         {
             try
             {
-                var dictionary = new Dictionary<string, string>
+                var headers = new Dictionary<string, string>
                 {
                     {HostName, Environment.MachineName},
                     {UserName, user},
                     {AgentVersion, GetAgentVersion()}
                 };
 
-                RestCaller.Call(_endpoint + "/" + user, out AgentStatus result, dictionary);
+                RestCaller.Call(_endpoint + "/" + user, out AgentStatus result, headers);
                 // After the first successful check, any change in this flag ends the process with
                 // exit code 1, so it can be started again with the new value.
-                if (_networkPorcessesMonitorFlagChecked && _networkPorcessesMonitorEnabled != result.NetworkProcessesMonitorEnabled)
+                if (_networkProcessesMonitorFlagChecked && _networkProcessesMonitorEnabled != result.NetworkProcessesMonitorEnabled)
                 {
                     _logger?.Info($"NetworkPorcessesMonitorEnabled changed to :  {result.NetworkProcessesMonitorEnabled}. Application EXIT!");
                     Environment.Exit(1);
                 }
-                _networkPorcessesMonitorEnabled = result.NetworkProcessesMonitorEnabled;
-                _networkPorcessesMonitorFlagChecked = true;
+                _networkProcessesMonitorEnabled = result.NetworkProcessesMonitorEnabled;
+                _networkProcessesMonitorFlagChecked = true;
                 return result.NetworkProcessesMonitorEnabled;
             }
             catch (Exception e)
@@ -118,14 +118,14 @@ namespace TalvaNor.Remote
             enableFunctionSendingOptimizations = false;
             try
             {
-                var dictionary = new Dictionary<string, string>
+                var headers = new Dictionary<string, string>
                 {
                     { HostName, Environment.MachineName },
                     {UserName, user},
                     {AgentVersion, GetAgentVersion()}
                 };
 
-                statusCode = RestCaller.Call(_endpoint + "/" + user, out AgentStatus result, dictionary);
+                statusCode = RestCaller.Call(_endpoint + "/" + user, out AgentStatus result, headers);
 
                 NetworkLatency = result.EnableNetworkLatencyTest;
                 // A null address string from the server throws here, which sends the whole call
@@ -154,18 +154,17 @@ namespace TalvaNor.Remote
 
                 try
                 {
-                    var _dynamicSettings = result.dynamicSettings;
-                    if (_dynamicSettings != null)
+                    var dynamicSettings = result.dynamicSettings;
+                    if (dynamicSettings != null)
                     {
-                        foreach (var item in _dynamicSettings)
+                        foreach (var item in dynamicSettings)
                         {
                             // Matching is by substring, so any key that contains this name is
                             // taken, and the last such key wins. A value that cannot be parsed
                             // gives false.
                             if (item.Key.Contains("enableFunctionSendingOptimizations"))
                             {
-                                var success = Boolean.TryParse(item.Value, out var _enableFunctionSendingOptimizations);
-                                enableFunctionSendingOptimizations = _enableFunctionSendingOptimizations;
+                                Boolean.TryParse(item.Value, out enableFunctionSendingOptimizations);
                             }
                         }
                     }

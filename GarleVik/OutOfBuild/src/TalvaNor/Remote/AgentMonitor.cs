@@ -31,9 +31,9 @@ namespace TalvaNor.Remote
         /// Static, so the last seen flag is shared across instances and used to detect a change
         /// between polls.
         /// </summary>
-        private static bool _networkPorcessesMonitorEnabled { get; set; }
+        private static bool _networkProcessesMonitorEnabled { get; set; }
 
-        private static bool _networkPorcessesMonitorFlagChecked { get; set; }
+        private static bool _networkProcessesMonitorFlagChecked { get; set; }
 
         public AgentMonitor(string adminUrl, ILogger logger)
         {
@@ -70,17 +70,17 @@ namespace TalvaNor.Remote
                 // The first successful call only records the flag. A later call with a different
                 // value ends the process with exit code 1, so the new setting is picked up after a
                 // restart.
-                if (_networkPorcessesMonitorFlagChecked)
+                if (_networkProcessesMonitorFlagChecked)
                 {
-                    if (_networkPorcessesMonitorEnabled != status.NetworkProcessesMonitorEnabled)
+                    if (_networkProcessesMonitorEnabled != status.NetworkProcessesMonitorEnabled)
                     {
                         _logger?.Info($"NetworkPorcessesMonitorEnabled changed to :  {status.NetworkProcessesMonitorEnabled}. Application EXIT!");
                         Environment.Exit(1);
                     }
                 }
 
-                _networkPorcessesMonitorEnabled = status.NetworkProcessesMonitorEnabled;
-                _networkPorcessesMonitorFlagChecked = true;
+                _networkProcessesMonitorEnabled = status.NetworkProcessesMonitorEnabled;
+                _networkProcessesMonitorFlagChecked = true;
 
                 return status.NetworkProcessesMonitorEnabled;
             }
@@ -125,8 +125,7 @@ namespace TalvaNor.Remote
                     {AgentVersion, GetAgentVersion()}
                 };
 
-                var result = RestCaller.Call<AgentStatus>($"{_endpoint}/{user}", out var status, headers);
-                statusCode = result;
+                statusCode = RestCaller.Call<AgentStatus>($"{_endpoint}/{user}", out var status, headers);
                 
                 // Runs before the interval check below, so the offline configuration is already
                 // updated when the process exits on an interval change.
