@@ -68,7 +68,7 @@ public class HMInterval
             RestCaller.Call<AgentStatus>(requestParams, out var agent, headers);
             // The shipping interval comes from combining the CPU and HM shipping values; sampling
             // takes the HM value alone.
-            var s = IntervalUtil.ResolverInterval(agent.CpuMetricsAgentDataShippingIntervalSeconds,
+            var s = IntervalUtil.ResolveShippingInterval(agent.CpuMetricsAgentDataShippingIntervalSeconds,
                 agent.HmMetricsAgentDataShippingIntervalSeconds);
 
             var intervals = new AgentStatusInterval(s * 1000,

@@ -11,7 +11,7 @@ namespace GarleVik.Utils
         /// <summary>
         /// The shipping interval in seconds: the HM value when the server sets one, else the CPU one.
         /// </summary>
-        public static int ResolverInterval(int cpuShippingSeconds, int hmShippingSeconds)
+        public static int ResolveShippingInterval(int cpuShippingSeconds, int hmShippingSeconds)
         {
             return hmShippingSeconds > 0 ? hmShippingSeconds : cpuShippingSeconds;
         }

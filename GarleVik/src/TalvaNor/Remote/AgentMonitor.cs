@@ -187,12 +187,12 @@ namespace TalvaNor.Remote
                 }
 
                 // Stored in ms, e.g. a resolved 30 s gives 30000.
-                AgentStatusInterval.shippingIntervalStatic = IntervalUtil.ResolverInterval(result.CpuMetricsAgentDataShippingIntervalSeconds, result.HmMetricsAgentDataShippingIntervalSeconds) * 1000;
+                AgentStatusInterval.shippingIntervalStatic = IntervalUtil.ResolveShippingInterval(result.CpuMetricsAgentDataShippingIntervalSeconds, result.HmMetricsAgentDataShippingIntervalSeconds) * 1000;
                 AgentStatusInterval.samplingIntervalStatic = result.HmMetricsAgentDataSamplingIntervalSeconds * 1000;
 
                 // A shipping interval that differs from the resolved one exits with code 1 so the
                 // process can restart with the new interval.
-                if (IntervalUtil.IntervalShippingMs != IntervalUtil.ResolverInterval(result.CpuMetricsAgentDataShippingIntervalSeconds, result.HmMetricsAgentDataShippingIntervalSeconds) * 1000)
+                if (IntervalUtil.IntervalShippingMs != IntervalUtil.ResolveShippingInterval(result.CpuMetricsAgentDataShippingIntervalSeconds, result.HmMetricsAgentDataShippingIntervalSeconds) * 1000)
                 {
                     _logger.Info("Changes interval restart HM");
                     Environment.Exit(1);

@@ -153,12 +153,12 @@ namespace TalvaNor.Remote
 
                 // Seconds are turned into milliseconds. For example, a resolved 15 s interval
                 // becomes 15000.
-                AgentStatusInterval.shippingIntervalStatic = (IntervalUtil.ResolverInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds)) * 1000;
+                AgentStatusInterval.shippingIntervalStatic = IntervalUtil.ResolveShippingInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds) * 1000;
                 AgentStatusInterval.samplingIntervalStatic = status.HmMetricsAgentDataSamplingIntervalSeconds * 1000;
                 
                 // A shipping interval that differs from the current one ends the process with exit
                 // code 1, so the agent restarts with the new interval.
-                if (IntervalUtil.IntervalShippingMs != (IntervalUtil.ResolverInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds)) * 1000)
+                if (IntervalUtil.IntervalShippingMs != IntervalUtil.ResolveShippingInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds) * 1000)
                 {
                     _logger.Info("Changes interval restart HM");
                     Environment.Exit(1);

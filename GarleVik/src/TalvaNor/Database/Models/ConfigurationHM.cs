@@ -170,7 +170,7 @@ namespace TalvaNor.Database.Models
                 EnableHmNetworkUsageTopProcesses = status.EnableHmNetworkUsageTopProcesses,
                 //Interval in SECONDS
                 HmMetricsAgentDataSamplingIntervalSeconds = status.HmMetricsAgentDataSamplingIntervalSeconds,
-                IntervalShipping = IntervalUtil.ResolverInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds)
+                IntervalShipping = IntervalUtil.ResolveShippingInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds)
             };
         }
 

@@ -77,7 +77,7 @@ namespace TalvaNor.Database.Models
                 EnableHmNetworkUsagePelvatorProcess = status.EnableHmNetworkUsagePelvatorProcess,
                 EnableHmNetworkUsageTopProcesses = status.EnableHmNetworkUsageTopProcesses,
                 HmMetricsAgentDataSamplingIntervalSeconds = status.HmMetricsAgentDataSamplingIntervalSeconds,
-                IntervalShipping = IntervalUtil.ResolverInterval(status.CpuMetricsAgentDataShippingIntervalSeconds,status.HmMetricsAgentDataShippingIntervalSeconds)
+                IntervalShipping = IntervalUtil.ResolveShippingInterval(status.CpuMetricsAgentDataShippingIntervalSeconds,status.HmMetricsAgentDataShippingIntervalSeconds)
             };
         }
 
