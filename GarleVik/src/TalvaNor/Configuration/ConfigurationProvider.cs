@@ -51,16 +51,16 @@ namespace TalvaNor.Configuration
             // On a cache miss the whole file is reread and the cache replaced; if the user is
             // absent from the file, the indexer throws, the catch swallows it, and a fresh default
             // is returned.
-            if(memoryGenericConfig != null && memoryGenericConfig.TryGetValue(user, out var fixedConfig))
+            if(memoryGenericConfig != null && memoryGenericConfig.TryGetValue(user, out var cachedConfig))
             {
-                return fixedConfig;
+                return cachedConfig;
             }
             else if (File.Exists(OfflineConfigurationFile))
             {
-                string shptc = File.ReadAllText(OfflineConfigurationFile);
+                string text = File.ReadAllText(OfflineConfigurationFile);
                 try
                 {
-                    var all = JsonConvert.DeserializeObject<Dictionary<string, GenericConfiguration>>(shptc);
+                    var all = JsonConvert.DeserializeObject<Dictionary<string, GenericConfiguration>>(text);
                     memoryGenericConfig = all.ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
                     return all[user];
                 }
@@ -85,10 +85,10 @@ namespace TalvaNor.Configuration
             }
             else if (File.Exists(OfflineConfigurationFile))
             {
-                string shptc = File.ReadAllText(OfflineConfigurationFile);
+                string text = File.ReadAllText(OfflineConfigurationFile);
                 try
                 {
-                    var all = JsonConvert.DeserializeObject<Dictionary<string, ConfigurationHM>>(shptc) ?? new Dictionary<string, ConfigurationHM>();
+                    var all = JsonConvert.DeserializeObject<Dictionary<string, ConfigurationHM>>(text) ?? new Dictionary<string, ConfigurationHM>();
                     // The cache and the dictionary "all" are the same object, so adding the user
                     // below also adds it to the cache before it is saved.
                     if (memoryConfiguration == null)
@@ -124,8 +124,8 @@ namespace TalvaNor.Configuration
 
         public static void UpdateConfigurationHM()
         {
-            var file = JsonConvert.SerializeObject(memoryConfiguration, Newtonsoft.Json.Formatting.Indented);
-            File.WriteAllText(OfflineConfigurationFile, file);
+            var serialized = JsonConvert.SerializeObject(memoryConfiguration, Formatting.Indented);
+            File.WriteAllText(OfflineConfigurationFile, serialized);
         }
 
         public static void UpdateConfiguration(string user, GenericConfiguration config)
@@ -139,16 +139,16 @@ namespace TalvaNor.Configuration
             }
             memoryGenericConfig[user] = config;
 
-            var file = JsonConvert.SerializeObject(memoryGenericConfig, Newtonsoft.Json.Formatting.Indented);
-            File.WriteAllText(OfflineConfigurationFile, file);
+            var serialized = JsonConvert.SerializeObject(memoryGenericConfig, Formatting.Indented);
+            File.WriteAllText(OfflineConfigurationFile, serialized);
         }
 
         public static void UpdateConfigurationHM(string user,ConfigurationHM configuration)
         {
             // Throws if ConfigurationGetter has not run first, because the cache is still null.
             memoryConfiguration[user] = configuration;
-            var file = JsonConvert.SerializeObject(memoryConfiguration, Newtonsoft.Json.Formatting.Indented);
-            File.WriteAllText(OfflineConfigurationFile, file);
+            var serialized = JsonConvert.SerializeObject(memoryConfiguration, Formatting.Indented);
+            File.WriteAllText(OfflineConfigurationFile, serialized);
         }
 
         /// <summary>
@@ -158,8 +158,8 @@ namespace TalvaNor.Configuration
         {
             try
             {
-                var file = JsonConvert.SerializeObject(configurations, Newtonsoft.Json.Formatting.Indented);
-                File.WriteAllText(OfflineConfigurationFile, file);
+                var serialized = JsonConvert.SerializeObject(configurations, Formatting.Indented);
+                File.WriteAllText(OfflineConfigurationFile, serialized);
             }
             catch (Exception e)
             { }
