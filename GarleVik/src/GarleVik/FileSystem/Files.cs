@@ -192,14 +192,14 @@ namespace GarleVik.FileSystem
         /// Recursively finds all files with a specified pattern in the extension (e.g. "jsp" which would find "file.jsp") in all root folders recursively.
         /// </summary>
         /// <param name="paths">Path of the folder to search within.</param>
-        /// <param name="patters">List of case insensitive single extension.</param>
+        /// <param name="patterns">List of case insensitive single extension.</param>
         /// <returns>Returns list of full paths to all matching files in the folder.</returns>
-        public static List<string> GetWithPattern(List<string> paths, List<string> patters)
+        public static List<string> GetWithPattern(List<string> paths, List<string> patterns)
         {
             var matches = new List<string>();
             foreach (var path in paths)
             {
-                matches.AddRange(GetWithPattern(path, patters));
+                matches.AddRange(GetWithPattern(path, patterns));
                 Thread.Sleep(1);
             }
 
@@ -295,12 +295,12 @@ namespace GarleVik.FileSystem
             }
         }
 
-        public static void RemoveInstallerFiles(string ParentDir, out string errorMsg, string extension)
+        public static void RemoveInstallerFiles(string parentDir, out string errorMsg, string extension)
         {
             errorMsg = string.Empty;
             try
             {
-                var di = new DirectoryInfo(ParentDir);
+                var di = new DirectoryInfo(parentDir);
                 foreach (var file in di.GetFiles())
                 {
                     if ((file.Name.Contains("Pelvator_") && file.Extension.Contains(extension)))
@@ -335,12 +335,12 @@ namespace GarleVik.FileSystem
                     if (file.Name.Contains("Pelvator_") && file.Extension.Contains(extension) &&
                         i >= numberOfInstallersToLeave)
                     {
-                        var destroydDirectory = new DirectoryInfo(file.DirectoryName + "\\" + Path.GetFileNameWithoutExtension(file.FullName));
+                        var installerDirectory = new DirectoryInfo(file.DirectoryName + "\\" + Path.GetFileNameWithoutExtension(file.FullName));
                         logger.Debug("Installer delete " + file.Name);
-                        logger.Debug("Installer folder delete " + destroydDirectory.Name);
+                        logger.Debug("Installer folder delete " + installerDirectory.Name);
                         try
                         {
-                            Directory.Delete(destroydDirectory.FullName, true);
+                            Directory.Delete(installerDirectory.FullName, true);
                         }
                         catch (Exception)
                         {
