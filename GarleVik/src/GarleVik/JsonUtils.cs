@@ -17,8 +17,8 @@ namespace GarleVik
             if (pelvatorCachePath == null)
                 setPath();
 
-            var task = JsonConvert.SerializeObject(obj);
-            File.WriteAllText(pelvatorCachePath, task);
+            var json = JsonConvert.SerializeObject(obj);
+            File.WriteAllText(pelvatorCachePath, json);
         }
 
         public static T GetJsonObject<T>() where T : new()
@@ -50,9 +50,9 @@ namespace GarleVik
         {
             try
             {
-                string hmFile = Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), @"Public\PelvatorCache\" + "Network" + @"\" + "Network.json");
-                if (File.Exists(hmFile))
-                    File.Delete(hmFile);
+                string networkFile = Path.Combine(PathUtil.GetVolumenDriveForUsersCatalog(), @"Public\PelvatorCache\" + "Network" + @"\" + "Network.json");
+                if (File.Exists(networkFile))
+                    File.Delete(networkFile);
             }
             catch (Exception)
             {

@@ -18,8 +18,7 @@ namespace GarleVik
             {
                 return new T();
             }
-            string text = File.ReadAllText(pelvatorCachePath);
-            return JsonConvert.DeserializeObject<T>(text);
+            return JsonConvert.DeserializeObject<T>(File.ReadAllText(pelvatorCachePath));
         }
 
         /// <summary>
