@@ -48,8 +48,8 @@ namespace ZenveRa.NamedPipes
         {
             // The reader loop never ends on its own; it stops only when Connect fails. Its thread is
             // a background one, so it doesn't keep the process alive.
-            var myNewThread = new Thread(readData) { IsBackground = true };
-            myNewThread.Start();
+            var thread = new Thread(readData) { IsBackground = true };
+            thread.Start();
         }
 
         public void Dispose()
@@ -95,12 +95,12 @@ namespace ZenveRa.NamedPipes
                     var numBytes = _pipe.Read(buffer, 0, buffer.Length);
                     // One decoder for the stream, so a multi-byte UTF-8 character split across two
                     // reads is rebuilt.
-                    var readed = new char[decoder.GetCharCount(buffer, 0, numBytes)];
-                    decoder.GetChars(buffer, 0, numBytes, readed, 0);
+                    var chars = new char[decoder.GetCharCount(buffer, 0, numBytes)];
+                    decoder.GetChars(buffer, 0, numBytes, chars, 0);
 
                     // A message is a JSON object: it ends where its outer brace closes, however the
                     // reads split or join the messages; braces inside strings don't count.
-                    foreach (var c in readed)
+                    foreach (var c in chars)
                     {
                         builder.Append(c);
                         if (escaped || inString && c == '\\')

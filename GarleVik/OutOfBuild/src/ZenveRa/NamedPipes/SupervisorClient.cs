@@ -114,11 +114,11 @@ namespace ZenveRa.NamedPipes
                     int bytesRead = _pipe.Read(buf, 0, buf.Length);
                     // One decoder for the stream, so a multi-byte UTF-8 character split across two
                     // reads is rebuilt.
-                    char[] _data = new char[decoder.GetCharCount(buf, 0, bytesRead)];
-                    decoder.GetChars(buf, 0, bytesRead, _data, 0);
+                    char[] chars = new char[decoder.GetCharCount(buf, 0, bytesRead)];
+                    decoder.GetChars(buf, 0, bytesRead, chars, 0);
                     // A message is a JSON object: it ends where its outer brace closes, however the
                     // reads split or join the messages; braces inside strings don't count.
-                    foreach (char c in _data)
+                    foreach (char c in chars)
                     {
                         messageBuilder.Append(c);
                         if (escaped || inString && c == '\\')
