@@ -49,11 +49,11 @@ namespace GarleVik.Users
             ) processList = searcher.Get();
 
             using (processList)
-            foreach (ManagementObject obj in processList.OfType<ManagementObject>())
+            foreach (ManagementObject process in processList.OfType<ManagementObject>())
             {
                 // GetOwner fills slot 0 with the user and slot 1 with the domain.
                 var argList = new string[] { string.Empty, string.Empty };
-                var returnVal = System.Convert.ToInt32(obj.InvokeMethod("GetOwner", argList));
+                var returnVal = Convert.ToInt32(process.InvokeMethod("GetOwner", argList));
                 if (returnVal == 0) return argList[1] + "\\" + argList[0];
             }
 

@@ -20,7 +20,7 @@ namespace GarleVik.Users
         public TerminalSessionUserMonitor(ILogger logger)
         {
             _logger = logger;
-            _terminalServerName = System.Environment.MachineName;
+            _terminalServerName = Environment.MachineName;
             _manager = new TerminalServicesManager();
             // The machine name is logged only as a SHA-256 hash.
             _logger.Info("Create terminal session:" +
@@ -45,16 +45,16 @@ namespace GarleVik.Users
             return users;
         }
 
-        private List<string> GetActiveRemoteSessionUsers(string session)
+        private List<string> GetActiveRemoteSessionUsers(string serverName)
         {
             try
             {
-                using (var server = _manager.GetRemoteServer(session))
+                using (var server = _manager.GetRemoteServer(serverName))
                 {
                     return GetActiveSessionUsers(server);
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return new List<string>();
             }
@@ -69,7 +69,7 @@ namespace GarleVik.Users
                     return GetActiveSessionUsers(server);
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return new List<string>();
             }

@@ -26,10 +26,10 @@ namespace GarleVik.Users
             {
                 using (var searcher = new ManagementObjectSearcher(Query))
                 using (var processes = searcher.Get())
-                foreach (ManagementObject mo in processes)
+                foreach (ManagementObject process in processes)
                 {
                     var argList = new string[] { string.Empty, string.Empty };
-                    var returnVal = System.Convert.ToInt32(mo.InvokeMethod(GetOwner, argList));
+                    var returnVal = Convert.ToInt32(process.InvokeMethod(GetOwner, argList));
                     // A non-zero GetOwner result skips only that process.
                     if (returnVal != 0)
                     {

@@ -49,11 +49,11 @@ namespace GarleVik.Users
             }
             // Process the query results
             using (processList)
-            foreach (ManagementObject obj in processList.OfType<ManagementObject>())
+            foreach (ManagementObject process in processList.OfType<ManagementObject>())
             {
                 var argList = new object[] { string.Empty, string.Empty };
                 // GetOwner fills argList with the user name at index 0 and the domain at index 1.
-                if (Convert.ToInt32(obj.InvokeMethod("GetOwner", argList)) == 0)
+                if (Convert.ToInt32(process.InvokeMethod("GetOwner", argList)) == 0)
                 {
                     return argList[1]?.ToString() + "\\" + argList[0]?.ToString();
                 }

@@ -49,11 +49,11 @@ namespace GarleVik.Users
         /// Any failure to connect gives an empty list, so one unreachable source does not stop the
         /// others.
         /// </summary>
-        private List<string> GetActiveRemoteSessionUsers(string session)
+        private List<string> GetActiveRemoteSessionUsers(string serverName)
         {
             try
             {
-                using (ITerminalServer server = _manager.GetRemoteServer(session))
+                using (ITerminalServer server = _manager.GetRemoteServer(serverName))
                 {
                     return GetActiveSessionUsers(server);
                 }
