@@ -18,7 +18,7 @@ namespace GarleVik.Users
         private readonly ILogger _logger;
         private readonly UserProvider _userProvider;
         private readonly string _serverUrl;
-        private readonly string endpoint = "/api/agent/organization-members/ids/";
+        private readonly string _endpoint = "/api/agent/organization-members/ids/";
 
         private const string HostName = "host-name";
         private const string UserName = "user-name";
@@ -45,7 +45,7 @@ namespace GarleVik.Users
                         continue;
                     _logger.Debug($"Creating user: {user}");
                     // The user name goes into the URL path as is.
-                    var endpoint = _serverUrl + this.endpoint + user;
+                    var endpoint = _serverUrl + _endpoint + user;
                     var headers = new Dictionary<string, string>
                     {
                         { HostName, Environment.MachineName },

@@ -17,7 +17,7 @@ namespace GarleVik.Users
         private readonly ILogger _logger;
         private readonly UserProvider _userProvider;
         private readonly string _serverUrl;
-        private readonly string endpoint = "/api/agent/organization-members/ids/";
+        private readonly string _endpoint = "/api/agent/organization-members/ids/";
         private const string HostName = "host-name";
         private const string UserName = "user-name";
         private const string AgentVersion = "agent-version";
@@ -50,7 +50,7 @@ namespace GarleVik.Users
                     };
 
                     // The user name is appended to the path without encoding.
-                    var url = _serverUrl + endpoint + user;
+                    var url = _serverUrl + _endpoint + user;
 
 				    // Only 200 marks a user as created; other statuses are retried later.
 				    if(RestCaller.Call(url, out User u, queryParams, _logger) == HttpStatusCode.OK)
@@ -71,8 +71,7 @@ namespace GarleVik.Users
         {
             try
             {
-                System.Version aVersion = Assembly.GetExecutingAssembly().GetName().Version;
-                string vString = aVersion.ToString();
+                string vString = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 return vString.Remove(vString.LastIndexOf('.'));
            }
              catch (Exception ex)
