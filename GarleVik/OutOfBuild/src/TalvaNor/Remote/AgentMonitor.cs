@@ -253,9 +253,8 @@ namespace TalvaNor.Remote
         {
             try
             {
-                var located = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                var version = located.Remove(located.LastIndexOf('.'));
-                return version;
+                var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                return version.Remove(version.LastIndexOf('.'));
             }
             catch (Exception e)
             {
