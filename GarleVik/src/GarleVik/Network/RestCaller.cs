@@ -139,11 +139,6 @@ namespace GarleVik.Network
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
                     reader.ReadToEnd();
-                    var jsonSettings = new JsonSerializerSettings
-                    {
-                        NullValueHandling = NullValueHandling.Ignore,
-                        MissingMemberHandling = MissingMemberHandling.Ignore
-                    };
                 }
                 return statusCode;
             }
