@@ -68,7 +68,7 @@ public class HMInterval
             RestCaller.Call<AgentStatus>(userParametersUrl, out var agent, headers);
             // The shipping interval comes from combining the CPU and HM shipping values; sampling
             // takes the HM value alone.
-            var shippingSeconds = IntervalUtil.ResolverInterval(agent.CpuMetricsAgentDataShippingIntervalSeconds,
+            var shippingSeconds = IntervalUtil.ResolveShippingInterval(agent.CpuMetricsAgentDataShippingIntervalSeconds,
                 agent.HmMetricsAgentDataShippingIntervalSeconds);
 
             var intervals = new AgentStatusInterval(shippingSeconds * 1000,

@@ -31,9 +31,9 @@ namespace TalvaNor.Remote
         /// Static, so the last seen flag is shared across instances and used to detect a change
         /// between polls.
         /// </summary>
-        private static bool _networkPorcessesMonitorEnabled { get; set; }
+        private static bool _networkProcessesMonitorEnabled { get; set; }
 
-        private static bool _networkPorcessesMonitorFlagChecked { get; set; }
+        private static bool _networkProcessesMonitorFlagChecked { get; set; }
 
         public AgentMonitor(string adminUrl, ILogger logger)
         {
@@ -70,17 +70,17 @@ namespace TalvaNor.Remote
                 // The first successful call only records the flag. A later call with a different
                 // value ends the process with exit code 1, so the new setting is picked up after a
                 // restart.
-                if (_networkPorcessesMonitorFlagChecked)
+                if (_networkProcessesMonitorFlagChecked)
                 {
-                    if (_networkPorcessesMonitorEnabled != status.NetworkProcessesMonitorEnabled)
+                    if (_networkProcessesMonitorEnabled != status.NetworkProcessesMonitorEnabled)
                     {
                         _logger?.Info($"NetworkPorcessesMonitorEnabled changed to :  {status.NetworkProcessesMonitorEnabled}. Application EXIT!");
                         Environment.Exit(1);
                     }
                 }
 
-                _networkPorcessesMonitorEnabled = status.NetworkProcessesMonitorEnabled;
-                _networkPorcessesMonitorFlagChecked = true;
+                _networkProcessesMonitorEnabled = status.NetworkProcessesMonitorEnabled;
+                _networkProcessesMonitorFlagChecked = true;
 
                 return status.NetworkProcessesMonitorEnabled;
             }
@@ -125,8 +125,7 @@ namespace TalvaNor.Remote
                     {AgentVersion, GetAgentVersion()}
                 };
 
-                var result = RestCaller.Call<AgentStatus>($"{_endpoint}/{user}", out var status, headers);
-                statusCode = result;
+                statusCode = RestCaller.Call<AgentStatus>($"{_endpoint}/{user}", out var status, headers);
                 
                 // Runs before the interval check below, so the offline configuration is already
                 // updated when the process exits on an interval change.
@@ -148,18 +147,18 @@ namespace TalvaNor.Remote
 
                 _logger.Info($"Network Latency - set {status.EnableNetworkLatencyTest}");
 
-                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetowrkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
+                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetworkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
 
-                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetowrkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
+                if (status.EnableNetworkLatencyTest) _logger.Info($"Network Latency is enable - addresses: {status.NetworkLatencyTestToolsAddresses}, network interval: {status.NetworkLatencyTestToolsIntervalMin}");
 
                 // Seconds are turned into milliseconds. For example, a resolved 15 s interval
                 // becomes 15000.
-                AgentStatusInterval.shippingIntervalStatic = (IntervalUtil.ResolverInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds)) * 1000;
+                AgentStatusInterval.shippingIntervalStatic = IntervalUtil.ResolveShippingInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds) * 1000;
                 AgentStatusInterval.samplingIntervalStatic = status.HmMetricsAgentDataSamplingIntervalSeconds * 1000;
                 
                 // A shipping interval that differs from the current one ends the process with exit
                 // code 1, so the agent restarts with the new interval.
-                if (IntervalUtil.IntervalShippingMs != (IntervalUtil.ResolverInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds)) * 1000)
+                if (IntervalUtil.IntervalShippingMs != IntervalUtil.ResolveShippingInterval(status.CpuMetricsAgentDataShippingIntervalSeconds, status.HmMetricsAgentDataShippingIntervalSeconds) * 1000)
                 {
                     _logger.Info("Changes interval restart HM");
                     Environment.Exit(1);
@@ -254,9 +253,8 @@ namespace TalvaNor.Remote
         {
             try
             {
-                var located = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                var version = located.Remove(located.LastIndexOf('.'));
-                return version;
+                var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                return version.Remove(version.LastIndexOf('.'));
             }
             catch (Exception e)
             {
